@@ -1,0 +1,184 @@
+using IoT;
+using StorageManagerMongoDb;
+using StorageManagerQueueReader.Properties;
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Messaging;
+using System.Transactions;
+
+
+namespace StorageManagerQueueReader
+{
+    class Program
+    {
+        static MessageQueue jobQueue;
+        static MessageQueue metadatajobQueue;
+        static bool isStopped = false;
+        // Main loop of program. Opens the observation queue, reads it in batches, pushes observations to the data store
+        static void Main(string[] args)
+        {
+            try
+            {
+                Console.WriteLine("Reads MSMQ messages in batches and sends to data store.");
+                // Open and create queues.
+
+                string observationQueue = Settings.Default.ObservationsJobQueueName;
+
+                try
+                {
+
+                    // Open the queue if it exists, or create it if it doesn't.
+                    if (MessageQueue.Exists(observationQueue))
+                    {
+                        jobQueue = new MessageQueue(observationQueue);
+                        Console.WriteLine("Opened queue: " + observationQueue);
+                    }
+                    else
+                    {
+                        // The second argument makes the new queue transactional.
+                        jobQueue = MessageQueue.Create(observationQueue, true);
+                        Console.WriteLine("Created queue: " + observationQueue);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    throw (new Exception("Open or create of job queue failed: " + observationQueue, ex));
+                }
+
+
+
+                IDataTarget stream_handler = new StorageManagerMongoDbImplementation2();
+
+
+                TimeSpan messageWaitTimeout=new TimeSpan(0,0,0,0,10);
+                // Bounds each batch, including the store call, to five minutes.
+                TimeSpan transactionTimeout= new TimeSpan(0, 5, 0);
+
+
+
+                Console.WriteLine("Reading queue, hit any key to stop.");
+                // Loop until a key is pressed.
+                while (!Console.KeyAvailable)
+                {
+
+                    try
+                    {
+                         
+
+                        int messageCount = 0;
+
+
+
+                        // Peek throws a MessageQueueException when nothing arrives within the 10
+                        // ms wait. An idle queue therefore lands in the empty catch below rather
+                        // than returning null.
+                        if (jobQueue.Peek(messageWaitTimeout) != null)
+                        {
+                            Stopwatch sw = new Stopwatch();
+                            sw.Restart();
+                            // Receive the message queue traffic inside a transaction.
+
+                            using (var ts = new TransactionScope(TransactionScopeOption.Required, transactionTimeout))
+                            {
+
+
+
+                                //Get a message emumerator.
+
+
+                                MessageEnumerator me = jobQueue.GetMessageEnumerator2();
+                                List<IoT.IotStateObservation> bufferedObservations = new List<IoT.IotStateObservation>();
+
+                                // uses the peek to determine if there are any, then empty the queue into a list within a transaction.
+                                int maxMessagesPerTransaction = 1000;
+                                // MoveNext runs before the count check. A batch ends after 1000
+                                // messages or after one second with no next message. The
+                                // enumerator only peeks, so the message it moves to on the 1001st
+                                // call stays queued.
+                                while ((me.MoveNext(new TimeSpan(0, 0, 1))) && (messageCount < maxMessagesPerTransaction)) // Move through each peek
+                                {
+                                    messageCount++;
+
+                                    Message msg = jobQueue.ReceiveById(me.Current.Id, new TimeSpan(0, 0, 1));
+                                    // The formatter must be set before Body is read, because Body
+                                    // is deserialized on access.
+                                    msg.Formatter = new XmlMessageFormatter(new Type[] { typeof(IoT.IotStateObservation) });
+
+                                    try
+                                    {
+
+                                        // A body that fails to deserialize is logged and dropped.
+                                        // It was already received, so it still leaves the queue if
+                                        // the batch completes.
+                                        bufferedObservations.Add((IotStateObservation)msg.Body);
+
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        Console.WriteLine("Malformed observation on queue: {0}", ex.Message);
+                                    }
+
+
+
+                                } // next peek
+
+                                  //Store the list;
+                                stream_handler.StoreObservations(bufferedObservations);
+
+                                // Reached only after StoreObservations returns. If it throws, the
+                                // scope is disposed without completing.
+                                ts.Complete();
+
+                            } // close the messaging transaction 
+                            sw.Stop();
+                            if (Settings.Default.LogToFile)
+                            {
+                                // write average time per message in this batch to file.
+                                string ff = @"C:\mongodb\handlemsmqsmobs";
+                                var timeStamp = DateTime.UtcNow;
+                                // The UTC hour in the name starts a new file each hour, and
+                                // AppendAllLines creates it if absent.
+                                string filename = ff + timeStamp.ToString("yyyyMMddHH") + ".txt";
+                                // Tab-separated: milliseconds per message rounded up, message
+                                // count, then raw Stopwatch ticks. For 2500 ms over 1000 messages
+                                // the first column is 3. Math.Max keeps a zero count from dividing
+                                // by zero.
+                                string[] csv = { string.Format("{0}\t{1}\t{2}",  (Math.Ceiling(Convert.ToDouble(sw.ElapsedMilliseconds) / Convert.ToDouble(Math.Max(messageCount,1)))).ToString(), messageCount,sw.ElapsedTicks )          };
+                                System.IO.File.AppendAllLines(filename, csv);
+
+                            }
+                            jobQueue.Refresh(); // After our last transaction, the queue is empty - it was destructively read.
+                        }
+                    }
+                    catch (MessageQueueException mqex)
+                    {
+                        // This occurs when we have peeked, but a different process has removed the message from the queue, leaving our enumerator on 'no more messages' after a move. Can ignore.
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine("Observation Queue error: {0} {1}", ex.Message, ex.StackTrace);
+
+                    }
+                } // End of  Loop until a key is pressed.
+                jobQueue.Close();
+
+                System.Console.WriteLine("Closing queue...[ENTER] to exit.");
+                System.Console.ReadLine();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Exception", ex.Message);
+                Console.WriteLine("{0}", ex.Message);
+                Console.WriteLine("{0}", ex.StackTrace);
+                Console.WriteLine("[ENTER] to close.");
+                Console.ReadLine();
+
+            }
+        }
+    }
+   
+
+}
