@@ -103,19 +103,16 @@ namespace SenMlLinkSmartConversion
                 // name, and later entries' units are not compared.
                 if (!list.Where(x => x.Id.Equals(item.Name)).Any())
                 {
-                    list.Add(new IotProperty() { Id = item.Name, UnitOfMeasure = ConvertToIotUnit(item.Units) });
+                    list.Add(new IotProperty() { Id = item.Name, UnitOfMeasure = ConvertToIotUnit(item.Units), Observations = new List<IotStateObservation>() });
 
                 }
-                else
-                {
-                    var Prop = list.Where(x => x.Id.Equals(item.Name)).FirstOrDefault();
-
-                }
+                var Prop = list.Where(x => x.Id.Equals(item.Name)).FirstOrDefault();
                 // The absolute time is BaseTime plus the entry's relative Time, e.g. base 1000
                 // plus time 5 gives 1005 before conversion.
-                var obsTime = (theSenMlObject.BaseTime + item.Time).ConvertToDateTime().ToLsString();
+                var obsTime = SenMlObject.ConvertToDateTime(theSenMlObject.BaseTime + item.Time).ToLsString();
 
                 var obs = new IotStateObservation() { PhenomenonTime = obsTime, ResultTime = obsTime, Value = item.Value };
+                Prop.Observations.Add(obs);
 
             }
             theEntity.Properties = list;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.ServiceModel.Channels;
-using ISS.SpaceExplorer;
 
 namespace IoT
 {

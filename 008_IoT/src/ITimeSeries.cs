@@ -1,7 +1,6 @@
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.ServiceModel.Channels;
-using ISS.SpaceExplorer;
 using StorageManager;
 
 namespace IoT

@@ -30,10 +30,9 @@ namespace IoT
 
         private List<string> GetEntityPids()
         {
-            // The Pid is the file name with the extension and folder prefix removed. For example,
-            // "C:\data\pump1.db3" in folder "C:\data" gives "pump1". The prefix is removed only
-            // when databaseFolder has no trailing backslash.
-            List<string> pids = Directory.EnumerateFiles(databaseFolder, "*.db3").Select(f => f.Replace(".db3", "").Replace(".DB3", "").Replace(databaseFolder + @"\", "")).ToList();            
+            // The Pid is the file name with the extension and folder removed. For example,
+            // "/data/pump1.db3" in folder "/data" gives "pump1".
+            List<string> pids = Directory.EnumerateFiles(databaseFolder, "*.db3").Select(f => Path.GetFileNameWithoutExtension(f)).ToList();            
             return pids;
         }
 

@@ -79,11 +79,11 @@ namespace IoT
 			foreach(char symbol in symbols)
 				id=id.Replace(symbol,'_');
 
-		    // The folder and the file name are joined with a backslash. ".db3" is appended when
-		    // each connection string is built.
+		    // The folder and the file name are joined with the system's separator. ".db3" is
+		    // appended when each connection string is built.
 		    if (!string.IsNullOrEmpty(path))
 		    {
-                m_storageid = path + "\\" + id;
+                m_storageid = Path.Combine(path, id);
             }
 		    else
 		    {
@@ -1598,7 +1598,9 @@ namespace IoT
                         var storageWindows = new List<StorageWindow>();
                         if (-1 != timeSpan)
                         {
-                            storageWindows.Add(new StorageWindow { Type = WindowTypeEnum.TimeSpan, Window = timeSpan });
+                            // The column holds milliseconds; the window is given in seconds, as
+                            // SetPropertyConfiguration takes it and Store applies it.
+                            storageWindows.Add(new StorageWindow { Type = WindowTypeEnum.TimeSpan, Window = timeSpan / 1000 });
                         }
                         if(-1 != elementsize)
                         {
@@ -1659,6 +1661,12 @@ namespace IoT
                 command.ExecuteNonQuery();
             }
             //===========================================================================
+        }
+
+        public List<IotStateObservation> ListObservations(DeviceQuery query)
+        {
+            return Query(query).Where(e => e.Properties != null).SelectMany(e => e.Properties)
+                .Where(p => p.Observations != null).SelectMany(p => p.Observations).ToList();
         }
 
         public void DeleteObservations(IoTStateObservationsQuery query)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.ServiceModel.Channels;
-using ISS.SpaceExplorer;
 using System.Runtime.Serialization.Json;
 
 

@@ -1,4 +1,3 @@
-using LinkSmart;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Table;
 using System;

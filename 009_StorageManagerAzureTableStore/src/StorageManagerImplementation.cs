@@ -15,7 +15,7 @@ namespace StorageManagerAzureTableStore
             List<IotEntity> result = new List<IotEntity>();
 
             // Any other query type yields an empty list.
-            if (query.Type == QueryType.Entities)
+            if (query.Type == QueryType.Entity)
             {
                 result = proxy.ListEntityObservations(query);
             }
@@ -84,9 +84,9 @@ namespace StorageManagerAzureTableStore
             List<IotStateObservation> result = new List<IotStateObservation>();
 
            
-            // Only LastNValues reads current values; every other type, Entities included, reads
+            // Only CurrentObservation reads current values; every other type, Entity included, reads
             // the wide-table history.
-            if (query.Type == QueryType.LastNValues)
+            if (query.Type == QueryType.CurrentObservation)
             {
                 result = proxy.ListCurrentObservations(query);
             }
