@@ -1298,6 +1298,25 @@ namespace IoT
                     }
                     //===========================================================================
                 }
+            else
+                {
+                    // A stored entity is updated with the name, description and types given; a
+                    // value left out keeps the stored one.
+                    DbProviderFactory dbFactory = DbProviderFactories.GetFactory(SelectDBDriver());
+                    using (DbConnection con = dbFactory.CreateConnection()) {
+                        con.ConnectionString =
+                            @"Data Source=" + m_storageid + ".db3";
+                        con.Open();
+                        DbCommand command = con.CreateCommand();
+                        command.CommandText = "UPDATE IotEntity SET [Name]=COALESCE(@Name,[Name]), [Description]=COALESCE(@Description,[Description]), " +
+                                              "[Type]=COALESCE(@Type,[Type]) WHERE [DeviceName]=@DeviceName; ";
+                        AddParameter(ref command, "@Name", DbType.String, state.Name);
+                        AddParameter(ref command, "@Description", DbType.String, state.Description);
+                        AddParameter(ref command, "@Type", DbType.String, state.TypeOf == null || state.TypeOf.Count == 0 ? null : string.Join(" ", state.TypeOf));
+                        AddParameter(ref command, "@DeviceName", DbType.String, state.Pid);
+                        command.ExecuteNonQuery();
+                    }
+                }
         }
 
         IotProperty SaveProperty(string propertyId, string entityId)

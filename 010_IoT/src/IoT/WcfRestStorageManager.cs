@@ -13,7 +13,8 @@ namespace IoT
     {
         public List<IotEntity> GetInstanceCollection()
         {
-            List<IotEntity> instances = new List<IotEntity>();
+            // The entities of the device files in DeviceDBPath.
+            List<IotEntity> instances = new RemoteSqlLiteStorageManagerImplementation().Query(new DeviceQuery());
             return instances;
         }
 

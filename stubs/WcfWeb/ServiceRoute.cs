@@ -1,0 +1,33 @@
+// Stand-in for System.ServiceModel.Activation.ServiceRoute, which Mono 6.8 lacks. It only records
+// the route prefix, the host factory and the service type; stubs/WebHost hosts the service.
+using System.Web;
+using System.Web.Routing;
+
+namespace System.ServiceModel.Activation
+{
+    public class ServiceRoute : RouteBase
+    {
+        public ServiceRoute(string routePrefix, ServiceHostFactoryBase serviceHostFactory, Type serviceType)
+        {
+            RoutePrefix = routePrefix;
+            ServiceHostFactory = serviceHostFactory;
+            ServiceType = serviceType;
+        }
+
+        public string RoutePrefix { get; private set; }
+
+        public ServiceHostFactoryBase ServiceHostFactory { get; private set; }
+
+        public Type ServiceType { get; private set; }
+
+        public override RouteData GetRouteData(HttpContextBase httpContext)
+        {
+            return null;
+        }
+
+        public override VirtualPathData GetVirtualPath(RequestContext requestContext, RouteValueDictionary values)
+        {
+            return null;
+        }
+    }
+}
