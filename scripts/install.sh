@@ -17,4 +17,5 @@ if [ ${#missing[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
 fi
+bash "$(dirname "$0")/../stubs/mongodb/install.sh"
 dotnet restore "$(dirname "$0")/../Backend.sln" >/dev/null

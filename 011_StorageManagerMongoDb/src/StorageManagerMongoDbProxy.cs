@@ -1006,6 +1006,59 @@ namespace StorageManagerMongoDb
             col.Drop();
         }
 
+        /// <summary>
+        /// The entities with their observations that match the query: device and property by id or
+        /// by a case-insensitive pattern, phenomenon time within (After, Before), the result and
+        /// phenomenon time when given, paged by Skip and Take in phenomenon time order.
+        /// </summary>
+        internal List<IotEntity> QueryObservations(IoTStateObservationsQuery query)
+        {
+            var observations = database.GetCollection<IotObservationMongoDbContainer>("observations");
+            var queryList = new List<IMongoQuery>();
+            if (!string.IsNullOrEmpty(query.DeviceId))
+                queryList.Add(Query<IotObservationMongoDbContainer>.EQ(x => x.EntityPid, query.DeviceId));
+            if (!string.IsNullOrEmpty(query.DeviceLike))
+                queryList.Add(Query<IotObservationMongoDbContainer>.Matches(x => x.EntityPid, new BsonRegularExpression(query.DeviceLike, "i")));
+            if (!string.IsNullOrEmpty(query.PropertyId))
+                queryList.Add(Query<IotObservationMongoDbContainer>.EQ(x => x.PropertyPid, query.PropertyId));
+            if (!string.IsNullOrEmpty(query.PropertyLike))
+                queryList.Add(Query<IotObservationMongoDbContainer>.Matches(x => x.PropertyPid, new BsonRegularExpression(query.PropertyLike, "i")));
+            queryList.Add(Query<IotObservationMongoDbContainer>.GT(x => x.PhenomenonTime, query.After));
+            queryList.Add(Query<IotObservationMongoDbContainer>.LT(x => x.PhenomenonTime, query.Before));
+
+            DateTime? resultTime = query.ResultTime;
+            if (query.UseLatestResultTime)
+            {
+                var latest = database.GetCollection<IotObservationMongoDbContainer>("latestobservations");
+                resultTime = GetLatestResultTime(latest, new DeviceQuery { DeviceId = query.DeviceId, PropertyId = query.PropertyId });
+            }
+            if (resultTime.HasValue)
+                queryList.Add(Query<IotObservationMongoDbContainer>.EQ(x => x.ResultTime, resultTime.Value));
+            if (query.PhenomenonTime.HasValue)
+                queryList.Add(Query<IotObservationMongoDbContainer>.EQ(x => x.PhenomenonTime, query.PhenomenonTime.Value));
+
+            var found = observations.Find(new QueryBuilder<IotObservationMongoDbContainer>().And(queryList))
+                .SetSortOrder(query.OrderByAscending ? SortBy.Ascending("PhenomenonTime") : SortBy.Descending("PhenomenonTime"))
+                .Skip(query.Skip).Take(query.Take == 0 ? 500 : query.Take);
+
+            return found.GroupBy(o => o.EntityPid).Select(e => new IotEntity
+            {
+                Pid = e.Key,
+                Properties = e.GroupBy(o => o.PropertyPid).Select(p => new IotProperty
+                {
+                    Id = p.Key,
+                    Observations = p.Select(o => new IotStateObservation
+                    {
+                        IotEntityId = o.EntityPid,
+                        IotPropertyId = o.PropertyPid,
+                        Value = o.Value,
+                        PhenomenonTime = o.PhenomenonTime.ToLsString(),
+                        ResultTime = o.ResultTime.ToLsString()
+                    }).ToList()
+                }).ToList()
+            }).ToList();
+        }
+
         internal IotStateObservation  GetCurrentObservation(DeviceQuery query)
         {
             var colLatest = database.GetCollection<IotObservationMongoDbContainer>("latestobservations");

@@ -523,9 +523,9 @@ namespace StorageManagerMongoDb
             query.After = query.After == default(DateTime) ? DateTime.UtcNow.AddYears(-5) : query.After;
             query.Before = query.Before == default(DateTime) ? DateTime.UtcNow.AddYears(5) : query.Before;
 
-            // Whole days between After and Before decide how many day collections are searched.
-            // For example, a 10-day span checks the collections for After through After+9 days.
-            var result = query.Before.Subtract(query.After).Days;
+            // Every day from the day of After to the day of Before has its collection searched.
+            // For example, After on the 1st at 23:00 and Before on the 2nd at 01:00 check both days.
+            var result = (query.Before.Date - query.After.Date).Days + 1;
             Parallel.For(0, result, d =>
             {
                 var qTime = query.After.AddDays(d);
@@ -600,9 +600,9 @@ namespace StorageManagerMongoDb
             {
                 // Regex.Escape turns the input into a literal, case-insensitive substring match on
                 // DataStreamId.
-                queries.Add(Query<MongoDbWideTableRow>.Matches(x => x.DataStreamId, new BsonRegularExpression(Regex.Escape(query.DeviceIdLike), "i")));
+                queries.Add(Query<MongoDbDatastream>.Matches(x => x.DataStreamId, new BsonRegularExpression(Regex.Escape(query.DeviceIdLike), "i")));
             }
-            var datastreamCursor = datastreamCollection.Find(new QueryBuilder<MongoDbWideTableRow>().And(queries));
+            var datastreamCursor = datastreamCollection.Find(new QueryBuilder<MongoDbDatastream>().And(queries));
 
             var ret = datastreamCursor
                     .Select(p => new IotProperty { Id = p.DataStreamId });
