@@ -55,6 +55,23 @@ namespace Backend.Tests
             }
         }
 
+        /// <summary>
+        /// The status and body text of a GET with the given Accept header.
+        /// </summary>
+        public HttpStatusCode Get(string path, string accept, out string body)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(BaseAddress + path);
+            request.Accept = accept;
+            HttpWebResponse response;
+            try { response = (HttpWebResponse)request.GetResponse(); }
+            catch (WebException e) when (e.Response != null) { response = (HttpWebResponse)e.Response; }
+            using (response)
+            {
+                body = new StreamReader(response.GetResponseStream(), Encoding.UTF8).ReadToEnd();
+                return response.StatusCode;
+            }
+        }
+
         public void Dispose()
         {
             if (!host.HasExited) host.Kill();
@@ -64,5 +81,10 @@ namespace Backend.Tests
     public class P1Host : WebHostFixture
     {
         public P1Host() : base("010_IoT", 18081) { }
+    }
+
+    public class P2Host : WebHostFixture
+    {
+        public P2Host() : base("002_MdbStorageManagerWcfRestService", 18082) { }
     }
 }

@@ -15,13 +15,13 @@ namespace IoT
    public interface IDataTarget
    {
       /// <summary>
-      /// Two overloads share one operation name, so WCF needs an explicit Name on one of them
-      /// before this contract can be hosted.
+      /// Two overloads share one method name, so the list overload has an operation name of its
+      /// own, as WCF requires.
       /// </summary>
       [OperationContract]
       void StoreObservations(IotEntity state);
 
-      [OperationContract]
+      [OperationContract(Name = "StoreObservationList")]
       void StoreObservations(List<IotStateObservation> observations);
    }
 }

@@ -1,11 +1,13 @@
 // Stand-in for IIS, which this machine lacks: given a web app's folder (bin/, Web.config,
 // Global.asax) and a port, it runs the app's Global.Application_Start with Web.config as the
-// configuration, then hosts the service of each registered ServiceRoute with WebServiceHost at
-// http://127.0.0.1:PORT/<route prefix>/, until it is stopped.
+// configuration, then hosts the service of each registered ServiceRoute as WebServiceHost would at
+// http://127.0.0.1:PORT/<route prefix>/, and the SOAP service of each .svc file with ServiceHost at
+// http://127.0.0.1:PORT/<name>.svc, until it is stopped.
 using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.ServiceModel.Web;
 using System.Text.RegularExpressions;
@@ -42,9 +44,30 @@ namespace WebHost
 
             foreach (ServiceRoute route in RouteTable.Routes.OfType<ServiceRoute>())
             {
-                var host = new WebServiceHost(route.ServiceType, new Uri(baseAddress + route.RoutePrefix + "/"));
+                // What WebServiceHost does, with a web behavior that also matches compound segments.
+                var host = new ServiceHost(route.ServiceType, new Uri(baseAddress + route.RoutePrefix + "/"));
+                Type contract = route.ServiceType.GetInterfaces().First(i => i.IsDefined(typeof(ServiceContractAttribute), false));
+                var endpoint = host.AddServiceEndpoint(contract, new WebHttpBinding(), "");
+                endpoint.Behaviors.Add(new CompoundSegmentWebHttpBehavior());
+                var replies = new WebReplies();
+                host.Description.Behaviors.Add(replies);
+                foreach (var operation in endpoint.Contract.Operations)
+                    operation.Behaviors.Add(replies);
                 host.Open();
                 Console.WriteLine("Hosting " + route.ServiceType.FullName + " at " + baseAddress + route.RoutePrefix + "/");
+            }
+            // Each .svc file names a SOAP service, whose endpoints Web.config gives.
+            foreach (string svc in Directory.GetFiles(site, "*.svc"))
+            {
+                string serviceType = Regex.Match(File.ReadAllText(svc), "Service=\"([^\"]+)\"").Groups[1].Value;
+                Type service = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(serviceType)).First(t => t != null);
+                var host = new ServiceHost(service, new Uri(baseAddress + Path.GetFileName(svc)));
+                // As on IIS, endpoints at one address share one binding (Mono wants the same instance).
+                foreach (var sameAddress in host.Description.Endpoints.GroupBy(e => e.Address.Uri))
+                    foreach (var endpoint in sameAddress)
+                        endpoint.Binding = sameAddress.First().Binding;
+                host.Open();
+                Console.WriteLine("Hosting " + serviceType + " at " + baseAddress + Path.GetFileName(svc));
             }
             Thread.Sleep(Timeout.Infinite);
             return 0;

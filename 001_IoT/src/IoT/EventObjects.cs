@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml;
 using System.Xml.Serialization;
 
 namespace IoT {
@@ -128,6 +132,51 @@ namespace IoT {
             set {
                 this.valueField = value;
             }
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://linksmart.org/Event/1.0")]
+    [System.Xml.Serialization.XmlRootAttribute(Namespace="http://linksmart.org/Event/1.0", IsNullable=false)]
+    public class Event {
+        
+        private Source sourceField;
+        
+        private ContentType contentField;
+        
+        public Source Source {
+            get {
+                return this.sourceField;
+            }
+            set {
+                this.sourceField = value;
+            }
+        }
+        
+        public ContentType Content {
+            get {
+                return this.contentField;
+            }
+            set {
+                this.contentField = value;
+            }
+        }
+        
+        public static Event DeserializeXmlString(string xmlEventString) {
+            return (Event)new XmlSerializer(typeof(Event)).Deserialize(new StringReader(xmlEventString));
+        }
+        
+        /// <summary>
+        /// The IoTEntity elements that the content carries.
+        /// </summary>
+        public List<IotEntity> GetContentEntityList() {
+            var serializer = new XmlSerializer(typeof(IotEntity));
+            return (this.Content == null || this.Content.Any == null ? new XmlElement[0] : this.Content.Any)
+                .Where(e => serializer.CanDeserialize(new XmlNodeReader(e)))
+                .Select(e => (IotEntity)serializer.Deserialize(new XmlNodeReader(e))).ToList();
         }
     }
 }

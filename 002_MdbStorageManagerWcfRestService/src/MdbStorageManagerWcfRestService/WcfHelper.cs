@@ -44,6 +44,9 @@ namespace MdbStorageManagerWcfRestService
                 context.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.NotFound;
                 return null;
             }
+            // The text and feed formats list observations, whether they come as IoT observations
+            // or as OGC ones.
+            var observations = (object)theThing as IoT.ArrayOfIoTStateObservation ?? ((object)theThing as ObservationsContainer)?.ToArrayOfIoTStateObservation();
             var contentTypes = ListAcceptMediaTypes(context);
             // Evaluate the content types and return the appopriate switch.
             foreach (var acceptedMediaType in contentTypes)
@@ -70,12 +73,11 @@ namespace MdbStorageManagerWcfRestService
                             }));
                     // If the object is one of several specific transferrable types, then return CSV.
                     case "TEXT/CSV":
-                        // The CSV, tab-separated and Atom branches cast the result to an array of
-                        // observations. For any other type the cast yields null and reading
-                        // TheList throws, so these formats only work for observation lists.
-                        return context.CreateTextResponse(((object)theThing as IoT.ArrayOfIoTStateObservation).TheList.Aggregate(string.Empty, (a1, a2) => a1 + a2.Value + "," + a2.PhenomenonTime + "," + a2.ResultTime + "\r\n"), "text/csv");
+                        // The CSV, tab-separated and Atom branches only work for observation
+                        // lists; for any other result reading TheList throws.
+                        return context.CreateTextResponse(observations.TheList.Aggregate(string.Empty, (a1, a2) => a1 + a2.Value + "," + a2.PhenomenonTime + "," + a2.ResultTime + "\r\n"), "text/csv");
                     case "TEXT/TAB-SEPARATED-VALUES":
-                        return context.CreateTextResponse(((object)theThing as IoT.ArrayOfIoTStateObservation).TheList.Aggregate(string.Empty, (a1, a2) => a1 + a2.Value + "\t" + a2.PhenomenonTime + "\t" + a2.ResultTime + "\r\n"), "text/tab-separated-values");
+                        return context.CreateTextResponse(observations.TheList.Aggregate(string.Empty, (a1, a2) => a1 + a2.Value + "\t" + a2.PhenomenonTime + "\t" + a2.ResultTime + "\r\n"), "text/tab-separated-values");
                     case "APPLICATION/ATOM+XML":
                         var feed = new SyndicationFeed
                         {
@@ -83,7 +85,7 @@ namespace MdbStorageManagerWcfRestService
                             Description = SyndicationContent.CreatePlaintextContent("ATOM feed of IotStateObservations"),
                             LastUpdatedTime = DateTime.Now,
                             Items =
-                                ((object)theThing as IoT.ArrayOfIoTStateObservation).TheList.Select(
+                                observations.TheList.Select(
                                     o => new SyndicationItem { Content = SyndicationContent.CreateXmlContent(o) })
                         };
                         return context.CreateAtom10Response(feed);

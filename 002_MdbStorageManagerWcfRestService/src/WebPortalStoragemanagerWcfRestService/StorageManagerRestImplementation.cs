@@ -35,9 +35,9 @@ namespace WebPortalStoragemanagerWcfRestService
         }
 
         /// <summary>
-        /// Runs one store query for each filter clause, always for the data stream in the path. It
-        /// then merges the results newest first by PhenomenonTime and applies the first clause's
-        /// Skip and Take to the merged list.
+        /// Runs one store query for each filter clause, always for the data stream in the path, each
+        /// for the first Skip+Take items. It then merges the results newest first by PhenomenonTime
+        /// and applies the first clause's Skip and Take to the merged list.
         /// </summary>
         public Message ListObservations(string dataStreamId)
         {
@@ -62,8 +62,8 @@ namespace WebPortalStoragemanagerWcfRestService
                     Before = param.Before,
                     OrderByAscending = param.OrderByAscending,
                     PropertyTypeOf = param.PropertyTypeOf,
-                    Skip = param.Skip,
-                    Take = param.Take,
+                    Skip = 0,
+                    Take = param.Skip + param.Take,
 
                 });
 
@@ -73,10 +73,9 @@ namespace WebPortalStoragemanagerWcfRestService
                 }
             }
 
-            // Each store query has already applied Skip itself. Skipping again here drops a
-            // further Skip items: with $skip=10, items 10 to 19 of the store result are lost. The
-            // ordering sorts PhenomenonTime by its own type's ordering. ProcessOdataParams never
-            // returns an empty list, so FirstOrDefault is not null.
+            // The merged list is paged once, here. The ordering sorts PhenomenonTime by its own
+            // type's ordering. ProcessOdataParams never returns an empty list, so FirstOrDefault
+            // is not null.
             outList = outList.OrderByDescending(o=> o.PhenomenonTime).Skip(odataParams.FirstOrDefault().Skip).Take(odataParams.FirstOrDefault().Take).ToList();
 
             return
@@ -93,8 +92,9 @@ namespace WebPortalStoragemanagerWcfRestService
             var parameterObject = new DeviceQuery
             {
                 DataStreamId = dataStreamId,
-                Type = QueryType.Latest,
-                OrderByAscending = false
+                Type = QueryType.CurrentObservation,
+                OrderByAscending = false,
+                Take = 1
             };
 
             var mdbStorage = new StorageManagerMongoDb.StorageManagerMongoDbImplementation2();
@@ -155,8 +155,8 @@ namespace WebPortalStoragemanagerWcfRestService
                     Before = param.Before,
                     OrderByAscending = param.OrderByAscending,
                     PropertyTypeOf = param.PropertyTypeOf,
-                    Skip = param.Skip,
-                    Take = param.Take,
+                    Skip = 0,
+                    Take = param.Skip + param.Take,
                 }
                     );
 
@@ -167,8 +167,7 @@ namespace WebPortalStoragemanagerWcfRestService
             }
 
 
-            // The same merge and second paging as in ListObservations, with the same double effect
-            // of Skip.
+            // The same merge and single paging as in ListObservations.
             outList = outList.OrderByDescending(o => o.PhenomenonTime).Skip(odataParams.FirstOrDefault().Skip).Take(odataParams.FirstOrDefault().Take).ToList();
 
             return

@@ -2,7 +2,7 @@ namespace eventmanager.linksmart.eu {
     [System.Runtime.Serialization.DataContractAttribute(Name="Part", Namespace="http://eventmanager.linksmart.eu")]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
-    public class Part : object, System.Runtime.Serialization.IExtensibleDataObject {
+    public partial class Part : object, System.Runtime.Serialization.IExtensibleDataObject {
         
         private System.Runtime.Serialization.ExtensionDataObject extensionDataField;
         

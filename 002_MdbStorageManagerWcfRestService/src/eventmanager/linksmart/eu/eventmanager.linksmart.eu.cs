@@ -1,15 +1,11 @@
 namespace eventmanager.linksmart.eu
 {
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.0.30319.33440")]
     [System.SerializableAttribute()]
     [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://eventmanager.linksmart.eu")]
     public partial class Part
     {
         
         private string typeField;
-        
-        private string valueField;
 
         public string type
         {
@@ -20,18 +16,6 @@ namespace eventmanager.linksmart.eu
             set
             {
                 this.typeField = value;
-            }
-        }
-        
-        public string value
-        {
-            get
-            {
-                return this.valueField;
-            }
-            set
-            {
-                this.valueField = value;
             }
         }
     }
