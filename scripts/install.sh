@@ -8,6 +8,9 @@ pkgs=(
   libmono-messaging-rabbitmq4.0-cil=$MONO_VERSION
   libmono-rabbitmq4.0-cil=$MONO_VERSION
   libsqlite3-0
+  rabbitmq-server=3.10.8-1.1+deb12u1
+  mosquitto=2.0.11-1.2+deb12u2
+  mosquitto-clients=2.0.11-1.2+deb12u2
 )
 missing=()
 for p in "${pkgs[@]}"; do

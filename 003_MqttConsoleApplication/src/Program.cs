@@ -127,8 +127,8 @@ namespace MqttConsoleApplication
                 }
                 else
                 {
-                    // Created as transactional (second argument true); the Automatic sends inside
-                    // TransactionScope need a transactional queue.
+                    // Created as transactional (second argument true); the transactional sends
+                    // need a transactional queue.
                     jobQueue = MessageQueue.Create(observationsQueueName, true);
                     Console.WriteLine("Created queue: " + observationsQueueName);
                 }
@@ -221,8 +221,7 @@ namespace MqttConsoleApplication
         {
             if (null != observation && null != observation.Datastream && !string.IsNullOrEmpty(observation.Datastream.ID))
             {
-                // Two-minute limit; if it is exceeded, the transaction aborts and the send is not
-                // committed.
+                // The single send commits on its own, as a one-message queue transaction.
                 TimeSpan timeout = new TimeSpan(0, 2, 0);
                 using (var scope = new TransactionScope(TransactionScopeOption.Required, timeout))
                 {
@@ -232,7 +231,7 @@ namespace MqttConsoleApplication
                     {
                         jobQueue.Send(
                             SensorThingConverter.ToIotStateObservation(observation),
-                            MessageQueueTransactionType.Automatic );
+                            MessageQueueTransactionType.Single );
 
                         scope.Complete();
                     }
@@ -256,9 +255,9 @@ namespace MqttConsoleApplication
                 // Make sure they are handled in one transaction.
 
                 TimeSpan timeout = new TimeSpan(0, 2, 0);
-                // All observations of one entity share this scope, so the sends either all commit
-                // or none do. If scope.Complete() is not reached (topic mismatch or a Send
-                // throws), every send in the scope is rolled back.
+                // All observations of one entity share one queue transaction, so the sends either
+                // all commit or none do. If Commit is not reached (topic mismatch or a Send
+                // throws), no send of this entity reaches the queue.
                 using (var scope = new TransactionScope(TransactionScopeOption.Required, timeout))
                 {
                     // Topic filter is the observation subscription with "#" removed, so
@@ -266,6 +265,10 @@ namespace MqttConsoleApplication
                     // containing that prefix reach the queue.
                     if (e.Topic.Contains(Properties.Settings.Default.MqttObservationSubscriptionString.Replace("#", "")))
                     {
+                        // The queue's own transaction carries the sends; this transport leaves
+                        // TransactionScope out.
+                        var transaction = new MessageQueueTransaction();
+                        transaction.Begin();
                         foreach (var property in entity.Properties)
                         {
                             foreach (var observation in property.Observations)
@@ -278,9 +281,10 @@ namespace MqttConsoleApplication
 
                                 jobQueue.Send(
                                     observation,
-                                    MessageQueueTransactionType.Automatic );
+                                    transaction );
                             }
                         }
+                        transaction.Commit();
                         scope.Complete();
                     }
                 }

@@ -45,11 +45,10 @@ namespace IoT
             if (IsInitialized)
             {
                 TimeSpan ts = new TimeSpan(0, 2, 0);
-                // The Automatic send enlists in this ambient transaction, so the message is
-                // committed only if Complete runs within the two-minute timeout.
+                // The send is a one-message queue transaction of its own.
                 using (TransactionScope scope = new TransactionScope(TransactionScopeOption.Required, ts))
                 {
-                    jobQueue.Send(state, MessageQueueTransactionType.Automatic);
+                    jobQueue.Send(state, MessageQueueTransactionType.Single);
                     scope.Complete();
                 }
             }
@@ -65,7 +64,7 @@ namespace IoT
                 TimeSpan ts = new TimeSpan(0, 2, 0);
                 using (TransactionScope scope = new TransactionScope(TransactionScopeOption.Required, ts))
                 {
-                    jobQueue.Send(state, MessageQueueTransactionType.Automatic);
+                    jobQueue.Send(state, MessageQueueTransactionType.Single);
                     scope.Complete();
                 }
             }

@@ -36,7 +36,8 @@ namespace StorageManagerMongoDb
             MongoClient client = new MongoClient(connectionString);
             MongoServer server = client.GetServer();
             database = server.GetDatabase(Properties.Settings.Default.DatabaseName);
-            RegisterClassMaps();
+            // Class maps are process-wide, so instances made at once register them one at a time.
+            lock (typeof(StorageManagerMongoDbProxy)) RegisterClassMaps();
             bool exists = server.DatabaseExists(Properties.Settings.Default.DatabaseName);
         }
 

@@ -68,8 +68,9 @@ namespace StorageManagerMongoDb
         private void RegisterClassMaps()
         {
             // Class maps are process-wide in the BSON library, so registration is guarded and done
-            // only once. The lock is on the static client shared by all instances.
-            lock (client)
+            // only once. The lock is on the class, shared by all instances whatever client each
+            // constructor made.
+            lock (typeof(StorageManagerMongoDbProxy2))
             {
                 if (!BsonClassMap.IsClassMapRegistered(typeof(MongoDbDatastream)))
                 {

@@ -86,23 +86,19 @@ namespace StorageManagerQueueReader
 
 
 
-                                //Get a message emumerator.
-
-
-                                MessageEnumerator me = jobQueue.GetMessageEnumerator2();
                                 List<IoT.IotStateObservation> bufferedObservations = new List<IoT.IotStateObservation>();
 
-                                // uses the peek to determine if there are any, then empty the queue into a list within a transaction.
+                                // uses the peek to determine if there are any, then empty the queue into a list.
                                 int maxMessagesPerTransaction = 1000;
-                                // MoveNext runs before the count check. A batch ends after 1000
-                                // messages or after one second with no next message. The
-                                // enumerator only peeks, so the message it moves to on the 1001st
-                                // call stays queued.
-                                while ((me.MoveNext(new TimeSpan(0, 0, 1))) && (messageCount < maxMessagesPerTransaction)) // Move through each peek
+                                // A batch ends after 1000 messages or after one second with no
+                                // next message. Mono's RabbitMQ transport holds one transactional
+                                // receive at a time and has no cursor to receive by id, so each
+                                // message is received in a transaction of its own.
+                                Message msg;
+                                while ((messageCount < maxMessagesPerTransaction) && (msg = ReceiveNext(jobQueue, new TimeSpan(0, 0, 1))) != null)
                                 {
                                     messageCount++;
 
-                                    Message msg = jobQueue.ReceiveById(me.Current.Id, new TimeSpan(0, 0, 1));
                                     // The formatter must be set before Body is read, because Body
                                     // is deserialized on access.
                                     msg.Formatter = new XmlMessageFormatter(new Type[] { typeof(IoT.IotStateObservation) });
@@ -150,7 +146,6 @@ namespace StorageManagerQueueReader
                                 System.IO.File.AppendAllLines(filename, csv);
 
                             }
-                            jobQueue.Refresh(); // After our last transaction, the queue is empty - it was destructively read.
                         }
                     }
                     catch (MessageQueueException mqex)
@@ -176,6 +171,21 @@ namespace StorageManagerQueueReader
                 Console.WriteLine("[ENTER] to close.");
                 Console.ReadLine();
 
+            }
+        }
+
+        /// <summary>
+        /// The next message, or null when none arrives within the timeout.
+        /// </summary>
+        static Message ReceiveNext(MessageQueue queue, TimeSpan timeout)
+        {
+            try
+            {
+                return queue.Receive(timeout, MessageQueueTransactionType.Single);
+            }
+            catch (MessageQueueException)
+            {
+                return null;
             }
         }
     }

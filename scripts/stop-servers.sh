@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Stops what start-servers.sh started.
+pkill -f "node server.mjs 27017"
+RABBITMQ_NODENAME=rabbit@localhost rabbitmqctl stop > /dev/null 2>&1
+pkill -x mosquitto
+exit 0
