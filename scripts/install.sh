@@ -21,4 +21,5 @@ if [ ${#missing[@]} -gt 0 ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
 fi
 bash "$(dirname "$0")/../stubs/mongodb/install.sh"
+(cd "$(dirname "$0")/azurite" && [ -d node_modules/azurite ] || npm ci --no-audit --no-fund --silent)
 dotnet restore "$(dirname "$0")/../Backend.sln" >/dev/null

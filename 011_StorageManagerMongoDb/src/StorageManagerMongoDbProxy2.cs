@@ -236,9 +236,9 @@ namespace StorageManagerMongoDb
             // day has its own wide table collection.
             var dayGroups = list.GroupBy(o => { DateTime pt = o.PhenomenonTime.ToLsTime(); return new { Year = pt.Year, Day = o.PhenomenonTime.ToLsTime().DayOfYear }; });
 
-            // Different days and different data streams are written in parallel. Observations of
-            // one data stream within one day always stay in a single task.
-            Parallel.ForEach(dayGroups, dayGroup =>
+            // Days are written one after the other, oldest first, since each day updates the same
+            // data stream documents; different data streams of a day are written in parallel.
+            foreach (var dayGroup in dayGroups.OrderBy(g => g.Key.Year).ThenBy(g => g.Key.Day))
             {
                 var year = dayGroup.Key.Year;
                 var day = dayGroup.Key.Day;
@@ -252,7 +252,7 @@ namespace StorageManagerMongoDb
                 {
                     StoreObservationsForDatastream(wideTableCollection, datastreamObservations.ToList());
                 });
-            });
+            }
         }
 
         private void StoreObservationsForDatastream(MongoCollection<MongoDbWideTableRow> wideTableCollection, List<IotStateObservation> list)
