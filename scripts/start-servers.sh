@@ -2,6 +2,7 @@
 # Starts the servers the programs and tests need, each on 127.0.0.1 and only where none answers
 # yet: the MongoDB stand-in (27017), RabbitMQ as MSMQ's transport (5672), mosquitto (1883) and
 # Azurite's table service (10002).
+PATH="$PATH:/usr/sbin:/sbin"
 here=$(cd "$(dirname "$0")" && pwd)
 answers() { (exec 3<>/dev/tcp/127.0.0.1/$1) 2>/dev/null; }
 wait_for() { for i in $(seq 300); do answers "$1" && return 0; sleep 0.2; done; echo "port $1 did not open" >&2; return 1; }
