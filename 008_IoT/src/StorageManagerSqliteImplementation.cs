@@ -62,7 +62,7 @@ namespace IoT
             // Mono SQLite provider name.
             if (Type.GetType("Mono.Runtime") != null)
             {
-                return "Mono.Data.SQLite";
+                return "Mono.Data.Sqlite";
             }
 
             return "System.Data.SQLite";
