@@ -95,5 +95,15 @@ namespace Backend.Tests
             var table = store.RetrieveTable("select Namespace from VariableChanged");
             Assert.Equal("http://iot.devices.example/" + id + "/events/recieved", table.SelectSingleNode("/devicetable/row/Namespace").InnerText);
         }
+
+        [Fact]
+        public void J14_TheFolderStoreFindsTheDevicesItStoredInItsFolder()
+        {
+            string folder = "folder" + Guid.NewGuid().ToString("N"), id = "dev" + Guid.NewGuid().ToString("N");
+            System.IO.Directory.CreateDirectory(folder);
+            var store = new RemoteSqlLiteStorageManagerImplementation(folder);
+            store.Store(new IotEntity { Pid = id, Name = "valve" });
+            Assert.Equal("valve", store.Query(new DeviceQuery()).Single().Name);
+        }
     }
 }

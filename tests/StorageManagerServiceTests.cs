@@ -36,7 +36,9 @@ namespace Backend.Tests
         public void J1_CreatesUpdatesAndGetsADevice()
         {
             string id = NewId();
-            p1.Call<IotEntity>("POST", "StorageManager/IotEntities", new IotEntity { Pid = id, Name = "pump", Description = "first" });
+            var created = p1.Call<IotEntity>("POST", "StorageManager/IotEntities", new IotEntity { Pid = id, Name = "pump", Description = "first",
+                Properties = new List<IotProperty> { new IotProperty { Id = "temp", Name = "temperature" } } });
+            Assert.Equal("temp", created.Properties.Single().Id);
             Assert.Equal("pump", p1.Call<IotEntity>("GET", "StorageManager/IotEntities/" + id).Name);
             p1.Call<IotEntity>("PUT", "StorageManager/IotEntities/" + id, new IotEntity { Name = "valve" });
             var entity = p1.Call<IotEntity>("GET", "StorageManager/IotEntities/" + id);

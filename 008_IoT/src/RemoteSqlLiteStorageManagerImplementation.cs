@@ -57,7 +57,7 @@ namespace IoT
 
         public void Store(IotEntity state)
         {
-            StorageManagerSqliteImplementation storage = new StorageManagerSqliteImplementation(state.Pid);
+            StorageManagerSqliteImplementation storage = new StorageManagerSqliteImplementation(databaseFolder, state.Pid);
             storage.Store(state);
         }
 
@@ -66,7 +66,7 @@ namespace IoT
 
         public void Delete(IotEntity state)
         {
-            StorageManagerSqliteImplementation storage = new StorageManagerSqliteImplementation(state.Pid);
+            StorageManagerSqliteImplementation storage = new StorageManagerSqliteImplementation(databaseFolder, state.Pid);
             storage.Delete(state);
         }
 
@@ -79,7 +79,7 @@ namespace IoT
                 // empty DeviceId deletes from every device file.
                 if (device.Pid.Equals(query.DeviceId) || string.IsNullOrEmpty(query.DeviceId))
                 {
-                    StorageManagerSqliteImplementation storage = new StorageManagerSqliteImplementation(device.Pid);
+                    StorageManagerSqliteImplementation storage = new StorageManagerSqliteImplementation(databaseFolder, device.Pid);
                     storage.DeleteObservations(query);
                 }
             }

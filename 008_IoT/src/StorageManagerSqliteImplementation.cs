@@ -1189,6 +1189,7 @@ namespace IoT
                     var nspace = p.Nspace;
 
                     SaveProperty(p, state);
+                    if (p.Observations == null) continue;
 
                     foreach (var o in p.Observations)
                     {
