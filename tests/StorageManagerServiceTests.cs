@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using IoT;
 using Xunit;
 
@@ -83,6 +84,9 @@ namespace Backend.Tests
             AddObservations(id, "hum", 11);
             var properties = p1.Call<List<IotProperty>>("GET", "StorageManager/IotEntities/" + id + "/Properties");
             Assert.Equal(new[] { "hum", "temp" }, properties.Select(p => p.Id).OrderBy(p => p));
+            string body;
+            Assert.Equal(HttpStatusCode.OK, p1.Get("StorageManager/IotEntities/" + id + "/Properties/nosuch", null, out body));
+            Assert.Equal("", body);
             var hum = p1.Call<IotProperty>("GET", "StorageManager/IotEntities/" + id + "/Properties/hum");
             Assert.Equal("hum", hum.Id);
             Assert.Equal("11", hum.Observations.Single().Value);

@@ -2,7 +2,6 @@
 // reply becomes an empty one with the status code the operation set (Mono would end the
 // process), a JSON reply is marked as JSON (Mono would write its XML infoset as XML), and the
 // status code and content type the operation set are sent.
-using System;
 using System.Collections.ObjectModel;
 using System.Net;
 using System.ServiceModel;
@@ -28,7 +27,10 @@ namespace WebHost
 
         public void ApplyDispatchBehavior(OperationDescription operation, DispatchOperation dispatch)
         {
-            dispatch.Invoker = new EmptyForNullInvoker(dispatch.Invoker);
+            // Mono hands a Message result on without the formatter (and ends on a null one), so every
+            // result goes through it here.
+            dispatch.SerializeReply = true;
+            dispatch.Formatter = new EmptyForNullFormatter(dispatch.Formatter);
         }
 
         public void ApplyDispatchBehavior(ServiceDescription description, ServiceHostBase host)
@@ -54,7 +56,7 @@ namespace WebHost
             }
             else
             {
-                if (!reply.IsEmpty && !reply.Properties.ContainsKey(WebBodyFormatMessageProperty.Name))
+                if (!reply.Properties.ContainsKey(WebBodyFormatMessageProperty.Name))
                 {
                     // A JSON reply is the XML infoset of JSON: a root element with a type attribute.
                     var buffer = reply.CreateBufferedCopy(int.MaxValue);
@@ -73,37 +75,26 @@ namespace WebHost
         }
     
         /// <summary>
-        /// Hands an empty message on where the operation returned no message.
+        /// Serializes a null result, a Message or a typed one, as an empty message, and hands a
+        /// Message result on as it is.
         /// </summary>
-        private class EmptyForNullInvoker : IOperationInvoker
+        private class EmptyForNullFormatter : IDispatchMessageFormatter
         {
-            private readonly IOperationInvoker inner;
+            private readonly IDispatchMessageFormatter inner;
 
-            public EmptyForNullInvoker(IOperationInvoker inner)
+            public EmptyForNullFormatter(IDispatchMessageFormatter inner)
             {
                 this.inner = inner;
             }
 
-            public bool IsSynchronous { get { return inner.IsSynchronous; } }
-
-            public object[] AllocateInputs()
+            public void DeserializeRequest(Message message, object[] parameters)
             {
-                return inner.AllocateInputs();
+                inner.DeserializeRequest(message, parameters);
             }
 
-            public object Invoke(object instance, object[] inputs, out object[] outputs)
+            public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result)
             {
-                return inner.Invoke(instance, inputs, out outputs) ?? Message.CreateMessage(MessageVersion.None, (string)null);
-            }
-
-            public IAsyncResult InvokeBegin(object instance, object[] inputs, AsyncCallback callback, object state)
-            {
-                return inner.InvokeBegin(instance, inputs, callback, state);
-            }
-
-            public object InvokeEnd(object instance, out object[] outputs, IAsyncResult result)
-            {
-                return inner.InvokeEnd(instance, out outputs, result);
+                return result == null ? Message.CreateMessage(messageVersion, (string)null) : result as Message ?? inner.SerializeReply(messageVersion, parameters, result);
             }
         }
     }
