@@ -106,6 +106,7 @@ namespace Backend.Tests
         {
             string a = NewStream("a1"), b = NewStream("b1", "b2");
             Assert.Equal(new[] { "b2", "a1", "b1" }, Values("Observations?$filter=Datastream/id eq " + a + " or Datastream/id eq " + b));
+            Assert.Equal(new[] { "a1" }, Values("Observations?$filter=Datastream/id+eq+" + a));
         }
 
         [Fact]

@@ -1,15 +1,19 @@
 // Part of the IIS stand-in: Mono 6.8's UriTemplate cannot match a path segment that mixes text and
 // a variable, such as "DataStreams({dataStreamId})". For operations whose template has such a
 // segment, this behavior selects the operation and binds its variables itself; every other
-// operation goes through Mono's own WebHttpBehavior unchanged.
+// operation goes through Mono's own WebHttpBehavior. Every operation gets its query parameters
+// decoded as IIS does, a '+' as a space (Mono's UriTemplateMatch keeps the '+'); System.Web's
+// HttpUtility is not used, as it switches Mono to the web configuration, which hides the app's
+// settings.
 using System;
+using System.Collections.Specialized;
 using System.Linq;
+using System.Net;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Web;
 using System.Text.RegularExpressions;
-using System.Web;
 
 namespace WebHost
 {
@@ -24,7 +28,7 @@ namespace WebHost
         {
             var inner = base.GetRequestDispatchFormatter(operation, endpoint);
             var template = CompoundTemplate(operation);
-            return template == null ? inner : new Formatter(inner, template, operation, endpoint.Address.Uri, GetQueryStringConverter(operation));
+            return new Formatter(inner, template, operation, endpoint.Address.Uri, GetQueryStringConverter(operation));
         }
 
         /// <summary>
@@ -43,6 +47,17 @@ namespace WebHost
             string pattern = "^" + Regex.Replace(Regex.Escape(template.Split('?')[0].TrimStart('/')), @"\\\{(\w+)}", "(?<$1>[^/]+?)") + "/?$";
             string path = request.AbsolutePath.Substring(Math.Min(request.AbsolutePath.Length, baseAddress.AbsolutePath.TrimEnd('/').Length + 1));
             return Regex.Match(Uri.UnescapeDataString(path), pattern, RegexOptions.IgnoreCase);
+        }
+
+        private static NameValueCollection ParseQuery(Uri request)
+        {
+            var query = new NameValueCollection();
+            foreach (string pair in request.Query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] parts = pair.Split(new[] { '=' }, 2);
+                query.Add(WebUtility.UrlDecode(parts[0]), parts.Length > 1 ? WebUtility.UrlDecode(parts[1]) : "");
+            }
+            return query;
         }
 
         private class Selector : WebHttpDispatchOperationSelector
@@ -85,9 +100,17 @@ namespace WebHost
             public void DeserializeRequest(Message message, object[] parameters)
             {
                 var to = message.Headers.To;
+                if (template == null)
+                {
+                    inner.DeserializeRequest(message, parameters);
+                    var query = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters;
+                    query.Clear();
+                    query.Add(ParseQuery(to));
+                    return;
+                }
                 var path = MatchPath(template, baseAddress, to);
                 var match = new UriTemplateMatch { BaseUri = baseAddress, RequestUri = to, Template = new UriTemplate(template) };
-                match.QueryParameters.Add(HttpUtility.ParseQueryString(to.Query));
+                match.QueryParameters.Add(ParseQuery(to));
                 var parts = operation.Messages[0].Body.Parts;
                 for (int i = 0; i < parameters.Length; i++)
                 {
