@@ -107,8 +107,8 @@ namespace StorageManagerQueueReader
                                     {
 
                                         // A body that fails to deserialize is logged and dropped.
-                                        // It was already received, so it still leaves the queue if
-                                        // the batch completes.
+                                        // Its own one-message transaction has already taken it off
+                                        // the queue.
                                         bufferedObservations.Add((IotStateObservation)msg.Body);
 
                                     }
@@ -150,7 +150,7 @@ namespace StorageManagerQueueReader
                     }
                     catch (MessageQueueException mqex)
                     {
-                        // This occurs when we have peeked, but a different process has removed the message from the queue, leaving our enumerator on 'no more messages' after a move. Can ignore.
+                        // This occurs when Peek finds no message within its wait, the queue being idle. Can ignore.
                     }
                     catch (Exception ex)
                     {

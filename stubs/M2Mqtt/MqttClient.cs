@@ -15,27 +15,21 @@ namespace uPLibrary.Networking.M2Mqtt.Messages
 {
     public abstract class MqttMsgBase
     {
-        public const byte QOS_LEVEL_AT_MOST_ONCE = 0x00;
-        public const byte QOS_LEVEL_AT_LEAST_ONCE = 0x01;
         public const byte QOS_LEVEL_EXACTLY_ONCE = 0x02;
     }
 
     public class MqttMsgPublishEventArgs : EventArgs
     {
-        public MqttMsgPublishEventArgs(string topic, byte[] message, bool dupFlag, byte qosLevel, bool retain)
+        public MqttMsgPublishEventArgs(string topic, byte[] message, bool dupFlag)
         {
             Topic = topic;
             Message = message;
             DupFlag = dupFlag;
-            QosLevel = qosLevel;
-            Retain = retain;
         }
 
         public string Topic { get; private set; }
         public byte[] Message { get; private set; }
         public bool DupFlag { get; private set; }
-        public byte QosLevel { get; private set; }
-        public bool Retain { get; private set; }
     }
 }
 
@@ -49,20 +43,17 @@ namespace uPLibrary.Networking.M2Mqtt
         public event EventHandler MqttMsgDisconnected;
 
         private const ushort KeepAliveSeconds = 60;
+        private const int BrokerPort = 1883;
         private readonly IPAddress brokerAddress;
-        private readonly int brokerPort;
         private TcpClient tcp;
         private Stream stream;
         private readonly object writeLock = new object();
         private ushort packetId;
         private Timer pinger;
 
-        public MqttClient(IPAddress brokerIpAddress) : this(brokerIpAddress, 1883) { }
-
-        public MqttClient(IPAddress brokerIpAddress, int brokerPort)
+        public MqttClient(IPAddress brokerIpAddress)
         {
             brokerAddress = brokerIpAddress;
-            this.brokerPort = brokerPort;
         }
 
         public bool IsConnected { get; private set; }
@@ -73,7 +64,7 @@ namespace uPLibrary.Networking.M2Mqtt
         public byte Connect(string clientId)
         {
             tcp = new TcpClient();
-            tcp.Connect(brokerAddress, brokerPort);
+            tcp.Connect(brokerAddress, BrokerPort);
             stream = tcp.GetStream();
             var body = new List<byte>();
             AddString(body, "MQTT");
@@ -159,7 +150,7 @@ namespace uPLibrary.Networking.M2Mqtt
             Array.Copy(packet, offset, message, 0, message.Length);
             var handler = MqttMsgPublishReceived;
             if (handler != null)
-                handler(this, new MqttMsgPublishEventArgs(topic, message, (header & 0x08) != 0, (byte)qos, (header & 0x01) != 0));
+                handler(this, new MqttMsgPublishEventArgs(topic, message, (header & 0x08) != 0));
         }
 
         private void Close()

@@ -1,5 +1,5 @@
 // Stand-in for System.ServiceModel.Activation.ServiceRoute, which Mono 6.8 lacks. It only records
-// the route prefix, the host factory and the service type; stubs/WebHost hosts the service.
+// the route prefix and the service type; stubs/WebHost hosts the service.
 using System.Web;
 using System.Web.Routing;
 
@@ -10,13 +10,10 @@ namespace System.ServiceModel.Activation
         public ServiceRoute(string routePrefix, ServiceHostFactoryBase serviceHostFactory, Type serviceType)
         {
             RoutePrefix = routePrefix;
-            ServiceHostFactory = serviceHostFactory;
             ServiceType = serviceType;
         }
 
         public string RoutePrefix { get; private set; }
-
-        public ServiceHostFactoryBase ServiceHostFactory { get; private set; }
 
         public Type ServiceType { get; private set; }
 
