@@ -101,26 +101,25 @@ namespace WebHost
             {
                 var to = message.Headers.To;
                 if (template == null)
-                {
                     inner.DeserializeRequest(message, parameters);
-                    var query = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters;
-                    query.Clear();
-                    query.Add(ParseQuery(to));
-                    return;
-                }
-                var path = MatchPath(template, baseAddress, to);
-                var match = new UriTemplateMatch { BaseUri = baseAddress, RequestUri = to, Template = new UriTemplate(template) };
-                match.QueryParameters.Add(ParseQuery(to));
-                var parts = operation.Messages[0].Body.Parts;
-                for (int i = 0; i < parameters.Length; i++)
+                else
                 {
-                    var value = path.Groups[parts[i].Name].Value;
-                    match.BoundVariables[parts[i].Name] = value;
-                    parameters[i] = converter.ConvertStringToValue(value, parts[i].Type);
+                    var path = MatchPath(template, baseAddress, to);
+                    var match = new UriTemplateMatch { BaseUri = baseAddress, RequestUri = to, Template = new UriTemplate(template) };
+                    var parts = operation.Messages[0].Body.Parts;
+                    for (int i = 0; i < parameters.Length; i++)
+                    {
+                        var value = path.Groups[parts[i].Name].Value;
+                        match.BoundVariables[parts[i].Name] = value;
+                        parameters[i] = converter.ConvertStringToValue(value, parts[i].Type);
+                    }
+                    var context = System.ServiceModel.OperationContext.Current;
+                    context.Extensions.Add(new WebOperationContext(context));
+                    WebOperationContext.Current.IncomingRequest.UriTemplateMatch = match;
                 }
-                var context = System.ServiceModel.OperationContext.Current;
-                context.Extensions.Add(new WebOperationContext(context));
-                WebOperationContext.Current.IncomingRequest.UriTemplateMatch = match;
+                var query = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters;
+                query.Clear();
+                query.Add(ParseQuery(to));
             }
 
             public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result)
