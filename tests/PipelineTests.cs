@@ -72,7 +72,7 @@ namespace Backend.Tests
             var p3 = Start("003_MqttConsoleApplication/bin/Debug/net48/MqttConsoleApplication.exe", "MQTT Client started");
             try
             {
-                Publish("iot/observations/" + device, "{\"Pid\":\"" + device + "\",\"Properties\":[{\"Id\":\"" + stream + "\",\"Observations\":[{\"Value\":\"21\",\"PhenomenonTime\":\"2026-04-01T10:00:00Z\"}]}]}");
+                Publish("iot/observations/" + device, "{\"Pid\":\"" + device + "\",\"Properties\":[{\"Id\":\"" + stream + "\",\"Observations\":[{\"Value\":\"21\",\"PhenomenonTime\":\"2026-04-01T10:00:00Z\"}]},{\"Id\":\"noObservations\"}]}");
                 Publish("iot/observations/ogc", "{\"ID\":\"o1\",\"ResultValue\":\"22\",\"Time\":\"2026-04-01T11:00:00Z\",\"Datastream\":{\"ID\":\"" + stream + "\"}}");
                 Publish("iot/metadata/" + device, "{\"ID\":\"o2\",\"ResultValue\":\"23\",\"Time\":\"2026-04-01T12:00:00Z\",\"Datastream\":{\"ID\":\"" + stream + "\"}}");
                 Publish("iot/observations/bad", "{\"Pid\":");
@@ -112,6 +112,8 @@ namespace Backend.Tests
             string queueName = @".\private$\datatarget" + Guid.NewGuid().ToString("N");
             var target = new MsmqDataTargetImplementation(queueName);
             Assert.True(target.IsInitialized);
+            string otherQueue = queueName + "other";
+            new MsmqDataTargetImplementation(otherQueue).StorePropertyObservations("d", new[] { new IotStateObservation { Value = "4" } });
             target.StoreObservations(new List<IotStateObservation> {
                 new IotStateObservation { IotPropertyId = "a", Value = "1" }, new IotStateObservation { IotPropertyId = "b", Value = "2" },
                 new IotStateObservation { IotPropertyId = "a", Value = "3" } });
@@ -120,6 +122,7 @@ namespace Backend.Tests
             Assert.Equal(new[] { "a", "b", "c" }, messages.Select(m => m.Properties.Single().Id).OrderBy(id => id));
             Assert.Equal(new[] { "1", "3" }, messages.Single(m => m.Properties[0].Id == "a").Properties[0].Observations.Select(o => o.Value));
             Assert.Equal("dev", messages.Single(m => m.Properties[0].Id == "c").Pid);
+            Assert.Equal("d", Drain<IotEntity>(otherQueue).Single().Properties.Single().Id);
         }
     }
 }

@@ -37,6 +37,7 @@ namespace Backend.Tests
             var entity = store.Query(new DeviceQuery { DeviceId = id }).Single(e => e.Pid == id);
             Assert.Equal("pump", entity.Name);
             Assert.Equal(new[] { "2", "3", "1" }, entity.Properties.Single().Observations.Select(o => o.Value));
+            Assert.Equal(new[] { "3", "1" }, store.Query(new DeviceQuery { DeviceId = id, Skip = 1 }).Single(e => e.Pid == id).Properties.Single().Observations.Select(o => o.Value));
             Assert.Equal(3, store.ScalarQuery(new DeviceQuery { DeviceId = id }, ScalarResult.Count));
             Assert.Equal(3, store.ScalarQuery(new DeviceQuery { DeviceId = id }, ScalarResult.Max));
             Assert.Equal(2, store.ScalarQuery(new DeviceQuery { DeviceId = id }, ScalarResult.Average));
@@ -70,11 +71,32 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void SeveralEntitiesInOneFile_EachKeepsItsOwnPropertiesAndStatistics()
+        {
+            string id;
+            var store = NewStore(out id);
+            string other = id + "b";
+            store.Store(new IotEntity { Pid = id, Properties = new List<IotProperty> { new IotProperty { Id = "temp", Nspace = "ns1",
+                Observations = new List<IotStateObservation> { Obs("1", DateTime.Now) } } } });
+            store.Store(new IotEntity { Pid = other, Properties = new List<IotProperty> { new IotProperty { Id = "hum", Nspace = "ns2",
+                Observations = new List<IotStateObservation> { Obs("5", DateTime.Now), Obs("7", DateTime.Now.AddSeconds(1)) } } } });
+            Assert.Equal("ns2", store.Query(new DeviceQuery()).Single(e => e.Pid == other).Properties.Single(p => p.Id == "hum").Nspace);
+            Assert.Equal(7, store.ScalarQuery(new DeviceQuery { DeviceId = other }, ScalarResult.Max));
+
+            var series = (ITimeSeries)store;
+            series.SetPropertyConfiguration("temp", new IotPropertyConfiguration { StorageWindows = new[] {
+                new StorageWindow { Type = WindowTypeEnum.Element, Window = 5 }, new StorageWindow { Type = WindowTypeEnum.TimeSpan, Window = 60 } } });
+            Assert.Equal(2, series.GetPropertyConfiguration("temp").StorageWindows.Length);
+        }
+
+        [Fact]
         public void ScalarQuery_CountsEntitiesWithoutADeviceAndAggregatesOnlyTheFirstProperty()
         {
             string id;
             var store = NewStore(out id);
+            Assert.Equal(0, store.ScalarQuery(new DeviceQuery { DeviceId = id }, ScalarResult.Count));
             store.Store(new IotEntity { Pid = id, Name = "empty" });
+            Assert.Single(store.Query(new DeviceQuery { DeviceId = id }));
             Assert.Equal(0, store.ScalarQuery(new DeviceQuery { DeviceId = id }, ScalarResult.Count));
             store.Store(new IotEntity { Pid = id, Properties = new List<IotProperty> { new IotProperty { Id = "v",
                 Observations = new List<IotStateObservation> { Obs("4", DateTime.Now), Obs("x", DateTime.Now.AddSeconds(1)) } } } });

@@ -242,8 +242,7 @@ namespace MqttConsoleApplication
         private static void ProcessIotEntity( MqttMsgPublishEventArgs e, IoT.IotEntity entity )
         {
             // Only the first property is checked for observations; later properties with a null
-            // Observations list would throw in the loop below, and the exception ends up in the
-            // handler's catch.
+            // Observations list are skipped in the loop below.
             if (null != entity &&                                               // Check if we have a parsed entity.
                 !string.IsNullOrEmpty(entity.Pid) &&                            // Make sure there is no null values somewhere.
                 entity.Properties != null &&                                    // Same. 
@@ -269,7 +268,7 @@ namespace MqttConsoleApplication
                         // TransactionScope out.
                         var transaction = new MessageQueueTransaction();
                         transaction.Begin();
-                        foreach (var property in entity.Properties)
+                        foreach (var property in entity.Properties.Where(p => p.Observations != null))
                         {
                             foreach (var observation in property.Observations)
                             {

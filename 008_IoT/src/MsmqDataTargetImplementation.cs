@@ -13,10 +13,9 @@ namespace IoT
     public class MsmqDataTargetImplementation : IDataTarget
     {
         /// <summary>
-        /// Static, so all instances share the queue opened by the most recently constructed
-        /// instance.
+        /// The queue this instance opened or created.
         /// </summary>
-        private static MessageQueue jobQueue;
+        private MessageQueue jobQueue;
         public bool IsInitialized { get; set; }
         public string ObservationsJobQueueName { get; set; }
 
@@ -36,7 +35,7 @@ namespace IoT
             {
                 // On failure IsInitialized stays false, so later store calls return without
                 // sending.
-                Console.WriteLine("Open or create of job queue failed.", exc);
+                Console.WriteLine("Open or create of job queue failed: {0}", exc.Message);
             }
         }
 

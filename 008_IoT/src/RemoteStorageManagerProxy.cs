@@ -98,12 +98,13 @@ namespace IoT
         {
             BasicHttpBinding httpBinding = new BasicHttpBinding();
             httpBinding.Name = "BasicHttpBinding_IRemoteStorageManager";
-            // Each call opens a new IDataTarget channel to the same endpoint.
+            // Each call opens a new IDataTarget channel to the same endpoint and closes it after.
             IDataTarget IDataTargetProxy = ChannelFactory<IDataTarget>.CreateChannel(httpBinding, new EndpointAddress(endpoint));
             // Stamps propertyId onto the caller's observation objects before sending.
             foreach (IotStateObservation o in observations)
                 o.IotPropertyId = propertyId;
             IDataTargetProxy.StoreObservations(observations.ToList());
+            ((IClientChannel)IDataTargetProxy).Close();
         }
 
         public List<IotStateObservation> ListObservations(DeviceQuery query) { throw new NotImplementedException(); }

@@ -9,15 +9,15 @@ namespace IoT
    [DataContract]
    public enum ScalarResult
    {
-      [DataMember]
+      [EnumMember]
       NoScalar = 0,
-      [DataMember]
+      [EnumMember]
       Count = 1,
-      [DataMember]
+      [EnumMember]
       Max = 2,
-      [DataMember]
+      [EnumMember]
       Min = 3,
-      [DataMember]
+      [EnumMember]
       Average = 4
    }
 }

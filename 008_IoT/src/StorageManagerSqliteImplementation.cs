@@ -139,7 +139,7 @@ namespace IoT
 								// element names. Example: "max(Value)" becomes "max_Value".
 								colName = colName.Replace("(","_");
 								colName = colName.Replace(")", "");
-								xmldoc += "<" + colName + ">" + reader[colNames[i]] + "</" + colName + ">";
+								xmldoc += "<" + colName + ">" + System.Security.SecurityElement.Escape(reader[colNames[i]].ToString()) + "</" + colName + ">";
 							}
 							xmldoc += "</row>";
 						}
@@ -188,7 +188,7 @@ namespace IoT
                                 string colName = colNames[i];
                                 colName = colName.Replace("(", "_");
                                 colName = colName.Replace(")", "");
-                                xmldoc += "<" + colName + ">" + reader[colNames[i]] + "</" + colName + ">";
+                                xmldoc += "<" + colName + ">" + System.Security.SecurityElement.Escape(reader[colNames[i]].ToString()) + "</" + colName + ">";
                             }
                             xmldoc += "</row>";
                         }
@@ -361,8 +361,8 @@ namespace IoT
 
             // Converts milliseconds to TimeSpan ticks, where one tick is 100 ns and 1 ms is 10,000
             // ticks. Example: 5000 ms gives 50,000,000 ticks, so the cutoff is 5 seconds before
-            // now (UTC).
-            var deleteBefore = DateTime.UtcNow.Subtract(new TimeSpan(timespanInMilliSeconds*10000));
+            // now, in local time as the observation times are stored.
+            var deleteBefore = DateTime.Now.Subtract(new TimeSpan(timespanInMilliSeconds*10000));
             CreateVariableChangeTableIfNotExists();
             DbProviderFactory dbFactory = DbProviderFactories.GetFactory(SelectDBDriver());
             using (DbConnection con = dbFactory.CreateConnection()) {
@@ -647,7 +647,7 @@ namespace IoT
                                 string colName = colNames[i];
                                 colName = colName.Replace("(", "_");
                                 colName = colName.Replace(")", "");
-                                xmldoc += "<" + colName + ">" + reader[colNames[i]] + "</" + colName + ">";
+                                xmldoc += "<" + colName + ">" + System.Security.SecurityElement.Escape(reader[colNames[i]].ToString()) + "</" + colName + ">";
                             }
                             xmldoc += "</row>";
                         }
@@ -695,12 +695,12 @@ namespace IoT
             if (!string.IsNullOrEmpty(observationQuery.DeviceId))
             {
                 result = GetSpecificDevice(observationQuery);
-                var filteredResult = result.FirstOrDefault();
+                var filteredResult = result.FirstOrDefault(e => e.Pid == observationQuery.DeviceId);
                 if (filteredResult == null)
                 {
                     return 0;
                 }
-                var firstproperty = filteredResult.Properties.FirstOrDefault();
+                var firstproperty = filteredResult.Properties?.FirstOrDefault();
                 if (firstproperty == null)
                 {
                     return 0;
@@ -817,7 +817,7 @@ namespace IoT
 
 
             // When no entity matches, a single entity for this instance's device is returned. The
-            // next loop then fills the properties of every entity from this instance's device id.
+            // next loop then fills the properties of every entity from its own id.
             if (result == null || result.Count == 0)
             {
                 result = new List<IotEntity> { new IotEntity { Pid = deviceId, Name = deviceId } };
@@ -825,7 +825,7 @@ namespace IoT
 
             foreach (var e in result)
             {
-                e.Properties = ListIotPropertiesForDevice(deviceId);
+                e.Properties = ListIotPropertiesForDevice(e.Pid);
             }
 
 
@@ -883,7 +883,7 @@ namespace IoT
                                 TypeOf = combinedTypes.Split(new[] { " " }, StringSplitOptions.RemoveEmptyEntries).ToList()
                             };
                             ent.Properties = new List<IotProperty>();
-                            result.Add(ent);
+                            if (!result.Any(r => r.Pid.Equals(entityPid))) result.Add(ent);
                         }
                     }
                 }
@@ -942,15 +942,15 @@ namespace IoT
                             cmd.CommandText += " order by o.[Time] desc ";
                         }
                         // LIMIT comes before OFFSET, as SQLite requires. A Take of 0 or less means
-                        // no limit. Skip is only emitted after a LIMIT here, because SQLite
-                        // accepts OFFSET only together with LIMIT.
+                        // no limit; a Skip then follows LIMIT -1, because SQLite accepts OFFSET
+                        // only together with LIMIT.
                         if (observationQuery.Take > 0)
                         {
                             cmd.CommandText = cmd.CommandText + " LIMIT " + observationQuery.Take.ToString() + " ";
                         }
                         if (observationQuery.Skip > 0)
                         {
-                            cmd.CommandText = cmd.CommandText + " OFFSET " + observationQuery.Skip.ToString() + " ";
+                            cmd.CommandText = cmd.CommandText + (observationQuery.Take > 0 ? "" : " LIMIT -1") + " OFFSET " + observationQuery.Skip.ToString() + " ";
                         }
                         DbDataReader reader = cmd.ExecuteReader();
                         while (reader.Read())
@@ -1037,7 +1037,7 @@ namespace IoT
 						}
 						if (observationQuery.Skip > 0)
 						{
-							cmd.CommandText = cmd.CommandText + " OFFSET " + observationQuery.Skip.ToString() + " ";
+							cmd.CommandText = cmd.CommandText + (observationQuery.Take > 0 ? "" : " LIMIT -1") + " OFFSET " + observationQuery.Skip.ToString() + " ";
 						}
 						DbDataReader reader = cmd.ExecuteReader();
 						
@@ -1649,11 +1649,12 @@ namespace IoT
                 StringBuilder commandBuilder = new StringBuilder();
                 commandBuilder.Append("UPDATE IotProperty SET [Meta_DataStorageWindowInMilliseconds]=@Meta_DataStorageWindowInMilliseconds,   " +
                                     "[Meta_DataStorageWindowInRows]=@Meta_DataStorageWindowInRows " +
-                                    "WHERE  [PropertyId]=@PropertyId; ");
+                                    "WHERE  [PropertyId]=@PropertyId AND [DeviceName]=@DeviceName; ");
 
                 DbCommand command = con.CreateCommand();
                 command.CommandText = commandBuilder.ToString();
                     AddParameter(ref command, "@PropertyId", DbType.String, propertyId);
+                    AddParameter(ref command, "@DeviceName", DbType.String, this.deviceId);
                 // With no configuration or no windows, both limits are reset to -1, which clears
                 // any retention for the property.
                 if(propertyConfiguration ==null || propertyConfiguration.StorageWindows ==null || propertyConfiguration.StorageWindows.Count()==0)
@@ -1663,16 +1664,17 @@ namespace IoT
                 }
                 else
                 {
-                    // When a window kind is set, the other column is written as -1, so each branch
-                    // stores one active limit.
+                    // Each column holds its own kind of window; a kind not set is written as -1.
                     if(propertyConfiguration.StorageWindows.Where(w=>w.Type.Equals(WindowTypeEnum.Element)).Any())
                     {
+                        if (!propertyConfiguration.StorageWindows.Where(w => w.Type.Equals(WindowTypeEnum.TimeSpan)).Any())
                         AddParameter(ref command, "@Meta_DataStorageWindowInMilliseconds", DbType.Int32, -1);
                         AddParameter(ref command, "@Meta_DataStorageWindowInRows", DbType.Int32, propertyConfiguration.StorageWindows.Where(w => w.Type.Equals(WindowTypeEnum.Element)).Select(w=>w.Window).FirstOrDefault());
                     }
                     if(propertyConfiguration.StorageWindows.Where(w=>w.Type.Equals(WindowTypeEnum.TimeSpan)).Any())
                         {
                             AddParameter( ref command, "@Meta_DataStorageWindowInMilliseconds", DbType.Int32, propertyConfiguration.StorageWindows.Where( w => w.Type.Equals( WindowTypeEnum.TimeSpan ) ).Select( w => w.Window ).FirstOrDefault()*1000 );
+                            if (!propertyConfiguration.StorageWindows.Where(w => w.Type.Equals(WindowTypeEnum.Element)).Any())
                             AddParameter(ref command, "@Meta_DataStorageWindowInRows", DbType.Int32, -1);
                         }
                 }

@@ -8,9 +8,9 @@ namespace IoT
     /// A simple Key-Value pair of type string.
     /// </summary>
     [Serializable]
-    [XmlRoot("IoTStateObservation", Namespace = "http://linksmart.org/IoTEntity/1.0", IsNullable = false)]
+    [XmlRoot("KeyValue", Namespace = "http://linksmart.org/IoTEntity/1.0", IsNullable = false)]
     [XmlType(Namespace = "http://linksmart.org/IoTEntity/1.0")]
-    [DataContract(Name = "IoTStateObservation", Namespace = "http://linksmart.org/IoTEntity/1.0")]
+    [DataContract(Name = "KeyValue", Namespace = "http://linksmart.org/IoTEntity/1.0")]
     public class IotKeyedValue
     {
         /// <summary>
