@@ -42,6 +42,12 @@ namespace Backend.Tests
                 new IotProperty { Id = property, Observations = new List<IotStateObservation> { Obs("1", Hour), Obs("2", Hour.AddMinutes(1)) } } } });
             Assert.Equal(new[] { "2", "1" }, store.ListObservations(new DeviceQuery { PropertyId = entity + property }).Select(o => o.Value));
             Assert.Equal("2", store.GetCurrentObservation(new DeviceQuery { DataStreamId = entity + property }).Value);
+            Assert.Equal("2", store.ListObservations(new DeviceQuery { Type = QueryType.CurrentObservation, DeviceId = entity }).Single().Value);
+            Assert.Equal(new[] { "2", "1" }, store.ListObservations(new DeviceQuery { PropertyId = entity + property, Before = DateTime.MinValue }).Select(o => o.Value));
+            Assert.Contains(store.ListObservations(new DeviceQuery()), o => o.IotPropertyId == entity + property);
+            string other = NewId("dev");
+            store.Store(new IotEntity { Pid = other, Properties = new List<IotProperty> { new IotProperty { Id = property, Observations = new List<IotStateObservation> { Obs("8", Hour) } } } });
+            Assert.Equal(new[] { "8" }, store.ListObservations(new DeviceQuery { PropertyId = other + property }).Select(o => o.Value));
 
             string byProperty = NewId("p");
             store.StorePropertyObservations(byProperty, new[] { Obs("3", Hour) });
@@ -55,12 +61,17 @@ namespace Backend.Tests
             string stream = NewId("s");
             single.StoreObservations(stream, entity, property, new List<IotStateObservation> { Obs("6", Hour), Obs("7", Hour.AddMinutes(1)) });
             Assert.Equal(new[] { "7", "6" }, single.ListObservations(new DeviceQuery { DataStreamId = stream }).Select(o => o.Value));
+            Assert.Equal(new[] { "7", "6" }, single.ListObservations(new DeviceQuery { DeviceId = entity }).Select(o => o.Value));
+            Assert.Contains(single.ListObservations(new DeviceQuery()), o => o.IotPropertyId == stream);
+            Assert.Equal(new[] { "7", "6" }, single.ListObservationsWideTable(new DeviceQuery { DataStreamId = stream, Before = DateTime.MinValue }).Select(o => o.Value));
             var stored = store.Query(new DeviceQuery { Type = QueryType.Entity }).Single(e => e.Pid == entity);
             Assert.Equal(new[] { "6", "7" }, stored.Properties.Single(p => p.Id == property).Observations.Select(o => o.Value).OrderBy(v => v));
+            single.StoreObservations(stream, entity, property, new List<IotStateObservation> { Obs("5", Hour.AddMinutes(-30)) });
+            Assert.Equal(new[] { "7", "6", "5" }, single.ListObservationsWideTable(new DeviceQuery { DataStreamId = stream, After = Hour.AddHours(-1) }).Select(o => o.Value));
         }
 
         [Fact]
-        public void WideRows_OneRowPerHourANewRowAfter251ValuesAndAggregatesOnlyForNumbers()
+        public void WideRows_OneRowPerHourANewRowAfter250ValuesAndAggregatesOnlyForNumbers()
         {
             var store = new StorageManagerImplementation();
             string hours = NewId("h");
@@ -68,7 +79,7 @@ namespace Backend.Tests
             Assert.Equal(new[] { "9" }, store.ListObservations(new DeviceQuery { PropertyId = hours, Take = 1 }).Select(o => o.Value));
             var rows = WideRows(hours);
             Assert.Equal(2, rows.Count);
-            Assert.Equal("max:5;min:2;sum:10", rows.Single(r => r.Properties.ContainsKey("Aggregates"))["Aggregates"].StringValue);
+            Assert.Equal(new[] { "max:5;min:2;sum:10", "max:9;min:9;sum:9" }, rows.Select(r => r["Aggregates"].StringValue).OrderBy(a => a));
 
             string text = NewId("t");
             store.StoreObservations(new List<IotStateObservation> { Obs("a", Hour, text), Obs("b", Hour.AddHours(1), text) });
@@ -77,7 +88,8 @@ namespace Backend.Tests
             string full = NewId("f");
             store.StoreObservations(Enumerable.Range(0, 300).Select(i => Obs(i.ToString(), Hour.AddSeconds(i), full)).ToList());
             Assert.Equal(300, store.ListObservations(new DeviceQuery { PropertyId = full }).Count);
-            Assert.Equal(new[] { 49, 251 }, WideRows(full).Select(r => r.Properties.Count(p => p.Key.StartsWith("O"))).OrderBy(n => n));
+            Assert.Equal(new[] { 50, 250 }, WideRows(full).Select(r => r.Properties.Count(p => p.Key.StartsWith("O"))).OrderBy(n => n));
+            Assert.All(WideRows(full), r => Assert.True(r.Properties.Count <= 252));
         }
 
         [Fact]

@@ -47,9 +47,14 @@ namespace Backend.Tests
             var json = new Observation { ID = "o1", ResultValue = "21.5", Datastream = new Datastream { ID = "temp" } }.ToJsonString();
             var list = new List<Observation> { json.ToOgcSensorThingObject<Observation>(), ogc }.ToArrayOfIoTStateObservation().TheList;
             Assert.Equal(new[] { "temp", "temp" }, list.Select(o => o.IotPropertyId));
+            Assert.Null(list[0].SensorId);
+            Assert.Null(list[0].ToOgcObservation().Sensor);
             Assert.Equal("2026-01-02T03:04:05.0000000Z", list[1].PhenomenonTime);
             Assert.Equal("room", list[1].KeyValues.Single(k => k.Key == "ogc.sensorthings.featureofinterest.id").Value);
             Assert.Equal(new[] { "21.5", "21.5" }, list.ToObservations().Observations.Select(o => o.ResultValue));
+            var contract = new MemoryStream();
+            new System.Runtime.Serialization.DataContractSerializer(typeof(IotStateObservation)).WriteObject(contract, observation);
+            Assert.DoesNotContain("<KeyValues><IoTStateObservation>", Encoding.UTF8.GetString(contract.ToArray()));
         }
 
         [Fact]
@@ -60,7 +65,8 @@ namespace Backend.Tests
                     Observations = new List<IotStateObservation> { new IotStateObservation { Value = "21.5", PhenomenonTime = "1970-01-01T00:01:30Z" } } },
                 new IotProperty { Id = "state", Observations = new List<IotStateObservation> {
                     new IotStateObservation { Value = "on", PhenomenonTime = "1970-01-01T00:02:00Z" },
-                    new IotStateObservation { Value = "off", PhenomenonTime = "1970-01-01T00:03:00Z" } } } } };
+                    new IotStateObservation { Value = "off", PhenomenonTime = "1970-01-01T00:03:00Z" } } },
+                new IotProperty { Id = "switch", Observations = new List<IotStateObservation> { new IotStateObservation { Value = "true", PhenomenonTime = "1970-01-01T00:04:00Z" } } } } };
             var senml = entity.ToSemMlObject();
 
             var jsonSerializer = new DataContractJsonSerializer(typeof(SenMlObject));
@@ -85,6 +91,7 @@ namespace Backend.Tests
                 Assert.Equal("SI", temp.UnitOfMeasure.TypeId);
                 Assert.Equal("1970-01-01T00:01:30.0000000Z", temp.Observations.Single().PhenomenonTime);
                 Assert.Equal(new[] { "on", "off" }, back.Properties.Single(p => p.Id == "state").Observations.Select(o => o.Value));
+                Assert.Equal("True", back.Properties.Single(p => p.Id == "switch").Observations.Single().Value);
             }
         }
 
@@ -104,6 +111,27 @@ namespace Backend.Tests
             Assert.Equal("b", p2.UnitOfMeasure.TypeId);
             Assert.Equal("SemML:Cel", entity.ToSemMlObject().MeasurementOrParameterEntries.Single(e => e.Name == "t").Units);
             Assert.Equal(DateTime.UtcNow.Year, SenMlObject.ConvertToDateTime(0).Year);
+            var withBaseUnits = (SenMlObject)new DataContractJsonSerializer(typeof(SenMlObject)).ReadObject(new MemoryStream(Encoding.UTF8.GetBytes("{\"bn\":\"dev\",\"bu\":\"Cel\"}")));
+            Assert.Equal("Cel", withBaseUnits.BaseUnits);
+        }
+
+        [Fact]
+        public void Conversions_ReadDotDecimalsUnderACommaCulture()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                var thing = new IotEntity { Pid = "d", Metas = new List<Meta> { new Meta { property = "geo:point", Value = "45.5 7.25", Time = "2026-01-02T03:04:05Z" } } }.ToOgcDataStream();
+                Assert.Equal(new[] { 45.5, 7.25 }, thing.Locations.Single().Geometry.coordinates);
+                var senml = (SenMlObject)new XmlSerializer(typeof(SenMlObject)).Deserialize(new StringReader(
+                    "<senml xmlns=\"urn:ietf:params:xml:ns:senml\" bn=\"d\"><e n=\"t\" v=\"21.5\" /></senml>"));
+                Assert.Equal(21.5, senml.MeasurementOrParameterEntries.Single().NumberValue);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }

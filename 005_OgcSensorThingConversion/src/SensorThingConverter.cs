@@ -17,12 +17,12 @@ namespace Ogc.SensorThingConversion {
       ret.ID = e.Pid;
       ret.Description = e.Description;
       // The property match ignores case, but the value must be space-separated numbers, e.g. "45.1
-      // 7.6" gives [45.1, 7.6]. double.Parse uses the current culture and throws on any
-      // non-numeric token.
+      // 7.6" gives [45.1, 7.6]. double.Parse reads them with a dot under any culture and throws on
+      // any non-numeric token.
       ret.Locations = e.Metas.Where(m => m.property.ToLower().Equals("geo:point")).Select(m =>{
         Location l = new Location();
         l.Time = m.Time.ToLsTime();
-        l.Geometry = new Geometry{coordinates = m.Value.Split(new string[]{" "}, StringSplitOptions.RemoveEmptyEntries).Select(c => double.Parse(c)).ToList(), type = "POINT"};
+        l.Geometry = new Geometry{coordinates = m.Value.Split(new string[]{" "}, StringSplitOptions.RemoveEmptyEntries).Select(c => double.Parse(c, System.Globalization.CultureInfo.InvariantCulture)).ToList(), type = "Point"};
         return l;
       } ).ToList();
       return ret;
@@ -49,17 +49,17 @@ namespace Ogc.SensorThingConversion {
       ret.Datastream = new Datastream(){ID = o.IotPropertyId };
       ret.ResultValue = o.Value;
       ret.Time = o.PhenomenonTime.ToLsTime();
+      var sensorid = o.SensorId;
+      if(!string.IsNullOrEmpty(sensorid)) {
+        ret.Sensor = new Sensor(){ID = sensorid};
+      }
       if(o.KeyValues != null) {
         var foi = o.KeyValues.Where(kv => kv.Key.Equals("ogc.sensorthings.featureofinterest.id")).FirstOrDefault();
         if(foi != null) {
           ret.FeatureOfInterest = new FeatureOfInterest(){ ID = foi.Value };
         }
-        // SensorId and the result type are only copied when KeyValues is non-null; otherwise
-        // Sensor and ResultType stay unset.
-        var sensorid = o.SensorId;
-        if(!string.IsNullOrEmpty(sensorid)) {
-          ret.Sensor = new Sensor(){ID = sensorid};
-        }
+        // The result type is only copied when KeyValues is non-null; otherwise ResultType stays
+        // unset.
         // Keys are matched case-sensitively and only the first match is used; later duplicates are
         // ignored.
         var resulttype = o.KeyValues.Where(kv => kv.Key.Equals("ogc.sensorthings.observation.resulttype")).FirstOrDefault();
@@ -97,7 +97,6 @@ namespace Ogc.SensorThingConversion {
       IotStateObservation ret = new IotStateObservation();
       ret.Id = o.ID;
       //IotProperty ID is used as "datastream ID"
-      ret.SensorId = o.ID;
       // Datastream must be non-null or this throws.
       ret.IotPropertyId = o.Datastream.ID;
       ret.Value = o.ResultValue;

@@ -19,7 +19,7 @@ namespace SenMlLibrary
 
         [DataMember(Name = "bu", IsRequired = false, EmitDefaultValue = false)]
         [XmlAttribute(AttributeName = "bu")]        
-        public long BaseUnits { get; set; }
+        public string BaseUnits { get; set; }
 
         [DataMember(Name = "ver", IsRequired = false, EmitDefaultValue = false)]
         [XmlAttribute(AttributeName = "ver")]
@@ -117,7 +117,6 @@ namespace SenMlLibrary
             }
         }
 
-        [XmlIgnore]
         [XmlAttribute(AttributeName = "bv")]
         public string XmlBoolValue
         {
@@ -169,16 +168,16 @@ namespace SenMlLibrary
                 double? numberValue = this.NumberValue;
                 if (numberValue != null)
                 {
-                    return this.NumberValue.ToString();
+                    return this.NumberValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 }
 
                 return null;
             }
             set
             {
-                // double.Parse throws on text that is not a number, so a malformed v attribute
-                // makes deserialization fail.
-                this.NumberValue = double.Parse(value);
+                // The attribute is read with a dot under any culture. double.Parse throws on text
+                // that is not a number, so a malformed v attribute makes deserialization fail.
+                this.NumberValue = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
             }
         }
 

@@ -99,6 +99,7 @@ namespace StorageManagerAzureTableStore
             // A table batch allows at most 100 operations, all in one partition. Every entity here
             // uses dataStreamId as its partition key, so chunks of 100 fit in one batch.
             int BatchSize = 100;
+            if (observationsTotal.Count == 0) return;
 
             // Read before any write, so the later comparison is against the value stored before
             // this call.
@@ -210,9 +211,10 @@ namespace StorageManagerAzureTableStore
                 }
             }
             // A table entity can hold at most 252 custom properties. Rolling over after 240 leaves
-            // headroom for LastRowKey and the reading added below. A full row is written out
-            // together with its pointer before a new row is started.
-            if (latestWideTable.Properties.Count > 240)
+            // headroom for LastRowKey and the reading added below. A full row, or one that starts
+            // after the reading, is written out together with its pointer before a new row is
+            // started, so offsets are never negative.
+            if (latestWideTable.Properties.Count > 240 || System.DateTime.Parse(phenomenonTime) < System.DateTime.Parse(latestWideTable.RowKey))
             {
                 CloudTable wideTable = GetWideObservationTable();
                 StoreWideTableData(dataStreamId, latestWideTableRowKey);
@@ -381,40 +383,41 @@ namespace StorageManagerAzureTableStore
                 // including "dew".
                 string last = (query.DeviceIdLike.Substring(0, query.DeviceIdLike.Length - 1)) + (char)(currentCharacterLast + 1);
                 finalFilter = TableQuery.CombineFilters(
-                                        TableQuery.GenerateFilterCondition("FeatureOfInterest", QueryComparisons.GreaterThanOrEqual, query.DeviceIdLike), "and",
-                                        TableQuery.GenerateFilterCondition("FeatureOfInterest", QueryComparisons.LessThan, last));
+                                        TableQuery.GenerateFilterCondition("EntityId", QueryComparisons.GreaterThanOrEqual, query.DeviceIdLike), "and",
+                                        TableQuery.GenerateFilterCondition("EntityId", QueryComparisons.LessThan, last));
             }
 
             if (!string.IsNullOrEmpty(query.DeviceId))
             {
-                finalFilter = TableQuery.GenerateFilterCondition("FeatureOfInterest", QueryComparisons.Equal, query.DeviceId);
+                finalFilter = TableQuery.GenerateFilterCondition("EntityId", QueryComparisons.Equal, query.DeviceId);
             }
 
             if (!string.IsNullOrEmpty(query.PropertyId))
             {
-                finalFilter = TableQuery.GenerateFilterCondition("ObservedProperty", QueryComparisons.Equal, query.PropertyId);
+                finalFilter = TableQuery.GenerateFilterCondition("PropertyId", QueryComparisons.Equal, query.PropertyId);
             }
 
             if (!string.IsNullOrEmpty(query.DataStreamId))
             {
                 finalFilter = TableQuery.CombineFilters("true", "and", TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, query.DataStreamId));
             }
-            // MinValue and MaxValue both mean "no bound". The bounds are compared against the row
+            // MinValue and MaxValue both mean "no bound"; without an id filter, the literal "true" is
+            // the left operand of the first bound. The bounds are compared against the row
             // key string, so they work only as far as the row key begins with the same time
             // format.
             if (query.After != DateTime.MaxValue && query.After != DateTime.MinValue)
             {
-                finalFilter = TableQuery.CombineFilters(finalFilter, "and", TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.GreaterThanOrEqual, query.After.ToLsString()));
+                finalFilter = TableQuery.CombineFilters(finalFilter.Length == 0 ? "true" : finalFilter, "and", TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.GreaterThanOrEqual, query.After.ToLsString()));
             }
             if (query.Before != DateTime.MaxValue && query.Before != DateTime.MinValue)
             {
-                finalFilter = TableQuery.CombineFilters(finalFilter, "and", TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.LessThanOrEqual, query.Before.ToLsString()));
+                finalFilter = TableQuery.CombineFilters(finalFilter.Length == 0 ? "true" : finalFilter, "and", TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.LessThanOrEqual, query.Before.ToLsString()));
             }
             if (query.ResultTime != null && query.ResultTime != DateTime.MaxValue && query.ResultTime != DateTime.MinValue)
             {
                 // Matches ResultTime within one millisecond on either side, with both ends
                 // exclusive.
-                finalFilter = TableQuery.CombineFilters(finalFilter, "and",
+                finalFilter = TableQuery.CombineFilters(finalFilter.Length == 0 ? "true" : finalFilter, "and",
                         TableQuery.CombineFilters(
                                         TableQuery.GenerateFilterConditionForDate("ResultTime", QueryComparisons.GreaterThan, query.ResultTime.Value.AddMilliseconds(-1)), "and",
                                         TableQuery.GenerateFilterConditionForDate("ResultTime", QueryComparisons.LessThan, query.ResultTime.Value.AddMilliseconds(1))));
@@ -532,14 +535,14 @@ namespace StorageManagerAzureTableStore
 
             // The earliest returned row's LastRowKey names the row before it. That row starts
             // before After but can hold readings inside the range, so it is fetched and added as
-            // well.
+            // well, unless it is one of the rows already returned (a first row names itself).
             string latestWideTableRowKey = entities.OrderBy(x => x.RowKey).Select(y => y.Properties["LastRowKey"].StringValue).FirstOrDefault();
             IEnumerable<DynamicTableEntity> lastEntity = table.ExecuteQuery(new TableQuery<DynamicTableEntity>().Where(
                 TableQuery.CombineFilters(
                     TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, query.DataStreamId), "and",
                     TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.Equal, latestWideTableRowKey))).Take(1));
             List<IotStateObservation> writableObservations = new List<IotStateObservation>();
-            if (lastEntity.Count() > 0)
+            if (lastEntity.Count() > 0 && !entities.Any(e => e.RowKey == latestWideTableRowKey))
             {
                 entities.Add(lastEntity.FirstOrDefault());
             }
@@ -551,8 +554,8 @@ namespace StorageManagerAzureTableStore
                 {
                     DateTime currentDateTime = tableRowKeyTime.AddTicks(long.Parse(kvp.Key.Replace("O", "")));
                     // Both bounds are exclusive here, unlike the inclusive row-key bounds in the
-                    // server filter.
-                    if (currentDateTime < query.Before && currentDateTime > query.After)
+                    // server filter; a bound the server filter leaves open is open here too.
+                    if ((currentDateTime < query.Before || query.Before == DateTime.MinValue) && (currentDateTime > query.After || query.After == DateTime.MaxValue))
                     {
                         writableObservations.Add(new IotStateObservation()
                         {
@@ -609,11 +612,11 @@ namespace StorageManagerAzureTableStore
             
             if (query.After != DateTime.MaxValue && query.After != DateTime.MinValue)
             {
-                finalFilter = TableQuery.CombineFilters(finalFilter, "and", TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.GreaterThanOrEqual, query.After.ToLsString()));
+                finalFilter = TableQuery.CombineFilters(finalFilter.Length == 0 ? "true" : finalFilter, "and", TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.GreaterThanOrEqual, query.After.ToLsString()));
             }
             if (query.Before != DateTime.MaxValue && query.Before != DateTime.MinValue)
             {
-                finalFilter = TableQuery.CombineFilters(finalFilter, "and", TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.LessThanOrEqual, query.Before.ToLsString()));
+                finalFilter = TableQuery.CombineFilters(finalFilter.Length == 0 ? "true" : finalFilter, "and", TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.LessThanOrEqual, query.Before.ToLsString()));
             }
 
             TableQuery<DynamicTableEntity> projectionQuery = new TableQuery<DynamicTableEntity>().Where(finalFilter);

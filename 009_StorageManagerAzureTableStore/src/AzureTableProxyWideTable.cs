@@ -83,6 +83,7 @@ namespace StorageManagerAzureTableStore
             // Observations are walked in chunks of this size. Each chunk only feeds
             // StoreInWideTableRow, and the table writes are decided there.
             const int bulkSize = 250; //seems to be the maximum
+            if (observationsTotal.Count == 0) return;
 
             var currentObservationTime = this.GetCurrentObservationTime(dataStreamId);
             // Observations are written in time order, so the held row only ever moves forward
@@ -105,9 +106,8 @@ namespace StorageManagerAzureTableStore
             }
 
             // Rows are written inside StoreWideTableRow only when the hour changes or a row is
-            // full. The row still held after the loop is written here. This assumes at least one
-            // observation.
-            table.Execute(TableOperation.InsertOrReplace(latestWideTableRow));
+            // full. The row still held after the loop is written here, with its aggregates.
+            StoreWideTableRow(dataStreamId, latestWideTableRow);
 
             var latestObservation = observationsTotal.OrderByDescending(obs1 => obs1.PhenomenonTime).FirstOrDefault();
 
@@ -175,11 +175,11 @@ namespace StorageManagerAzureTableStore
                 GenerateNewWideTableRow(dataStreamId, ref latestWideTableRow, currentObservationBaseTimeReverseTicks, currentObservationBaseTimeReverseTicksString); // generate new row
             }
 
-            // A row holds BaseTime plus up to 251 "O" columns (more once Aggregates is set),
-            // keeping it within the table service's limit on properties per entity. With BaseTime
-            // and 251 values, the count is 252 and the next value starts a new row for the same
-            // hour.
-            if (latestWideTableRow.Properties.Count > 251)
+            // A row holds BaseTime plus up to 250 "O" columns (fewer once Aggregates is set),
+            // keeping it with its Aggregates within the table service's limit of 252 properties
+            // per entity. With BaseTime and 250 values, the count is 251 and the next value starts
+            // a new row for the same hour.
+            if (latestWideTableRow.Properties.Count > 250)
             {
                 // too full
                 StoreWideTableRow(dataStreamId, latestWideTableRow);
@@ -383,20 +383,20 @@ namespace StorageManagerAzureTableStore
                 // "abc".
                 var topGuidString = System.Convert.ToString(query.DeviceIdLike.Substring(0, query.DeviceIdLike.Length - 1) + (char)(lastChar + 1));
                 filterString = TableQuery.CombineFilters(
-                    TableQuery.GenerateFilterCondition("FeatureOfInterest", QueryComparisons.GreaterThanOrEqual, query.DeviceIdLike),
+                    TableQuery.GenerateFilterCondition("EntityId", QueryComparisons.GreaterThanOrEqual, query.DeviceIdLike),
                 TableOperators.And,
-                    TableQuery.GenerateFilterCondition("FeatureOfInterest", QueryComparisons.LessThan, topGuidString));
+                    TableQuery.GenerateFilterCondition("EntityId", QueryComparisons.LessThan, topGuidString));
             }
             // Each later condition replaces the filter instead of combining with it. DataStreamId
             // wins, then PropertyId, DeviceId and DeviceIdLike. With none set, the filter is empty
             // and the whole table is queried.
             if (!string.IsNullOrEmpty(query.DeviceId))
             {
-                filterString = TableQuery.GenerateFilterCondition("FeatureOfInterest", QueryComparisons.Equal, query.DeviceId);
+                filterString = TableQuery.GenerateFilterCondition("EntityId", QueryComparisons.Equal, query.DeviceId);
             }
             if (!string.IsNullOrEmpty(query.PropertyId))
             {
-                filterString = TableQuery.GenerateFilterCondition("ObservedProperty", QueryComparisons.Equal, query.PropertyId);
+                filterString = TableQuery.GenerateFilterCondition("PropertyId", QueryComparisons.Equal, query.PropertyId);
             }
             if (!string.IsNullOrEmpty(query.DataStreamId))
             {
@@ -526,8 +526,8 @@ namespace StorageManagerAzureTableStore
                     // Strips the "O" to recover the tick offset and adds it to the row's BaseTime.
                     var thisObservationTime = basetime.AddTicks(long.Parse(offset.Key.Replace("O", "")));
                     // Rows are selected by whole hours, so this filters individual values. Both
-                    // ends are inclusive.
-                    if (thisObservationTime <= query.Before && thisObservationTime >= query.After)
+                    // ends are inclusive; a bound the row filter leaves open is open here too.
+                    if ((thisObservationTime <= query.Before || query.Before == DateTime.MinValue) && (thisObservationTime >= query.After || query.After == DateTime.MaxValue))
                     {
                         resultingObservationsList.Add(
                             new IotStateObservation()
@@ -587,12 +587,12 @@ namespace StorageManagerAzureTableStore
 
             // Reverse ticks invert time order, so "after" becomes an upper bound on RowKey. The
             // bound uses the hour of After, so rows of that hour are included. MinValue and
-            // MaxValue mean no bound.
+            // MaxValue mean no bound. Without an id filter, "true" is the left operand.
             if (query.After != DateTime.MaxValue && query.After != DateTime.MinValue)
             {
                 var time = RoundDownToBaseTime(query.After);
                 filterString = TableQuery.CombineFilters(
-                    filterString,
+                    filterString.Length == 0 ? "true" : filterString,
                     TableOperators.And,
                     TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.LessThanOrEqual, GetReverseTicks(time) + "_99999999999999999999999999"));
             }
@@ -603,7 +603,7 @@ namespace StorageManagerAzureTableStore
             {
                 var time = RoundDownToBaseTime(query.Before);
                 filterString = TableQuery.CombineFilters(
-                    filterString,
+                    filterString.Length == 0 ? "true" : filterString,
                     TableOperators.And,
                     TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.GreaterThanOrEqual, GetReverseTicks(time) + "_"));
             }

@@ -32,7 +32,7 @@ namespace StorageManagerAzureTableStore
         {
             foreach (IotProperty property in state.Properties)
             {
-                proxy.StoreObservations(property.Id ?? state.Pid + property.Id , state.Pid, property.Id, property.Observations);
+                proxy.StoreObservations(state.Pid + property.Id , state.Pid, property.Id, property.Observations);
             }
         }
 

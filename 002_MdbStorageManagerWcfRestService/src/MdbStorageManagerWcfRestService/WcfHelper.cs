@@ -72,13 +72,13 @@ namespace MdbStorageManagerWcfRestService
                                 DateTimeFormat = new DateTimeFormat("yyyy-MM-ddTHH:mm:ss.fffffffZ")
                             }));
                     // If the object is one of several specific transferrable types, then return CSV.
-                    case "TEXT/CSV":
-                        // The CSV, tab-separated and Atom branches only work for observation
-                        // lists; for any other result reading TheList throws.
+                    case "TEXT/CSV" when observations != null:
+                        // The CSV, tab-separated and Atom branches only serve observation lists;
+                        // any other result goes on to the next accepted type, or JSON.
                         return context.CreateTextResponse(observations.TheList.Aggregate(string.Empty, (a1, a2) => a1 + a2.Value + "," + a2.PhenomenonTime + "," + a2.ResultTime + "\r\n"), "text/csv");
-                    case "TEXT/TAB-SEPARATED-VALUES":
+                    case "TEXT/TAB-SEPARATED-VALUES" when observations != null:
                         return context.CreateTextResponse(observations.TheList.Aggregate(string.Empty, (a1, a2) => a1 + a2.Value + "\t" + a2.PhenomenonTime + "\t" + a2.ResultTime + "\r\n"), "text/tab-separated-values");
-                    case "APPLICATION/ATOM+XML":
+                    case "APPLICATION/ATOM+XML" when observations != null:
                         var feed = new SyndicationFeed
                         {
                             Title = SyndicationContent.CreatePlaintextContent("ArrayOfIoTStateObservation"),
