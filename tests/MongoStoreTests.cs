@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using IoT;
+using MongoDB.Bson;
+using MongoDB.Driver;
 using StorageManagerMongoDb;
 using Xunit;
 
@@ -53,8 +55,26 @@ namespace Backend.Tests
 
             store.Delete(new IotEntity { Pid = id, Properties = new List<IotProperty> { new IotProperty { Id = hum } } });
             Assert.Equal(new[] { temp }, store.Query(new DeviceQuery { DeviceId = id }).Single().Properties.Select(p => p.Id));
+            Assert.Empty(store.Query(new DeviceQuery { DeviceId = id, PropertyId = hum, Take = 1 }).Single().Properties.Single().Observations);
+            store.Store(new IotEntity { Pid = id, Name = "renamed" });
+            var renamed = store.Query(new DeviceQuery { DeviceId = id }).Single();
+            Assert.Equal("renamed", renamed.Name);
+            Assert.Equal(new[] { temp }, renamed.Properties.Select(p => p.Id));
             store.Delete(new IotEntity { Pid = id });
             Assert.Empty(store.Query(new DeviceQuery { DeviceId = id }));
+        }
+
+        [Fact]
+        public void Positions_FromALocationPropertyAreStoredLongitudeFirst()
+        {
+            var store = new StorageManagerMongoDbImplementation();
+            string id = NewId("dev");
+            store.Store(new IotEntity { Pid = id, Properties = new List<IotProperty> {
+                new IotProperty { Id = "other" },
+                new IotProperty { Id = "where", TypeOf = new List<string> { "almanac:location" }, Observations = new List<IotStateObservation> { Obs("10 20.50", DateTime.UtcNow) } } } });
+            var stored = new MongoClient("mongodb://127.0.0.1:27017").GetDatabase("iotstorage").GetCollection<BsonDocument>("iotentities")
+                .Find(Builders<BsonDocument>.Filter.Eq("_id", id)).Single();
+            Assert.Equal(new[] { 20.5, 10 }, stored["iotEntityPosition"]["coordinates"].AsBsonArray.Select(c => c.ToDouble()));
         }
 
         [Fact]
@@ -70,6 +90,13 @@ namespace Backend.Tests
             Assert.DoesNotContain("widetable_2001_63", store.GetCollectionsToArchive(day));
             store.DropCollection("widetable_2001_63");
             Assert.DoesNotContain("widetable_2001_63", store.GetCollectionsToArchive(day.AddDays(1)));
+
+            store.StoreObservations(new List<IotStateObservation> { Obs("2", day, stream) });
+            var named = new StorageManagerMongoDbImplementation2(NewId("drop"));
+            named.StoreObservations(new List<IotStateObservation> { Obs("1", day, stream) });
+            named.DropDatabase();
+            Assert.Empty(named.QueryProperties(new DeviceQuery { DataStreamId = stream }));
+            Assert.Single(store.QueryProperties(new DeviceQuery { DataStreamId = stream }));
         }
 
         [Fact]
@@ -95,6 +122,8 @@ namespace Backend.Tests
             Assert.Equal(new[] { "after", "before" }, found.Select(o => o.Value));
             var latest = store.QueryObservations(new ObservationsQuery { PropertyId = stream, QueryLatestOnly = true, After = midnight.AddDays(-1), Before = midnight.AddDays(1) });
             Assert.Equal("after", latest.Single().Value);
+            store.StoreObservations(new List<IotStateObservation> { Obs("older", midnight.AddDays(-1), stream) });
+            Assert.Equal(new[] { "after", "before" }, store.QueryObservations(new ObservationsQuery { PropertyId = stream, After = midnight.AddDays(-2), Before = midnight.AddHours(1) }).Select(o => o.Value));
         }
     }
 }

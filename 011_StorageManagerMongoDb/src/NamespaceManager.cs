@@ -63,12 +63,12 @@ namespace StorageManagerMongoDb
 
         internal void ProcessPrefix(string p)
         {
-            // Expects space-separated "prefix:namespace" pairs; a pair without a colon makes
-            // split[1] throw.
+            // Expects space-separated "prefix:namespace" pairs, split at the first colon only, so a
+            // namespace URI keeps its own colons; a pair without a colon makes split[1] throw.
             string[] arrays = p.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
             foreach (string pair in arrays)
             {
-                string[] split = pair.Split(new[] { ':' }, System.StringSplitOptions.RemoveEmptyEntries);
+                string[] split = pair.Split(new[] { ':' }, 2, System.StringSplitOptions.RemoveEmptyEntries);
                 this.AddPrefix(split[0], split[1]);
             }
         }
@@ -88,9 +88,8 @@ namespace StorageManagerMongoDb
             foreach (Meta m in state.Metas)
             {
                 string property = m.property;
-                // The expanded result is dropped, so Meta properties keep their prefixed form; an
-                // unknown prefix still throws here.
-                ExpandPrefix(property);
+                // Meta properties get their expanded names; an unknown prefix throws here.
+                m.property = ExpandPrefix(property);
             }
 
             // TypeOf is replaced by a new list of expanded names; it is left as it is when null.
@@ -114,8 +113,7 @@ namespace StorageManagerMongoDb
             foreach (Meta m in property.Meta)
             {
                 string orgProperty = m.property;
-                // The result is dropped, so Meta keeps the prefixed name.
-                ExpandPrefix(orgProperty);
+                m.property = ExpandPrefix(orgProperty);
             }
             if (property.TypeOf != null)
             {

@@ -45,9 +45,8 @@ namespace StorageManagerMongoDb
             string[] arrays = p.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
             foreach (string pair in arrays)
             {
-                // Splitting on every colon keeps only the part before the second colon, so a
-                // namespace that holds a colon is cut short at split[1].
-                string[] split = pair.Split(new[] { ':' }, System.StringSplitOptions.RemoveEmptyEntries);
+                // Splitting at the first colon only keeps a namespace that holds a colon whole.
+                string[] split = pair.Split(new[] { ':' }, 2, System.StringSplitOptions.RemoveEmptyEntries);
                 this.AddPrefix(split[0], split[1]);
             }
         }
@@ -66,14 +65,14 @@ namespace StorageManagerMongoDb
             string[] arrays = state.prefix.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
             string replace = "";
 
-            // Pairs whose prefix differs from localPrefix become empty strings, but the separating
-            // space is still added, so only the matching pair keeps content.
+            // Pairs whose prefix differs from localPrefix are kept as they are; only the matching
+            // pair gets the global prefix.
             for (int i = 0; i < arrays.Length; i++)
             {
                 string pair = arrays[i];
 
-                var replacementValue = "";
-                string[] split = pair.Split(new[] { ':' }, System.StringSplitOptions.RemoveEmptyEntries);
+                var replacementValue = pair;
+                string[] split = pair.Split(new[] { ':' }, 2, System.StringSplitOptions.RemoveEmptyEntries);
                 if (localPrefix.Equals(split[0]))
                 {
                     replacementValue = (globalPrefix + ":" + split[1]);

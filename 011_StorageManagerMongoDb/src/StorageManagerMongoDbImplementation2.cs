@@ -27,13 +27,11 @@ namespace StorageManagerMongoDb
         }
 
         /// <summary>
-        /// This drops through a separate StorageManagerMongoDbProxy created here, not through the
-        /// instance chosen by the constructor, so a databaseName passed in has no effect.
+        /// Drops the database this instance works on, the one a databaseName passed in names.
         /// </summary>
         public void DropDatabase()
         {
-            StorageManagerMongoDbProxy mongo = new StorageManagerMongoDbProxy();
-            mongo.DropDatabase();
+            instance.DropDatabase();
         }
 
         /// <summary>

@@ -128,7 +128,7 @@ namespace StorageManagerMongoDb
                 {
                     // Prefix is the document id, so a prefix maps to exactly one namespace.
                     // Inserting a prefix that already exists fails with a duplicate key.
-                    iot.SetIdMember(iot.GetMemberMap(c => c.Prefix));
+                    iot.SetIdMember(iot.MapMember(c => c.Prefix));
                     iot.MapField(c => c.Namespace);
                     iot.SetIgnoreExtraElements(true);
                 });
@@ -283,9 +283,8 @@ namespace StorageManagerMongoDb
             {
                 var propertycol = database.GetCollection<IotPropertyMongoDbContainer>("iotproperties");
                 var mongoProp = propertycol.FindOne(Query.And(Query<IotPropertyMongoDbContainer>.EQ(x => x.EntityPid, query.DeviceId), Query<IotPropertyMongoDbContainer>.EQ(x => x.PropertyPid, query.PropertyId)));
-                // This assumes the property document exists in iotproperties for this entity and
-                // property.
-                var property = mongoProp.IotProperty;
+                // Without a property document in iotproperties, only the property id comes back.
+                var property = mongoProp != null ? mongoProp.IotProperty : new IotProperty() { Id = query.PropertyId };
                 property.Observations = propertyObservations;                
                 result.Properties = new List<IotProperty>() {property};
             }
@@ -398,16 +397,16 @@ namespace StorageManagerMongoDb
               try{
             // Near is "lat lon [maxDistance]", separated by single spaces. Both '.' and ',' are
             // turned into the current culture's decimal separator so double.Parse reads the value
-            // under any culture. Trailing zeros and a trailing separator are trimmed first, e.g.
-            // "59.3000" becomes "59.3" and "18.0" becomes "18".
+            // under any culture. Trailing zeros of a decimal and a trailing separator are trimmed
+            // first, e.g. "59.3000" becomes "59.3" and "18.0" becomes "18", while "10" stays.
             var near = query.Near.Split(' ')[0];
-            var near2 = near.TrimEnd('0').Replace(".",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);;
+            var near2 = (near.IndexOfAny(new[] { '.', ',' }) < 0 ? near : near.TrimEnd('0')).Replace(".",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);;
             var near3 = near2.TrimEnd('.');
             subString = near3.TrimEnd(',');
 
                 var near2_2 = query.Near.Split(' ')[1];
   
-            var near3_2 = near2_2.TrimEnd('0').Replace(".",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);;
+            var near3_2 = (near2_2.IndexOfAny(new[] { '.', ',' }) < 0 ? near2_2 : near2_2.TrimEnd('0')).Replace(".",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);;
             var near4_2 = near3_2.TrimEnd('.');
             var subString2 = near4_2.TrimEnd(',');
             // Without a third part the radius is 20. If the third part is present but fails
@@ -430,7 +429,7 @@ namespace StorageManagerMongoDb
                 // GeoJSON lists coordinates as longitude first, then latitude.
                 string nearQuery = @"{$near: {$geometry: { type: ""Point"" , coordinates: [ " + lon + " , " + lat + @"]  },  $maxDistance: " + maxDistance + ", $minDistance: " + 0 + " }}";
                                            
-                    queryList.Add(Query.Where(nearQuery)); 
+                    queryList.Add(new QueryDocument("iotEntityPosition", BsonDocument.Parse(nearQuery)));
             }
               catch(Exception ee){
                Console.WriteLine("Near query error: {0}",ee.Message);
@@ -478,6 +477,7 @@ namespace StorageManagerMongoDb
                 {
                         // Properties stored earlier but missing from the new state are kept, so a
                         // partial update never drops a property.
+                        state.Properties = state.Properties ?? new List<IotProperty>();
                         var addproperties = exisitingEntity.Properties.Where(p => !state.Properties.Select(x => x.Id).Contains(p.Id)).ToList();
                         if (addproperties != null)
                         {
@@ -554,11 +554,13 @@ namespace StorageManagerMongoDb
                 // Get Lat Lon position from almanac:location
                 string geoPos = null;
                 // A property typed almanac:location gives the position through its first
-                // observation. A geo:point meta, when present, takes precedence over it.
-                IotProperty locProp = state.Properties.Where(p => p.TypeOf.Contains("almanac:location")).FirstOrDefault();
+                // observation, or its stored latest one, since the readings have been moved to
+                // their own collection by now. A geo:point meta, when present, takes precedence.
+                IotProperty locProp = state.Properties.Where(p => p.TypeOf != null && p.TypeOf.Contains("almanac:location")).FirstOrDefault();
                 if(locProp!=null){
-                     geoPos = locProp.Observations.Any()
-                        ? locProp.Observations.FirstOrDefault().Value
+                     var locObservation = locProp.Observations.FirstOrDefault() ?? GetLastObservation(state.Pid, locProp.Id);
+                     geoPos = locObservation != null
+                        ? locObservation.Value
                         : null;
 
                 }
@@ -576,12 +578,12 @@ namespace StorageManagerMongoDb
                 if (geoPos != null)
                 {
                     var subString = geoPos.Split(' ')[0];
-                    var near2 = subString.TrimEnd('0').Replace(".",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);;
+                    var near2 = (subString.IndexOfAny(new[] { '.', ',' }) < 0 ? subString : subString.TrimEnd('0')).Replace(".",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);;
                     var near3 = near2.TrimEnd('.');
                     subString = near3.TrimEnd(',');
 
                     var subString2 = geoPos.Split(' ')[1];
-                    var near2_2 = subString2.TrimEnd('0').Replace(".",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);;
+                    var near2_2 = (subString2.IndexOfAny(new[] { '.', ',' }) < 0 ? subString2 : subString2.TrimEnd('0')).Replace(".",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);;
                     var near3_2 = near2_2.TrimEnd('.');
                     var near4_2 = near3_2.TrimEnd(',');
 
@@ -590,7 +592,7 @@ namespace StorageManagerMongoDb
                     iotentities.Update(Query<IotEntity>.EQ(x => x.Pid, state.Pid),
                         Update.Set("iotEntityPosition",
                             new GeoJsonPoint<GeoJson2DGeographicCoordinates>(
-                                new GeoJson2DGeographicCoordinates(lat, lon)).ToBsonDocument()));
+                                new GeoJson2DGeographicCoordinates(lon, lat)).ToBsonDocument()));
                 }
             }
             catch (Exception ee)
@@ -808,7 +810,6 @@ namespace StorageManagerMongoDb
             Console.WriteLine(col.Count());
             var col2 = database.GetCollection<IotEntity>("iotentities");
             Console.WriteLine(col2.Count());
-            Console.ReadLine();
 
             Console.WriteLine(deleteBefore);
             Console.WriteLine(col.Count(Query<IotObservationMongoDbContainer>.LT(t=> t.PhenomenonTime, deleteBefore)));

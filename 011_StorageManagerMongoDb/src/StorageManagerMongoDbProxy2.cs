@@ -182,23 +182,23 @@ namespace StorageManagerMongoDb
                 {
                     // The position is "lat lon" separated by a space. Each part is normalised so
                     // double.Parse works in the current culture. For example, "12.500" becomes
-                    // "12.5" and "12.000" becomes "12".
+                    // "12.5" and "12.000" becomes "12"; a whole number such as "10" keeps its zeros.
                     var lat = gpsPos.Split(' ')[0];
-                    var latNoZero = lat.TrimEnd(new char[] { '0' });
+                    var latNoZero = lat.IndexOfAny(new[] { '.', ',' }) < 0 ? lat : lat.TrimEnd(new char[] { '0' });
                     var localLat = latNoZero.Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator)
                         .Replace(",", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                     var latNoComma = localLat.TrimEnd(new char[] { '.' });
                     var lat_ = latNoComma.TrimEnd(new char[] { ',' });
 
                     var lon = gpsPos.Split(' ')[1];
-                    var lonNoZero = lon.TrimEnd(new char[] { '0' });
+                    var lonNoZero = lon.IndexOfAny(new[] { '.', ',' }) < 0 ? lon : lon.TrimEnd(new char[] { '0' });
                     var localLon = lonNoZero.Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator)
                                 .Replace(",", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                     var lonNoComma = localLon.TrimEnd(new char[] { '.' });
                     var lon_ = lonNoComma.TrimEnd(new char[] { ',' });
 
-                    double longitude = double.Parse(lat_);
-                    double latitude = double.Parse(lon_);
+                    double longitude = double.Parse(lon_);
+                    double latitude = double.Parse(lat_);
 
                     iotentities.Update(Query<IotEntity>.EQ(x => x.Pid, state.Pid), Update.Set(
                         "iotEntityPosition", new GeoJsonPoint<GeoJson2DGeographicCoordinates>(new GeoJson2DGeographicCoordinates(longitude, latitude)).ToBsonDocument()));
@@ -267,6 +267,8 @@ namespace StorageManagerMongoDb
             // all observations later than the latest
             var observations = list.Select(o => new MongoDbObservation() { ResultValue = o.Value, Time = o.PhenomenonTime.ToLsTime(),
                 SensorId = o.SensorId, Id = o.Id }).Where(o => o.Time > lastInsertedTime).OrderBy(o => o.Time).ToList();
+            // Nothing newer than the data stream's last observation: nothing to store.
+            if (observations.Count == 0) return;
 
             // row to store into
             var row = GetWideTableRow(wideTableCollection, datastream);

@@ -122,7 +122,18 @@ namespace StorageManagerQueueReader
                                 } // next peek
 
                                   //Store the list;
-                                stream_handler.StoreObservations(bufferedObservations);
+                                try
+                                {
+                                    stream_handler.StoreObservations(bufferedObservations);
+                                }
+                                catch
+                                {
+                                    // Each message left the queue in a transaction of its own, so a
+                                    // batch that could not be stored is put back on the queue.
+                                    foreach (var observation in bufferedObservations)
+                                        jobQueue.Send(observation, MessageQueueTransactionType.Single);
+                                    throw;
+                                }
 
                                 // Reached only after StoreObservations returns. If it throws, the
                                 // scope is disposed without completing.

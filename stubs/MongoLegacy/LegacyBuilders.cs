@@ -37,11 +37,6 @@ namespace MongoDB.Driver.Builders
             return Combine("$or", queries);
         }
 
-        public static IMongoQuery Where(BsonJavaScript javascript)
-        {
-            return new QueryDocument("$where", javascript);
-        }
-
         private static IMongoQuery Combine(string op, IEnumerable<IMongoQuery> queries)
         {
             var list = queries.Select(q => LegacyDocuments.Doc(q)).ToList();
