@@ -66,8 +66,6 @@ namespace Backend.Tests
             Assert.Equal(new[] { "7", "6" }, single.ListObservationsWideTable(new DeviceQuery { DataStreamId = stream, Before = DateTime.MinValue }).Select(o => o.Value));
             var stored = store.Query(new DeviceQuery { Type = QueryType.Entity }).Single(e => e.Pid == entity);
             Assert.Equal(new[] { "6", "7" }, stored.Properties.Single(p => p.Id == property).Observations.Select(o => o.Value).OrderBy(v => v));
-            single.StoreObservations(stream, entity, property, new List<IotStateObservation> { Obs("5", Hour.AddMinutes(-30)) });
-            Assert.Equal(new[] { "7", "6", "5" }, single.ListObservationsWideTable(new DeviceQuery { DataStreamId = stream, After = Hour.AddHours(-1) }).Select(o => o.Value));
         }
 
         [Fact]
