@@ -817,7 +817,7 @@ namespace IoT
 
 
             // When no entity matches, a single entity for this instance's device is returned. The
-            // next loop then fills the properties of every entity from its own id.
+            // next loop then fills its properties; listed entities already have their own.
             if (result == null || result.Count == 0)
             {
                 result = new List<IotEntity> { new IotEntity { Pid = deviceId, Name = deviceId } };
@@ -825,7 +825,7 @@ namespace IoT
 
             foreach (var e in result)
             {
-                e.Properties = ListIotPropertiesForDevice(e.Pid);
+                e.Properties = e.Properties ?? ListIotPropertiesForDevice(e.Pid);
             }
 
 
