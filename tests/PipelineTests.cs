@@ -69,7 +69,7 @@ namespace Backend.Tests
         {
             Drain<IotStateObservation>(ObservationQueue);
             string device = "dev" + Guid.NewGuid().ToString("N"), stream = "stream" + Guid.NewGuid().ToString("N");
-            var p3 = Start("003_MqttConsoleApplication/bin/Debug/net48/MqttConsoleApplication.exe", "MQTT Client started");
+            var p3 = Start("MqttConsoleApplication/bin/Debug/net48/MqttConsoleApplication.exe", "MQTT Client started");
             try
             {
                 Publish("iot/observations/" + device, "{\"Pid\":\"" + device + "\",\"Properties\":[{\"Id\":\"" + stream + "\",\"Observations\":[{\"Value\":\"21\",\"PhenomenonTime\":\"2026-04-01T10:00:00Z\"}]},{\"Id\":\"noObservations\"}]}");
@@ -91,7 +91,7 @@ namespace Backend.Tests
             var queue = MessageQueue.Create(ObservationQueue, true);
             foreach (var observation in queued)
                 queue.Send(observation, MessageQueueTransactionType.Single);
-            var p4 = Start("012_StorageManagerQueueReader/bin/Debug/net48/StorageManagerQueueReader.exe", "Reading queue");
+            var p4 = Start("StorageManagerQueueReader/bin/Debug/net48/StorageManagerQueueReader.exe", "Reading queue");
             try
             {
                 var query = new ObservationsQuery { PropertyId = stream, After = new DateTime(2026, 4, 1), Before = new DateTime(2026, 4, 2) };

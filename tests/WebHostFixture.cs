@@ -80,11 +80,11 @@ namespace Backend.Tests
 
     public class P1Host : WebHostFixture
     {
-        public P1Host() : base("010_IoT", 18081) { }
+        public P1Host() : base("StorageManagerIisHostedService", 18081) { }
     }
 
     public class P2Host : WebHostFixture
     {
-        public P2Host() : base("002_MdbStorageManagerWcfRestService", 18082) { }
+        public P2Host() : base("MdbStorageManagerWcfRestService", 18082) { }
     }
 }
