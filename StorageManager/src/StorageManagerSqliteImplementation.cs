@@ -26,7 +26,7 @@ namespace IoT
         {
             path = ConfigurationSettings.AppSettings["DeviceDBPath"];
 
-            AssemblyResolver.HandleUnresovledAssemblies();
+            AssemblyResolver.HandleUnresolvedAssemblies();
         }
 
         /// <summary>

@@ -45,7 +45,7 @@ namespace IoT
         /// Lets the runtime find assemblies it cannot resolve in the application folder or its bin
         /// folder.
         /// </summary>
-        public static void HandleUnresovledAssemblies()
+        public static void HandleUnresolvedAssemblies()
         {
             if (handling) return;
             handling = true;

@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 
 namespace TypeLibrary.LinkSmart.EU
 {
-    public class ObservationDto1
+    public class ObservationDto
     {
         [DataMember]
         public string ContextPID { get; set; }
