@@ -60,24 +60,22 @@ namespace Ogc.SensorThing
         /// Datastream refers to the same Thing, make the serializer throw instead of returning
         /// text.
         /// </summary>
-        public static string ToJsonString<T>(this T ocgSensorThingObject)
-            where T : Ogc.SensorThing.BaseOgcClass
+        public static string ToJsonString<T>(this T ogcSensorThingObject)
+            where T : BaseOgcClass
         {
             // DateTime values come out in the serializer's own "\/Date(milliseconds)\/" form, not
             // as ISO 8601 text.
-            string jsonString = new JavaScriptSerializer().Serialize(ocgSensorThingObject);
-            return jsonString;
+            return new JavaScriptSerializer().Serialize(ogcSensorThingObject);
         }
 
         /// <summary>
         /// Matching is by property name, and JSON keys with no matching property are skipped. A
         /// null input string throws rather than returning null.
         /// </summary>
-        public static T ToOgcSensorThingObject<T>(this string ocgSensorThingJson)
-            where T : Ogc.SensorThing.BaseOgcClass
+        public static T ToOgcSensorThingObject<T>(this string ogcSensorThingJson)
+            where T : BaseOgcClass
         {
-            T jsonObject = new JavaScriptSerializer().Deserialize<T>(ocgSensorThingJson);
-            return jsonObject;
+            return new JavaScriptSerializer().Deserialize<T>(ogcSensorThingJson);
         }
     }
 
