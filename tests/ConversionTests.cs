@@ -22,7 +22,7 @@ namespace Backend.Tests
             var entity = new IotEntity { Pid = "dev1", Description = "pump", Metas = new List<Meta> {
                 new Meta { property = "Geo:Point", Value = "45.5 7.25", Time = "2026-01-02T03:04:05Z" },
                 new Meta { property = "owner", Value = "x" } } };
-            var thing = entity.ToOgcDataStream();
+            var thing = entity.ToOgcThing();
             Assert.Equal("dev1", thing.ID);
             var location = thing.Locations.Single();
             Assert.Equal(new[] { 45.5, 7.25 }, location.Geometry.coordinates);
@@ -122,7 +122,7 @@ namespace Backend.Tests
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             try
             {
-                var thing = new IotEntity { Pid = "d", Metas = new List<Meta> { new Meta { property = "geo:point", Value = "45.5 7.25", Time = "2026-01-02T03:04:05Z" } } }.ToOgcDataStream();
+                var thing = new IotEntity { Pid = "d", Metas = new List<Meta> { new Meta { property = "geo:point", Value = "45.5 7.25", Time = "2026-01-02T03:04:05Z" } } }.ToOgcThing();
                 Assert.Equal(new[] { 45.5, 7.25 }, thing.Locations.Single().Geometry.coordinates);
                 var senml = (SenMlObject)new XmlSerializer(typeof(SenMlObject)).Deserialize(new StringReader(
                     "<senml xmlns=\"urn:ietf:params:xml:ns:senml\" bn=\"d\"><e n=\"t\" v=\"21.5\" /></senml>"));

@@ -12,7 +12,7 @@ namespace Ogc.SensorThingConversion {
     /// All those in geo:point converted into location.
     /// Following the convention in http://ogc-iot.github.io/ogc-iot-api/api.html#charging-station-location.
     /// </summary>
-    public static Thing ToOgcDataStream(this IotEntity e) {
+    public static Thing ToOgcThing(this IotEntity e) {
       Thing ret = new Thing();
       ret.ID = e.Pid;
       ret.Description = e.Description;
@@ -49,9 +49,8 @@ namespace Ogc.SensorThingConversion {
       ret.Datastream = new Datastream(){ID = o.IotPropertyId };
       ret.ResultValue = o.Value;
       ret.Time = o.PhenomenonTime.ToLsTime();
-      var sensorid = o.SensorId;
-      if(!string.IsNullOrEmpty(sensorid)) {
-        ret.Sensor = new Sensor(){ID = sensorid};
+      if(!string.IsNullOrEmpty(o.SensorId)) {
+        ret.Sensor = new Sensor(){ID = o.SensorId};
       }
       if(o.KeyValues != null) {
         var foi = o.KeyValues.Where(kv => kv.Key.Equals("ogc.sensorthings.featureofinterest.id")).FirstOrDefault();
@@ -117,10 +116,10 @@ namespace Ogc.SensorThingConversion {
     public static ArrayOfIoTStateObservation ToArrayOfIoTStateObservation(this ObservationsContainer observations) {
       return new ArrayOfIoTStateObservation(){TheList = ToIotStateObservationList(observations.Observations)};
     }
-    public static ArrayOfIoTStateObservation ToArrayOfIoTStateObservation(this List<Ogc.SensorThing.Observation> observations) {
+    public static ArrayOfIoTStateObservation ToArrayOfIoTStateObservation(this List<Observation> observations) {
       return new ArrayOfIoTStateObservation(){TheList = ToIotStateObservationList(observations)};
     }
-    public static List<IotStateObservation> ToIotStateObservationList(this List<Ogc.SensorThing.Observation> observations) {
+    public static List<IotStateObservation> ToIotStateObservationList(this List<Observation> observations) {
       // A null list throws; an empty list gives an empty result.
       return observations.Select(o => ToIotStateObservation(o)).ToList();
     }

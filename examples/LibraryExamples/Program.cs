@@ -94,7 +94,7 @@ namespace LibraryExamples
         static void J18()
         {
             var pump = Pump("example-ogc");
-            Console.WriteLine("thing location: " + string.Join(" ", pump.ToOgcDataStream().Locations.Single().Geometry.coordinates));
+            Console.WriteLine("thing location: " + string.Join(" ", pump.ToOgcThing().Locations.Single().Geometry.coordinates));
             Console.WriteLine("datastream: " + pump.Properties[0].ToOgcDataStream().ToJsonString());
             var observations = pump.Properties[0].Observations.ToObservations();
             Print("observations back from OGC", observations.ToArrayOfIoTStateObservation().TheList);
