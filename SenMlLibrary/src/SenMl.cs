@@ -68,8 +68,7 @@ namespace SenMlLibrary
         {
             // Subtract ignores DateTimeKind, so a Local time is treated as if it were UTC. Times
             // before the epoch give negative seconds.
-            TimeSpan value = time.Subtract(SenMlBaseTime);
-            return value.TotalSeconds;
+            return time.Subtract(SenMlBaseTime).TotalSeconds;
         }
 
         public static DateTime SenMlBaseTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
@@ -122,13 +121,7 @@ namespace SenMlLibrary
         {
             get
             {
-                bool? boolValue = this.BoolValue;
-                if (boolValue != null)
-                {
-                    return this.BoolValue.ToString();
-                }
-
-                return null;
+                return this.BoolValue?.ToString();
             }
             set
             {
@@ -165,13 +158,7 @@ namespace SenMlLibrary
         {
             get
             {
-                double? numberValue = this.NumberValue;
-                if (numberValue != null)
-                {
-                    return this.NumberValue.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                }
-
-                return null;
+                return this.NumberValue?.ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
             set
             {
