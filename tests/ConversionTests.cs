@@ -67,7 +67,7 @@ namespace Backend.Tests
                     new IotStateObservation { Value = "on", PhenomenonTime = "1970-01-01T00:02:00Z" },
                     new IotStateObservation { Value = "off", PhenomenonTime = "1970-01-01T00:03:00Z" } } },
                 new IotProperty { Id = "switch", Observations = new List<IotStateObservation> { new IotStateObservation { Value = "true", PhenomenonTime = "1970-01-01T00:04:00Z" } } } } };
-            var senml = entity.ToSemMlObject();
+            var senml = entity.ToSenMlObject();
 
             var jsonSerializer = new DataContractJsonSerializer(typeof(SenMlObject));
             var stream = new MemoryStream();
@@ -109,7 +109,7 @@ namespace Backend.Tests
             var p2 = entity.Properties.Single(p => p.Id == "p");
             Assert.Equal("a", p2.UnitOfMeasure.property);
             Assert.Equal("b", p2.UnitOfMeasure.TypeId);
-            Assert.Equal("SemML:Cel", entity.ToSemMlObject().MeasurementOrParameterEntries.Single(e => e.Name == "t").Units);
+            Assert.Equal("SemML:Cel", entity.ToSenMlObject().MeasurementOrParameterEntries.Single(e => e.Name == "t").Units);
             Assert.Equal(DateTime.UtcNow.Year, SenMlObject.ConvertToDateTime(0).Year);
             var withBaseUnits = (SenMlObject)new DataContractJsonSerializer(typeof(SenMlObject)).ReadObject(new MemoryStream(Encoding.UTF8.GetBytes("{\"bn\":\"dev\",\"bu\":\"Cel\"}")));
             Assert.Equal("Cel", withBaseUnits.BaseUnits);

@@ -40,7 +40,7 @@ namespace SenMlLinkSmartConversion
         /// Flattens every observation of every property into one SenML entry named by the property
         /// Id. A property with no observations yields no entries.
         /// </summary>
-        public static SenMlObject ToSemMlObject(this IotEntity theEntity)
+        public static SenMlObject ToSenMlObject(this IotEntity theEntity)
         {
             var senmlobj = new SenMlObject();
             // The entity Pid becomes BaseName, and entry times are stored relative to a base time
@@ -106,13 +106,12 @@ namespace SenMlLinkSmartConversion
                     list.Add(new IotProperty() { Id = item.Name, UnitOfMeasure = ConvertToIotUnit(item.Units), Observations = new List<IotStateObservation>() });
 
                 }
-                var Prop = list.Where(x => x.Id.Equals(item.Name)).FirstOrDefault();
+                var property = list.Where(x => x.Id.Equals(item.Name)).FirstOrDefault();
                 // The absolute time is BaseTime plus the entry's relative Time, e.g. base 1000
                 // plus time 5 gives 1005 before conversion.
                 var obsTime = SenMlObject.ConvertToDateTime(theSenMlObject.BaseTime + item.Time).ToLsString();
 
-                var obs = new IotStateObservation() { PhenomenonTime = obsTime, ResultTime = obsTime, Value = item.Value };
-                Prop.Observations.Add(obs);
+                property.Observations.Add(new IotStateObservation() { PhenomenonTime = obsTime, ResultTime = obsTime, Value = item.Value });
 
             }
             theEntity.Properties = list;

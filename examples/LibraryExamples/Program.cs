@@ -102,7 +102,7 @@ namespace LibraryExamples
 
         static void J19()
         {
-            var senml = Pump("example-senml").ToSemMlObject();
+            var senml = Pump("example-senml").ToSenMlObject();
             var xml = new StringWriter();
             new XmlSerializer(typeof(SenMlObject)).Serialize(xml, senml);
             Console.WriteLine("SenML XML: " + xml);
