@@ -32,15 +32,14 @@ namespace IoT
         {
             // The Pid is the file name with the extension and folder removed. For example,
             // "/data/pump1.db3" in folder "/data" gives "pump1".
-            List<string> pids = Directory.EnumerateFiles(databaseFolder, "*.db3").Select(f => Path.GetFileNameWithoutExtension(f)).ToList();            
-            return pids;
+            return Directory.EnumerateFiles(databaseFolder, "*.db3").Select(f => Path.GetFileNameWithoutExtension(f)).ToList();
         }
 
         public List<IotEntity> Query(DeviceQuery query)
         {
             List<IotEntity> result = new List<IotEntity>();
-            List<IotEntity> DeviceItems = GetEntityPids().Select(pid => new IotEntity() { Pid = pid }).ToList();
-            foreach (IotEntity device in DeviceItems)
+            List<IotEntity> deviceItems = GetEntityPids().Select(pid => new IotEntity() { Pid = pid }).ToList();
+            foreach (IotEntity device in deviceItems)
             {
                 // A device matches when DeviceIdLike, used as an unanchored regex, matches its Pid
                 // ("pump" also matches "pump12"), or when DeviceId equals it ignoring case. With
@@ -72,8 +71,8 @@ namespace IoT
 
         public void DeleteObservations(IoTStateObservationsQuery query)
         {
-            List<IotEntity> DeviceItems = GetEntityPids().Select(pid => new IotEntity() { Pid = pid }).ToList();
-            foreach (IotEntity device in DeviceItems)
+            List<IotEntity> deviceItems = GetEntityPids().Select(pid => new IotEntity() { Pid = pid }).ToList();
+            foreach (IotEntity device in deviceItems)
             {
                 // Unlike Query, DeviceId is compared case-sensitively and no pattern is used. An
                 // empty DeviceId deletes from every device file.

@@ -23,9 +23,7 @@ namespace IoT
                 Assembly storageAssembly = Assembly.Load(assemblyName);
                 // The type must be named assemblyName.className. CreateInstance returns null when
                 // no such type exists, and the cast lets that null through to the caller.
-                object storageManager = storageAssembly.CreateInstance(assemblyName + "." + className);
-
-                return (IRemoteStorageManager)storageManager;
+                return (IRemoteStorageManager)storageAssembly.CreateInstance(assemblyName + "." + className);
             }
             catch (Exception exc)
             {
@@ -42,9 +40,7 @@ namespace IoT
             try
             {
                 Assembly storageAssembly = Assembly.Load(assemblyName);
-                object storageManager = storageAssembly.CreateInstance(assemblyName + "." + className);
-
-                return (ILocalStorageManager)storageManager;
+                return (ILocalStorageManager)storageAssembly.CreateInstance(assemblyName + "." + className);
             }
             catch (Exception exc)
             {
@@ -98,9 +94,7 @@ namespace IoT
                 // Always creates the fixed type
                 // implementationAssemblyName.StorageManagerImplementation. The configuration
                 // argument is not read.
-                object storageManager = storageAssembly.CreateInstance(implementationAssemblyName + ".StorageManagerImplementation");
-
-                return (IRemoteStorageManager)storageManager; 
+                return (IRemoteStorageManager)storageAssembly.CreateInstance(implementationAssemblyName + ".StorageManagerImplementation");
             }
             catch (Exception exc)
             {

@@ -29,9 +29,6 @@ namespace IoT
                 // HTTPS requires one of the security modes.
                 httpBinding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
                 httpBinding.Name = "BasicHttpBinding_IRemoteStorageManager";
-                // Also possible to secure the call with WS-Security like such:
-                WSHttpBinding wsBinding = new WSHttpBinding(SecurityMode.Transport);
-
             }
             channel = ChannelFactory<IRemoteStorageManager>.CreateChannel(httpBinding, new EndpointAddress(endpoint));
             // The scope makes this channel's context current, so the header property assigned at
@@ -69,13 +66,11 @@ namespace IoT
 
         public List<IotEntity> Query(DeviceQuery query)
         {
-            BasicHttpBinding httpBinding = new BasicHttpBinding();
             return this.channel.Query(query);
         }
 
         public void Store(IotEntity state)
         {
-            BasicHttpBinding httpBinding = new BasicHttpBinding();
             this.channel.Store(state);
         }
 
@@ -99,12 +94,12 @@ namespace IoT
             BasicHttpBinding httpBinding = new BasicHttpBinding();
             httpBinding.Name = "BasicHttpBinding_IRemoteStorageManager";
             // Each call opens a new IDataTarget channel to the same endpoint and closes it after.
-            IDataTarget IDataTargetProxy = ChannelFactory<IDataTarget>.CreateChannel(httpBinding, new EndpointAddress(endpoint));
+            IDataTarget dataTargetProxy = ChannelFactory<IDataTarget>.CreateChannel(httpBinding, new EndpointAddress(endpoint));
             // Stamps propertyId onto the caller's observation objects before sending.
             foreach (IotStateObservation o in observations)
                 o.IotPropertyId = propertyId;
-            IDataTargetProxy.StoreObservations(observations.ToList());
-            ((IClientChannel)IDataTargetProxy).Close();
+            dataTargetProxy.StoreObservations(observations.ToList());
+            ((IClientChannel)dataTargetProxy).Close();
         }
 
         public List<IotStateObservation> ListObservations(DeviceQuery query) { throw new NotImplementedException(); }

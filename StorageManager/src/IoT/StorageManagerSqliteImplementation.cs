@@ -323,26 +323,24 @@ namespace IoT
                 StringBuilder commandBuilder = new StringBuilder();
                 commandBuilder.Append("INSERT INTO VariableChanged ([DeviceName], [Time], [ObservationTime], [Name], [Namespace], [Value]) " +
                                                     "VALUES(@DeviceName,@Time,@ObservationTime,@Name,@Namespace,@Value); ");
-                DbCommand cmd2 = con.CreateCommand();
-                cmd2.CommandText = commandBuilder.ToString();
-                AddParameter(ref cmd2, "@DeviceName", DbType.String, devicename);
+                DbCommand command = con.CreateCommand();
+                command.CommandText = commandBuilder.ToString();
+                AddParameter(ref command, "@DeviceName", DbType.String, devicename);
 
                 // Every time column uses this same fixed-width format. The string comparisons in
                 // the query and delete methods depend on it staying identical, since plain text
                 // order then matches time order.
-                var val = timestamp.ToString("yyyy-MM-ddTHH:mm:ss");
-                AddParameter(ref cmd2, "@Time", DbType.String, val);
+                AddParameter(ref command, "@Time", DbType.String, timestamp.ToString("yyyy-MM-ddTHH:mm:ss"));
 
-				var valobs = observationTime.ToString("yyyy-MM-ddTHH:mm:ss");
-				AddParameter( ref cmd2, "@ObservationTime", DbType.String, valobs );
+				AddParameter( ref command, "@ObservationTime", DbType.String, observationTime.ToString("yyyy-MM-ddTHH:mm:ss") );
 
-                AddParameter(ref cmd2, "@Name", DbType.String, name);
+                AddParameter(ref command, "@Name", DbType.String, name);
 
-                AddParameter(ref cmd2, "@Namespace", DbType.String, nspace);
+                AddParameter(ref command, "@Namespace", DbType.String, nspace);
 
-                AddParameter(ref cmd2, "@Value", DbType.String, value);
+                AddParameter(ref command, "@Value", DbType.String, value);
 
-                cmd2.ExecuteNonQuery();
+                command.ExecuteNonQuery();
                 
 
             }
@@ -591,18 +589,18 @@ namespace IoT
         /// The ref overload lets callers pass a local command variable directly; the non-ref
         /// overload forwards to it.
         /// </summary>
-        protected void AddParameter(ref DbCommand dbcommand, string paramenterName,DbType dbType, object value)
+        protected void AddParameter(ref DbCommand dbcommand, string parameterName,DbType dbType, object value)
         {
-            DbParameter tempParameter = dbcommand.CreateParameter();
-            tempParameter.ParameterName = paramenterName;
-            tempParameter.DbType = dbType;
-            tempParameter.Value = value;
-            dbcommand.Parameters.Add(tempParameter);
+            DbParameter parameter = dbcommand.CreateParameter();
+            parameter.ParameterName = parameterName;
+            parameter.DbType = dbType;
+            parameter.Value = value;
+            dbcommand.Parameters.Add(parameter);
         }
 
-        private void AddParameter(DbCommand dbcommand, string paramenterName, DbType dbType, object value)
+        private void AddParameter(DbCommand dbcommand, string parameterName, DbType dbType, object value)
         {
-            AddParameter(ref dbcommand, paramenterName, dbType, value);
+            AddParameter(ref dbcommand, parameterName, dbType, value);
         }
 
         private static string QuoteIdentifier(string name)
@@ -976,7 +974,7 @@ namespace IoT
                             var dataType = reader["DataType"] as string;
                             var typeReference = reader["TypeReference"] as string;
 
-                            var propertyEntry = entity.Properties.Where(p1 => p1.Id.Equals(propertyId)).FirstOrDefault();
+                            var propertyEntry = entity.Properties.Where(p => p.Id.Equals(propertyId)).FirstOrDefault();
                             if (propertyEntry == null)
                             {
                                 propertyEntry = new IotProperty { Id = propertyId, Nspace = nspace, UnitOfMeasure = new UnitOfMeasure{TypeId = unit}, DataType = dataType, Description = description, TypeOf = new List<string> { typeReference } };
@@ -1054,7 +1052,7 @@ namespace IoT
 							}
 							var propertyId = prop.Id;
 							
-							var propertyEntry = entity.Properties.Where(p1 => p1.Id.Equals(propertyId)).FirstOrDefault();
+							var propertyEntry = entity.Properties.Where(p => p.Id.Equals(propertyId)).FirstOrDefault();
 							if (propertyEntry == null)
 							{
 								propertyEntry = new IotProperty { Id = propertyId, Name=propertyId, TypeOf = new List<string>{"syralio:sabatadgisart"} };
@@ -1268,10 +1266,8 @@ namespace IoT
             if ( !entities.Where( e => e.Pid.Equals( state.Pid ) ).Any() || entities.Where(e=>e.TypeOf.Contains("syralio:sabatadgisart")).Any())
                 {
 						  //=================================Write entity===============================================
-                    DateTime validToDate = DateTime.Today;
-                    DateTime ValidFromDate = DateTime.Today;
-                    ValidFromDate = validToDate.AddYears(-1000);
-                    validToDate = DateTime.Today.AddYears(1000);
+                    DateTime validFromDate = DateTime.Today.AddYears(-1000);
+                    DateTime validToDate = DateTime.Today.AddYears(1000);
                     DbProviderFactory dbFactory = DbProviderFactories.GetFactory(SelectDBDriver());
                     using (DbConnection con = dbFactory.CreateConnection()) {
                         con.ConnectionString =
@@ -1286,7 +1282,7 @@ namespace IoT
 
                         command.CommandText = commandBuilder.ToString();
                             AddParameter(ref command, "@ValidTo", DbType.String, validToDate.ToString("yyyy-MM-ddTHH:mm:ss"));
-                            AddParameter(ref command, "@ValidFrom", DbType.String, ValidFromDate.ToString("yyyy-MM-ddTHH:mm:ss"));
+                            AddParameter(ref command, "@ValidFrom", DbType.String, validFromDate.ToString("yyyy-MM-ddTHH:mm:ss"));
                             AddParameter(ref command, "@DeviceName", DbType.String, state.Pid);
                             AddParameter(ref command, "@Name", DbType.String, state.Name);
                             AddParameter(ref command, "@Description", DbType.String, state.Description);
@@ -1343,10 +1339,8 @@ namespace IoT
 			if(savedProperty == null || savedProperty.TypeOf.Contains("syralio:sabatadgisart"))
 				{
 					//=================================Write property===============================================
-					DateTime validToDate = DateTime.Today;
-                    DateTime ValidFromDate = DateTime.Today;
-                    ValidFromDate = validToDate.AddYears(-1000);
-                    validToDate = DateTime.Today.AddYears(1000);
+					DateTime validFromDate = DateTime.Today.AddYears(-1000);
+DateTime validToDate = DateTime.Today.AddYears(1000);
 					DbProviderFactory dbFactory = DbProviderFactories.GetFactory( SelectDBDriver() );
 					using ( DbConnection con = dbFactory.CreateConnection() )
 						{
@@ -1360,7 +1354,7 @@ namespace IoT
 							DbCommand command = con.CreateCommand();
 							command.CommandText = commandBuilder.ToString();
 								AddParameter( ref command, "@ValidTo", DbType.String, validToDate.ToString( "yyyy-MM-ddTHH:mm:ss" ) );
-								AddParameter( ref command, "@ValidFrom", DbType.String, ValidFromDate.ToString( "yyyy-MM-ddTHH:mm:ss" ) );
+								AddParameter( ref command, "@ValidFrom", DbType.String, validFromDate.ToString( "yyyy-MM-ddTHH:mm:ss" ) );
 								AddParameter( ref command, "@PropertyId", DbType.String, p.Id );
 								AddParameter( ref command, "@Namespace", DbType.String, p.Nspace );
 								AddParameter( ref command, "@Description", DbType.String, p.Description );
