@@ -163,7 +163,7 @@ namespace StorageManagerAzureTableStore
                 wideTable.Execute(TableOperation.InsertOrReplace(latestWideTable));
 
 
-                IotStateObservation latestObs = observationsTotal.OrderByDescending(obs1 => obs1.PhenomenonTime).FirstOrDefault();
+                IotStateObservation latestObs = observationsTotal.OrderByDescending(o => o.PhenomenonTime).FirstOrDefault();
                 CloudTable currentTable = GetCurrentTable();
                 TableBatchOperation tableBatchOper = new TableBatchOperation();
                 // The latest-value row is replaced only when the newest reading here is strictly
@@ -466,11 +466,11 @@ namespace StorageManagerAzureTableStore
         /// </summary>
         internal void StoreObservations(List<IotStateObservation> observations)
         {
-            var w1 = observations.GroupBy(o => new { DS = (string.IsNullOrEmpty(o.IotPropertyId)) ? o.IotEntityId : o.IotPropertyId, E = o.IotEntityId, P = o.IotPropertyId });
-            foreach (var groupedO in w1)
+            var groupedObservations = observations.GroupBy(o => new { DS = (string.IsNullOrEmpty(o.IotPropertyId)) ? o.IotEntityId : o.IotPropertyId, E = o.IotEntityId, P = o.IotPropertyId });
+            foreach (var groupedObservation in groupedObservations)
             {
-                StoreObservations(groupedO.Key.DS, groupedO.Key.E, groupedO.Key.P, groupedO.ToList());
-                StoreDataStream(groupedO.Key.DS);
+                StoreObservations(groupedObservation.Key.DS, groupedObservation.Key.E, groupedObservation.Key.P, groupedObservation.ToList());
+                StoreDataStream(groupedObservation.Key.DS);
             }
         }
 

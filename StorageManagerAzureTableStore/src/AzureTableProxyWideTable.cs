@@ -109,7 +109,7 @@ namespace StorageManagerAzureTableStore
             // full. The row still held after the loop is written here, with its aggregates.
             StoreWideTableRow(dataStreamId, latestWideTableRow);
 
-            var latestObservation = observationsTotal.OrderByDescending(obs1 => obs1.PhenomenonTime).FirstOrDefault();
+            var latestObservation = observationsTotal.OrderByDescending(o => o.PhenomenonTime).FirstOrDefault();
 
             var currentTable = GetCurrentTable();
             var batch = new TableBatchOperation();
