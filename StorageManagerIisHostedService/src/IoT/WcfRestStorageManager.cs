@@ -14,8 +14,7 @@ namespace IoT
         public List<IotEntity> GetInstanceCollection()
         {
             // The entities of the device files in DeviceDBPath.
-            List<IotEntity> instances = new RemoteSqlLiteStorageManagerImplementation().Query(new DeviceQuery());
-            return instances;
+            return new RemoteSqlLiteStorageManagerImplementation().Query(new DeviceQuery());
         }
 
         public IotEntity CreateInstance(IotEntity instance)
@@ -67,7 +66,7 @@ namespace IoT
 
                 var afterDate = DateTime.MinValue;
                 var beforeDate = DateTime.MaxValue;
-                var takeLong = 1;
+                var takeCount = 1;
                 if (DateTime.TryParse(after, out afterDate))
                 {
                     query.After = afterDate;
@@ -76,9 +75,9 @@ namespace IoT
                 {
                     query.Before = beforeDate;
                 }
-                if (Int32.TryParse(take, out takeLong))
+                if (Int32.TryParse(take, out takeCount))
                 {
-                    query.Take = takeLong;
+                    query.Take = takeCount;
                 }
             }
 
@@ -133,7 +132,7 @@ namespace IoT
 
                 var afterDate = DateTime.MinValue;
                 var beforeDate = DateTime.MaxValue;
-                var takeLong = 1;
+                var takeCount = 1;
                 if (DateTime.TryParse(after, out afterDate))
                 {
                     query.After = afterDate;
@@ -142,9 +141,9 @@ namespace IoT
                 {
                     query.Before = beforeDate;
                 }
-                if (Int32.TryParse(take, out takeLong))
+                if (Int32.TryParse(take, out takeCount))
                 {
-                    query.Take = takeLong;
+                    query.Take = takeCount;
                 }
             }
 
@@ -213,7 +212,7 @@ namespace IoT
 
                 var afterDate = DateTime.MinValue;
                 var beforeDate = DateTime.MaxValue;
-                var takeLong = 1;
+                var takeCount = 1;
                 if (DateTime.TryParse(after, out afterDate))
                 {
                     query.After = afterDate;
@@ -222,9 +221,9 @@ namespace IoT
                 {
                     query.Before = beforeDate;
                 }
-                if (Int32.TryParse(take, out takeLong))
+                if (Int32.TryParse(take, out takeCount))
                 {
-                    query.Take = takeLong;
+                    query.Take = takeCount;
                 }
             }
             var manager = DeviceStorageManager.GetDeviceStorageManager(deviceid);
