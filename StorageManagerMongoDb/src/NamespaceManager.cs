@@ -29,9 +29,7 @@ namespace StorageManagerMongoDb
         {
             // Copies the default table, so prefixes a scope adds never reach the shared table or
             // other scopes.
-            var result = new NamespaceManagerScope { ScopeId = p, PrefixNamespaceMapping = new Dictionary<string, string>(PrefixNamespaceMapping) };
-
-            return (result);
+            return new NamespaceManagerScope { ScopeId = p, PrefixNamespaceMapping = new Dictionary<string, string>(PrefixNamespaceMapping) };
         }
 
     }

@@ -214,9 +214,9 @@ namespace StorageManagerMongoDb
                 result = queryresult.FirstOrDefault();
                 if(result.Properties!=null){
                     foreach(var property in result.Properties){
-                        IotStateObservation ob2 = GetLastObservation(result.Pid, property.Id);
-                        if(ob2!=null)
-                            property.Observations = new List<IotStateObservation>(){ob2};
+                        IotStateObservation latestObservation = GetLastObservation(result.Pid, property.Id);
+                        if(latestObservation!=null)
+                            property.Observations = new List<IotStateObservation>(){latestObservation};
                     }
 
                 }
@@ -313,13 +313,11 @@ namespace StorageManagerMongoDb
             List<IMongoQuery> queryList = new List<IMongoQuery>();
             queryList.Add(Query<IotObservationMongoDbContainer>.EQ(x => x.EntityPid, query.DeviceId));
             queryList.Add(Query<IotObservationMongoDbContainer>.EQ(x => x.PropertyPid, query.PropertyId));
-            var x0 = observations.Find(new QueryBuilder<IotObservationMongoDbContainer>().And(queryList));
-            var x1 = x0.SetSortOrder(SortBy.Descending("ResultTime"));
+            var newestFirst = observations.Find(new QueryBuilder<IotObservationMongoDbContainer>().And(queryList)).SetSortOrder(SortBy.Descending("ResultTime"));
             // When nothing matches, FirstOrDefault yields DateTime.MinValue, and that value is
             // still wrapped as HasValue. The result-time filter then matches only readings stored
             // with that time.
-            DateTime? resultTime = new DateTime?(x1.Select(x => x.ResultTime).Take(1).FirstOrDefault());
-            return resultTime;
+            return new DateTime?(newestFirst.Select(x => x.ResultTime).Take(1).FirstOrDefault());
         }
 
 
@@ -378,37 +376,31 @@ namespace StorageManagerMongoDb
             }
             if (query.TypeOf != null)
             {
-                List<IMongoQuery> assQuery = new List<IMongoQuery>();
+                List<IMongoQuery> typeQueries = new List<IMongoQuery>();
                 // Each requested type is matched as a literal case-insensitive substring, and an
                 // entity matching any one of them passes.
                 foreach (string typ in query.TypeOf)
                 {
 
-                    var q1 = Query<IotEntity>.Matches(x => x.TypeOf, new BsonRegularExpression(Regex.Escape(typ ?? string.Empty), "i"));
-                    assQuery.Add(q1);
+                    typeQueries.Add(Query<IotEntity>.Matches(x => x.TypeOf, new BsonRegularExpression(Regex.Escape(typ ?? string.Empty), "i")));
                 }
 
-                queryList.Add(Query.Or(assQuery));
+                queryList.Add(Query.Or(typeQueries));
             }
 
           if (!string.IsNullOrEmpty(query.Near))            
           {
-                string subString = "";
+                string latitudeText = "";
               try{
             // Near is "lat lon [maxDistance]", separated by single spaces. Both '.' and ',' are
             // turned into the current culture's decimal separator so double.Parse reads the value
             // under any culture. Trailing zeros of a decimal and a trailing separator are trimmed
             // first, e.g. "59.3000" becomes "59.3" and "18.0" becomes "18", while "10" stays.
             var near = query.Near.Split(' ')[0];
-            var near2 = (near.IndexOfAny(new[] { '.', ',' }) < 0 ? near : near.TrimEnd('0')).Replace(".",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);;
-            var near3 = near2.TrimEnd('.');
-            subString = near3.TrimEnd(',');
+            latitudeText = (near.IndexOfAny(new[] { '.', ',' }) < 0 ? near : near.TrimEnd('0')).Replace(".",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).TrimEnd('.').TrimEnd(',');
 
-                var near2_2 = query.Near.Split(' ')[1];
-  
-            var near3_2 = (near2_2.IndexOfAny(new[] { '.', ',' }) < 0 ? near2_2 : near2_2.TrimEnd('0')).Replace(".",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);;
-            var near4_2 = near3_2.TrimEnd('.');
-            var subString2 = near4_2.TrimEnd(',');
+            near = query.Near.Split(' ')[1];
+            var longitudeText = (near.IndexOfAny(new[] { '.', ',' }) < 0 ? near : near.TrimEnd('0')).Replace(".",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).TrimEnd('.').TrimEnd(',');
             // Without a third part the radius is 20. If the third part is present but fails
             // TryParse, maxDistance becomes 0.
             var maxDistance = 20.0;
@@ -421,10 +413,8 @@ namespace StorageManagerMongoDb
 
             }
             
-            var lat = double.Parse(subString);
-            var lon = double.Parse(subString2);
-                    var geo = GeoJson.Geographic(lat, lon);
-                var geo1 = GeoJson.Point(geo);
+            var lat = double.Parse(latitudeText);
+            var lon = double.Parse(longitudeText);
 
                 // GeoJSON lists coordinates as longitude first, then latitude.
                 string nearQuery = @"{$near: {$geometry: { type: ""Point"" , coordinates: [ " + lon + " , " + lat + @"]  },  $maxDistance: " + maxDistance + ", $minDistance: " + 0 + " }}";
@@ -466,24 +456,22 @@ namespace StorageManagerMongoDb
                 // id.
                 state.Pid = state.Pid ?? Guid.NewGuid().ToString();
                 var col = database.GetCollection<IotEntity>("iotentities");
-                var sort = SortBy.Null;
-                var update = new UpdateBuilder<IotEntity>();
-                IotEntity exisitingEntity = col.FindOne(Query<IotEntity>.EQ(x => x.Pid, state.Pid));
+                IotEntity existingEntity = col.FindOne(Query<IotEntity>.EQ(x => x.Pid, state.Pid));
                 // This runs before the entity document is written. It stores readings in
                 // observations and latestobservations, writes each property to iotproperties, and
                 // gives every new property an Id.
-                MergePropertiesAndObservations(ref state, exisitingEntity ?? new IotEntity());
-                if (exisitingEntity != null && exisitingEntity.Properties!=null)
+                MergePropertiesAndObservations(ref state, existingEntity ?? new IotEntity());
+                if (existingEntity != null && existingEntity.Properties!=null)
                 {
                         // Properties stored earlier but missing from the new state are kept, so a
                         // partial update never drops a property.
                         state.Properties = state.Properties ?? new List<IotProperty>();
-                        var addproperties = exisitingEntity.Properties.Where(p => !state.Properties.Select(x => x.Id).Contains(p.Id)).ToList();
+                        var addproperties = existingEntity.Properties.Where(p => !state.Properties.Select(x => x.Id).Contains(p.Id)).ToList();
                         if (addproperties != null)
                         {
                             state.Properties.AddRange(addproperties);
                         }
-                    var mergeproperties = exisitingEntity.Properties.Where(p => state.Properties.Select(x => x.Id).Contains(p.Id)).ToList();
+                    var mergeproperties = existingEntity.Properties.Where(p => state.Properties.Select(x => x.Id).Contains(p.Id)).ToList();
                     if (mergeproperties != null)
                     {
                         foreach (var mergeP in mergeproperties)
@@ -531,8 +519,8 @@ namespace StorageManagerMongoDb
                     }                        
                     
                 }
-                if(exisitingEntity!=null){
-                    BsonDocument existingDoc = exisitingEntity.ToBsonDocument();
+                if(existingEntity!=null){
+                    BsonDocument existingDoc = existingEntity.ToBsonDocument();
                     // BsonDocument.Merge with overwrite set lets fields of the new state win.
                     // Fields only present in the stored document survive the replace.
                     var doc = existingDoc.Merge(state.ToBsonDocument(),true);
@@ -577,18 +565,14 @@ namespace StorageManagerMongoDb
                 // trimming and separator handling.
                 if (geoPos != null)
                 {
-                    var subString = geoPos.Split(' ')[0];
-                    var near2 = (subString.IndexOfAny(new[] { '.', ',' }) < 0 ? subString : subString.TrimEnd('0')).Replace(".",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);;
-                    var near3 = near2.TrimEnd('.');
-                    subString = near3.TrimEnd(',');
+                    var latitudeText = geoPos.Split(' ')[0];
+                    latitudeText = (latitudeText.IndexOfAny(new[] { '.', ',' }) < 0 ? latitudeText : latitudeText.TrimEnd('0')).Replace(".",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).TrimEnd('.').TrimEnd(',');
 
-                    var subString2 = geoPos.Split(' ')[1];
-                    var near2_2 = (subString2.IndexOfAny(new[] { '.', ',' }) < 0 ? subString2 : subString2.TrimEnd('0')).Replace(".",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);;
-                    var near3_2 = near2_2.TrimEnd('.');
-                    var near4_2 = near3_2.TrimEnd(',');
+                    var longitudeText = geoPos.Split(' ')[1];
+                    longitudeText = (longitudeText.IndexOfAny(new[] { '.', ',' }) < 0 ? longitudeText : longitudeText.TrimEnd('0')).Replace(".",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",",System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).TrimEnd('.').TrimEnd(',');
 
-                    var lat = double.Parse(subString);
-                    var lon = double.Parse(near4_2);
+                    var lat = double.Parse(latitudeText);
+                    var lon = double.Parse(longitudeText);
                     iotentities.Update(Query<IotEntity>.EQ(x => x.Pid, state.Pid),
                         Update.Set("iotEntityPosition",
                             new GeoJsonPoint<GeoJson2DGeographicCoordinates>(
@@ -808,8 +792,8 @@ namespace StorageManagerMongoDb
         {
             var col = database.GetCollection<IotObservationMongoDbContainer>("observations");
             Console.WriteLine(col.Count());
-            var col2 = database.GetCollection<IotEntity>("iotentities");
-            Console.WriteLine(col2.Count());
+            var entities = database.GetCollection<IotEntity>("iotentities");
+            Console.WriteLine(entities.Count());
 
             Console.WriteLine(deleteBefore);
             Console.WriteLine(col.Count(Query<IotObservationMongoDbContainer>.LT(t=> t.PhenomenonTime, deleteBefore)));
@@ -879,8 +863,8 @@ namespace StorageManagerMongoDb
             MongoCollection<IotPropertyMongoDbContainer> iotproperties = database.GetCollection<IotPropertyMongoDbContainer>("iotproperties");
             foreach (IotEntity entity in states)
             {
-                IotEntity exisitingEntity = iotentities.FindOne(Query<IotEntity>.EQ(x => x.Pid, entity.Pid));
-                if (exisitingEntity != null)
+                IotEntity existingEntity = iotentities.FindOne(Query<IotEntity>.EQ(x => x.Pid, entity.Pid));
+                if (existingEntity != null)
                 {
                     foreach (IotProperty p in entity.Properties)
                     {
@@ -897,7 +881,7 @@ namespace StorageManagerMongoDb
                         if (existingProperty == null)
                         {
                             iotproperties.Insert(new IotPropertyMongoDbContainer(entity.Pid, p.Id, p));
-                            exisitingEntity.Properties.Add(p);
+                            existingEntity.Properties.Add(p);
                         }
                         else
                         {
@@ -913,12 +897,12 @@ namespace StorageManagerMongoDb
                             {
                                 existingProperty.IotProperty.Observations = new List<IotStateObservation>() { lastestObservation };
                                 iotproperties.Save(existingProperty);
-                                var pro = exisitingEntity.Properties.Where(px => px.Id.Equals(p.Id)).FirstOrDefault();
+                                var pro = existingEntity.Properties.Where(px => px.Id.Equals(p.Id)).FirstOrDefault();
                                 pro.Observations = new List<IotStateObservation>() { lastestObservation };
                             }
                         }
                     }
-                    iotentities.Save(exisitingEntity);
+                    iotentities.Save(existingEntity);
                 }
                 else
                 {

@@ -127,14 +127,11 @@ namespace StorageManagerMongoDb
 
             observationsQuery.Add(Query<IotObservationMongoDbContainer>.EQ(x => x.PropertyPid, query.PropertyId));
 
-            var query1 = observations.Find(new QueryBuilder<IotObservationMongoDbContainer>().And(observationsQuery));
-
-            var query2 = query1.SetSortOrder(SortBy.Descending("ResultTime"));
+            var newestFirst = observations.Find(new QueryBuilder<IotObservationMongoDbContainer>().And(observationsQuery)).SetSortOrder(SortBy.Descending("ResultTime"));
 
             // This returns the ResultTime of the newest observation for the device and property,
-            // or null if there is none.
-            DateTime? latestResultTime = query2.Select(x => x.ResultTime).Take(1).FirstOrDefault();
-            return latestResultTime;
+            // or DateTime.MinValue if there is none.
+            return newestFirst.Select(x => x.ResultTime).Take(1).FirstOrDefault();
         }
 
         static void FixForDateFormat(IotEntity result)
