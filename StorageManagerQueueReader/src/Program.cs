@@ -15,8 +15,6 @@ namespace StorageManagerQueueReader
     class Program
     {
         static MessageQueue jobQueue;
-        static MessageQueue metadatajobQueue;
-        static bool isStopped = false;
         // Main loop of program. Opens the observation queue, reads it in batches, pushes observations to the data store
         static void Main(string[] args)
         {
@@ -50,7 +48,7 @@ namespace StorageManagerQueueReader
 
 
 
-                IDataTarget stream_handler = new StorageManagerMongoDbImplementation2();
+                IDataTarget streamHandler = new StorageManagerMongoDbImplementation2();
 
 
                 TimeSpan messageWaitTimeout=new TimeSpan(0,0,0,0,10);
@@ -77,8 +75,8 @@ namespace StorageManagerQueueReader
                         // than returning null.
                         if (jobQueue.Peek(messageWaitTimeout) != null)
                         {
-                            Stopwatch sw = new Stopwatch();
-                            sw.Restart();
+                            Stopwatch stopwatch = new Stopwatch();
+                            stopwatch.Restart();
                             // Receive the message queue traffic inside a transaction.
 
                             using (var ts = new TransactionScope(TransactionScopeOption.Required, transactionTimeout))
@@ -86,7 +84,7 @@ namespace StorageManagerQueueReader
 
 
 
-                                List<IoT.IotStateObservation> bufferedObservations = new List<IoT.IotStateObservation>();
+                                List<IotStateObservation> bufferedObservations = new List<IotStateObservation>();
 
                                 // uses the peek to determine if there are any, then empty the queue into a list.
                                 int maxMessagesPerTransaction = 1000;
@@ -101,7 +99,7 @@ namespace StorageManagerQueueReader
 
                                     // The formatter must be set before Body is read, because Body
                                     // is deserialized on access.
-                                    msg.Formatter = new XmlMessageFormatter(new Type[] { typeof(IoT.IotStateObservation) });
+                                    msg.Formatter = new XmlMessageFormatter(new Type[] { typeof(IotStateObservation) });
 
                                     try
                                     {
@@ -124,7 +122,7 @@ namespace StorageManagerQueueReader
                                   //Store the list;
                                 try
                                 {
-                                    stream_handler.StoreObservations(bufferedObservations);
+                                    streamHandler.StoreObservations(bufferedObservations);
                                 }
                                 catch
                                 {
@@ -140,26 +138,26 @@ namespace StorageManagerQueueReader
                                 ts.Complete();
 
                             } // close the messaging transaction 
-                            sw.Stop();
+                            stopwatch.Stop();
                             if (Settings.Default.LogToFile)
                             {
                                 // write average time per message in this batch to file.
-                                string ff = @"C:\mongodb\handlemsmqsmobs";
+                                string logFilePrefix = @"C:\mongodb\handlemsmqsmobs";
                                 var timeStamp = DateTime.UtcNow;
                                 // The UTC hour in the name starts a new file each hour, and
                                 // AppendAllLines creates it if absent.
-                                string filename = ff + timeStamp.ToString("yyyyMMddHH") + ".txt";
+                                string filename = logFilePrefix + timeStamp.ToString("yyyyMMddHH") + ".txt";
                                 // Tab-separated: milliseconds per message rounded up, message
                                 // count, then raw Stopwatch ticks. For 2500 ms over 1000 messages
                                 // the first column is 3. Math.Max keeps a zero count from dividing
                                 // by zero.
-                                string[] csv = { string.Format("{0}\t{1}\t{2}",  (Math.Ceiling(Convert.ToDouble(sw.ElapsedMilliseconds) / Convert.ToDouble(Math.Max(messageCount,1)))).ToString(), messageCount,sw.ElapsedTicks )          };
+                                string[] csv = { string.Format("{0}\t{1}\t{2}",  (Math.Ceiling(Convert.ToDouble(stopwatch.ElapsedMilliseconds) / Convert.ToDouble(Math.Max(messageCount,1)))).ToString(), messageCount,stopwatch.ElapsedTicks )          };
                                 System.IO.File.AppendAllLines(filename, csv);
 
                             }
                         }
                     }
-                    catch (MessageQueueException mqex)
+                    catch (MessageQueueException)
                     {
                         // This occurs when Peek finds no message within its wait, the queue being idle. Can ignore.
                     }
