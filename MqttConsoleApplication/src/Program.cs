@@ -158,8 +158,8 @@ namespace MqttConsoleApplication
 
             try
             {
-                var sw = new Stopwatch();
-                sw.Restart();
+                var stopwatch = new Stopwatch();
+                stopwatch.Restart();
 
                 if (Properties.Settings.Default.LogEventsToWindow)
                 {
@@ -168,12 +168,12 @@ namespace MqttConsoleApplication
                     Console.WriteLine(System.Text.Encoding.Default.GetString(e.Message));
                 }
 
-                Ogc.SensorThing.Observation observation = null;
+                Observation observation = null;
                 try
                 {
                     // Failures are swallowed so the second format can still be tried; they are
                     // printed only when window logging is on.
-                    observation = new JavaScriptSerializer().Deserialize<Ogc.SensorThing.Observation>(Encoding.UTF8.GetString(e.Message));
+                    observation = new JavaScriptSerializer().Deserialize<Observation>(Encoding.UTF8.GetString(e.Message));
                 }
                 catch (Exception ex)
                 {
@@ -181,13 +181,13 @@ namespace MqttConsoleApplication
                         Console.WriteLine(ex.Message);
                 }
 
-                IoT.IotEntity entity = null;
+                IotEntity entity = null;
                 try
                 {
                     // The same payload is parsed twice, once as an OGC observation and once as an
                     // IotEntity. Either parse may fail, leaving that value null, and the Process
                     // methods below skip a null value.
-                    entity = CreateClassFromMessage<IoT.IotEntity>(e.Message);
+                    entity = CreateClassFromMessage<IotEntity>(e.Message);
                 }
                 catch (Exception ex)
                 {
@@ -203,13 +203,13 @@ namespace MqttConsoleApplication
                     ProcessOgcObservation(e, observation);
                 }
 
-                sw.Stop();
+                stopwatch.Stop();
 
                 // One tab-separated line per message: topic, elapsed milliseconds and raw
                 // stopwatch ticks.
                 if (Properties.Settings.Default.LogToFile)
                     File.AppendAllLines(Path.Combine(Properties.Settings.Default.LogFolder, "handlemqttevent.txt"),
-                        new[] { string.Format("{0}\t{1}\t{2}", e.Topic, sw.ElapsedMilliseconds.ToString(), sw.ElapsedTicks) });
+                        new[] { string.Format("{0}\t{1}\t{2}", e.Topic, stopwatch.ElapsedMilliseconds.ToString(), stopwatch.ElapsedTicks) });
             }
             catch (Exception ex)
             {
@@ -239,7 +239,7 @@ namespace MqttConsoleApplication
             }
         }
 
-        private static void ProcessIotEntity( MqttMsgPublishEventArgs e, IoT.IotEntity entity )
+        private static void ProcessIotEntity( MqttMsgPublishEventArgs e, IotEntity entity )
         {
             // Only the first property is checked for observations; later properties with a null
             // Observations list are skipped in the loop below.
@@ -276,7 +276,6 @@ namespace MqttConsoleApplication
                                 // the consumer can store it without the parent entity.
                                 observation.IotPropertyId = property.Id;
                                 observation.IotEntityId = entity.Pid;
-                                observation.IotPropertyId = property.Id;
 
                                 jobQueue.Send(
                                     observation,
@@ -294,7 +293,7 @@ namespace MqttConsoleApplication
         /// DebugFilterExpression is matched case-insensitively against the pid and the name; a null
         /// pid or name is matched as an empty string.
         /// </summary>
-        private static void LogInfoToConsole( MqttMsgPublishEventArgs e, IoT.IotEntity entity )
+        private static void LogInfoToConsole( MqttMsgPublishEventArgs e, IotEntity entity )
         {
             Match matchPid = Regex.Match( entity.Pid ?? "", Properties.Settings.Default.DebugFilterExpression, RegexOptions.IgnoreCase );
             Match matchName = Regex.Match( entity.Name ?? "", Properties.Settings.Default.DebugFilterExpression, RegexOptions.IgnoreCase );
@@ -313,11 +312,11 @@ namespace MqttConsoleApplication
         /// Returns default(T), null for classes, when the payload is null; malformed JSON throws
         /// from ReadObject.
         /// </summary>
-        internal static T CreateClassFromMessage<T>( byte[] theThing )
+        internal static T CreateClassFromMessage<T>( byte[] message )
         {
-            if (null != theThing)
+            if (null != message)
             {
-                return (T)new DataContractJsonSerializer( typeof( T ) ).ReadObject( new MemoryStream( theThing ) );
+                return (T)new DataContractJsonSerializer( typeof( T ) ).ReadObject( new MemoryStream( message ) );
             }
             else
             {
@@ -346,7 +345,7 @@ namespace MqttConsoleApplication
         /// <summary>
         /// Reset MQTT Client.
         /// </summary>
-        public static void ResetMqttClient( object o, EventArgs sender )
+        public static void ResetMqttClient( object sender, EventArgs e )
         {
             CreateAndStartMqttClient();
         }
