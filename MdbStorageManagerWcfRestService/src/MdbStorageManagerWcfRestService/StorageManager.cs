@@ -21,17 +21,17 @@ namespace MdbStorageManagerWcfRestService
         #endregion
 
         /// <summary>
-        /// Always returns true, even when the save fails, because Seam4UsREalTimeWidgetSave logs
+        /// Always returns true, even when the save fails, because Seam4UsRealTimeWidgetSave logs
         /// its own errors and does not rethrow.
         /// </summary>
         public bool notify(string topic, Part[] parts)
         {
             Log.Debug(string.Format("notify({0},eventmanager.linksmart.eu.Part[{1}])", topic, (parts == null ? "" : parts.Count().ToString())));
-            Seam4UsREalTimeWidgetSave(topic, parts);
+            Seam4UsRealTimeWidgetSave(topic, parts);
             return true;
         }
 
-        private void Seam4UsREalTimeWidgetSave(string topic, Part[] parts)
+        private void Seam4UsRealTimeWidgetSave(string topic, Part[] parts)
         {
             try
             {
@@ -62,7 +62,7 @@ namespace MdbStorageManagerWcfRestService
                         // "kWh".
                         seam4UsWidgetData.Properties = new List<IotProperty> {
                                                                                     new IotProperty { Id = "SEAM4Us.Total.CurrentConsumption", DataType = "xs:float", Name = "SEAM4Us.Total.CurrentConsumption", UnitOfMeasure = new UnitOfMeasure {property = "seam4us", TypeId = "W" }, TypeOf = new List<string> { "seam4us:currentconsumption" }, 
-                                                                                                                                                 Observations = new List<IotStateObservation> { new IotStateObservation { Value = currentConsumption.ToString(), PhenomenonTime = when, ResultTime = when } }
+                                                                                                                                                 Observations = new List<IotStateObservation> { new IotStateObservation { Value = currentConsumption, PhenomenonTime = when, ResultTime = when } }
 
                                                                                     }
                                                                             };
@@ -71,7 +71,7 @@ namespace MdbStorageManagerWcfRestService
                     {
                         seam4UsWidgetData.Properties = new List<IotProperty> {
                                                                                     new IotProperty { Id = "SEAM4Us.Total.CurrentSavings", DataType = "xs:float", Name = "SEAM4Us.Total.CurrentSavings", UnitOfMeasure = new UnitOfMeasure {property = "seam4us", TypeId = "kWh" }, TypeOf = new List<string> { "seam4us:currentsavings" }, 
-                                                                                                                                                 Observations = new List<IotStateObservation> { new IotStateObservation { Value = currentSavings.ToString(), PhenomenonTime = when, ResultTime = when } }
+                                                                                                                                                 Observations = new List<IotStateObservation> { new IotStateObservation { Value = currentSavings, PhenomenonTime = when, ResultTime = when } }
 
                                                                                     }
                                                                             };
@@ -80,7 +80,7 @@ namespace MdbStorageManagerWcfRestService
                     {
                         seam4UsWidgetData.Properties = new List<IotProperty> {
                                                                                     new IotProperty { Id = "SEAM4Us.Total.TotalSavings", DataType = "xs:float", Name = "SEAM4Us.Total.TotalSavings", UnitOfMeasure = new UnitOfMeasure {property = "seam4us", TypeId = "kWh" }, TypeOf = new List<string> { "seam4us:totalsavings" }, 
-                                                                                                                                                 Observations = new List<IotStateObservation> { new IotStateObservation { Value = totalSavings.ToString(), PhenomenonTime = when, ResultTime = when } }
+                                                                                                                                                 Observations = new List<IotStateObservation> { new IotStateObservation { Value = totalSavings, PhenomenonTime = when, ResultTime = when } }
 
                                                                                     }
                                                                             };
@@ -125,8 +125,8 @@ namespace MdbStorageManagerWcfRestService
                 {
                     // Name is copied from the property Id, not the property Name. A null
                     // Properties or Observations list throws here.
-                    IotEntity _entity = new IotEntity { Pid = entity.Pid, prefix = entity.prefix, Description = entity.Description, Name = entity.Name, TypeOf = entity.TypeOf, Metas = entity.Metas, Properties = entity.Properties.Select(p => new IotProperty { Id = p.Id, DataType = p.DataType, Description = p.Description, Name = p.Id, Nspace = p.Nspace, UnitOfMeasure = p.UnitOfMeasure, TypeOf = p.TypeOf, Observations = p.Observations.Select(o => new IotStateObservation { Value = o.Value, PhenomenonTime = o.PhenomenonTime, ResultTime = o.ResultTime }).ToList(), Meta = p.Meta, prefix = p.prefix }).ToList() };
-                    service.Store(_entity);
+                    IotEntity storedEntity = new IotEntity { Pid = entity.Pid, prefix = entity.prefix, Description = entity.Description, Name = entity.Name, TypeOf = entity.TypeOf, Metas = entity.Metas, Properties = entity.Properties.Select(p => new IotProperty { Id = p.Id, DataType = p.DataType, Description = p.Description, Name = p.Id, Nspace = p.Nspace, UnitOfMeasure = p.UnitOfMeasure, TypeOf = p.TypeOf, Observations = p.Observations.Select(o => new IotStateObservation { Value = o.Value, PhenomenonTime = o.PhenomenonTime, ResultTime = o.ResultTime }).ToList(), Meta = p.Meta, prefix = p.prefix }).ToList() };
+                    service.Store(storedEntity);
                 }
             }
             catch (Exception e)
@@ -143,7 +143,7 @@ namespace MdbStorageManagerWcfRestService
         {
             // The backend is fixed to MongoDb, and each call builds a new storage manager
             // instance.
-            return StorageManageImplementationSelector.GetStorageManager(StorageManageImplementationSelector.MongoDb);
+            return StorageManagerImplementationSelector.GetStorageManager(StorageManagerImplementationSelector.MongoDb);
         }
 
         #region IRemoteStorageManager Members
@@ -174,14 +174,12 @@ namespace MdbStorageManagerWcfRestService
         /// </summary>
         public List<IotEntity> Query(DeviceQuery query)
         {
-            IRemoteStorageManager service = GetStorageManager();
-            return service.Query(query);
+            return GetStorageManager().Query(query);
         }
 
         public void Store(IotEntity state)
         {
-            IRemoteStorageManager service = GetStorageManager();
-            service.Store(state);
+            GetStorageManager().Store(state);
         }
 
         public void StoreEvent(IotEventItem eventItem)

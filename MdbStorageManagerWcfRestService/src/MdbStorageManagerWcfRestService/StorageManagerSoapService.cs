@@ -48,10 +48,10 @@ namespace MdbStorageManagerWcfRestService
                 {
                     // Same mapping as StorageManager: Name comes from the property Id, and a null
                     // Properties or Observations list throws.
-                    IotEntity _entity = new IotEntity { Pid = entity.Pid, prefix = entity.prefix, Description = entity.Description, Name = entity.Name, TypeOf = entity.TypeOf, Metas = entity.Metas, Properties = entity.Properties.Select(p => new IotProperty { Id = p.Id, DataType = p.DataType, Description = p.Description, Name = p.Id, Nspace = p.Nspace, UnitOfMeasure = p.UnitOfMeasure, TypeOf = p.TypeOf, Observations = p.Observations.Select(o => new IotStateObservation { Value = o.Value, PhenomenonTime = o.PhenomenonTime, ResultTime = o.ResultTime }).ToList(), Meta = p.Meta, prefix = p.prefix }).ToList() };
+                    IotEntity storedEntity = new IotEntity { Pid = entity.Pid, prefix = entity.prefix, Description = entity.Description, Name = entity.Name, TypeOf = entity.TypeOf, Metas = entity.Metas, Properties = entity.Properties.Select(p => new IotProperty { Id = p.Id, DataType = p.DataType, Description = p.Description, Name = p.Id, Nspace = p.Nspace, UnitOfMeasure = p.UnitOfMeasure, TypeOf = p.TypeOf, Observations = p.Observations.Select(o => new IotStateObservation { Value = o.Value, PhenomenonTime = o.PhenomenonTime, ResultTime = o.ResultTime }).ToList(), Meta = p.Meta, prefix = p.prefix }).ToList() };
                     // Each entity is saved as it is read, so entities stored before a failure stay
                     // stored even though the exception is rethrown.
-                    service.Store(_entity);
+                    service.Store(storedEntity);
                 }
             }
             catch (Exception e)
@@ -70,7 +70,7 @@ namespace MdbStorageManagerWcfRestService
 
         private IRemoteStorageManager GetStorageManager()
         {
-            return StorageManageImplementationSelector.GetStorageManager(StorageManageImplementationSelector.MongoDb);
+            return StorageManagerImplementationSelector.GetStorageManager(StorageManagerImplementationSelector.MongoDb);
         }
 
         #region IRemoteStorageManager Members

@@ -32,21 +32,21 @@ namespace MdbStorageManagerWcfRestService
         /// first entry that matches wins. When no entry matches, or the header is absent, the reply
         /// is JSON.
         /// </summary>
-        public static Message CreateAppropriateResponse<RESULTTYPE>(RESULTTYPE theThing)
+        public static Message CreateAppropriateResponse<RESULTTYPE>(RESULTTYPE result)
         {
             // Get the current web operation context to evaluate details of the incoming request.
             var context = WebOperationContext.Current;
 
             // A null result turns into a 404 with no body, which is how a missing latest
             // observation reaches the client.
-            if (theThing == null)
+            if (result == null)
             {
                 context.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.NotFound;
                 return null;
             }
             // The text and feed formats list observations, whether they come as IoT observations
             // or as OGC ones.
-            var observations = (object)theThing as IoT.ArrayOfIoTStateObservation ?? ((object)theThing as ObservationsContainer)?.ToArrayOfIoTStateObservation();
+            var observations = (object)result as IoT.ArrayOfIoTStateObservation ?? ((object)result as ObservationsContainer)?.ToArrayOfIoTStateObservation();
             var contentTypes = ListAcceptMediaTypes(context);
             // Evaluate the content types and return the appopriate switch.
             foreach (var acceptedMediaType in contentTypes)
@@ -58,15 +58,15 @@ namespace MdbStorageManagerWcfRestService
                     case "TEXT/XML":
                         // XML replies use XmlSerializer, so the result type has to be something
                         // XmlSerializer can handle.
-                        return context.CreateXmlResponse<RESULTTYPE>(theThing, new XmlSerializer(typeof(RESULTTYPE)));
+                        return context.CreateXmlResponse<RESULTTYPE>(result, new XmlSerializer(typeof(RESULTTYPE)));
                     case "SENML/XML":
-                        return context.CreateXmlResponse<RESULTTYPE>(theThing, new XmlSerializer(typeof(RESULTTYPE)));
+                        return context.CreateXmlResponse<RESULTTYPE>(result, new XmlSerializer(typeof(RESULTTYPE)));
                     case "SENML/JSON":
-                        return context.CreateJsonResponse<RESULTTYPE>(theThing, new DataContractJsonSerializer(typeof(RESULTTYPE)));
+                        return context.CreateJsonResponse<RESULTTYPE>(result, new DataContractJsonSerializer(typeof(RESULTTYPE)));
                     case "APPLICATION/JSON":
                         // Unlike the SenML JSON branch, this one writes dates in round-trip form
                         // with seven fractional digits.
-                        return context.CreateJsonResponse<RESULTTYPE>(theThing, new DataContractJsonSerializer(typeof(RESULTTYPE),
+                        return context.CreateJsonResponse<RESULTTYPE>(result, new DataContractJsonSerializer(typeof(RESULTTYPE),
                             new DataContractJsonSerializerSettings
                             {
                                 DateTimeFormat = new DateTimeFormat("yyyy-MM-ddTHH:mm:ss.fffffffZ")
@@ -75,9 +75,9 @@ namespace MdbStorageManagerWcfRestService
                     case "TEXT/CSV" when observations != null:
                         // The CSV, tab-separated and Atom branches only serve observation lists;
                         // any other result goes on to the next accepted type, or JSON.
-                        return context.CreateTextResponse(observations.TheList.Aggregate(string.Empty, (a1, a2) => a1 + a2.Value + "," + a2.PhenomenonTime + "," + a2.ResultTime + "\r\n"), "text/csv");
+                        return context.CreateTextResponse(observations.TheList.Aggregate(string.Empty, (text, o) => text + o.Value + "," + o.PhenomenonTime + "," + o.ResultTime + "\r\n"), "text/csv");
                     case "TEXT/TAB-SEPARATED-VALUES" when observations != null:
-                        return context.CreateTextResponse(observations.TheList.Aggregate(string.Empty, (a1, a2) => a1 + a2.Value + "\t" + a2.PhenomenonTime + "\t" + a2.ResultTime + "\r\n"), "text/tab-separated-values");
+                        return context.CreateTextResponse(observations.TheList.Aggregate(string.Empty, (text, o) => text + o.Value + "\t" + o.PhenomenonTime + "\t" + o.ResultTime + "\r\n"), "text/tab-separated-values");
                     case "APPLICATION/ATOM+XML" when observations != null:
                         var feed = new SyndicationFeed
                         {
@@ -92,7 +92,7 @@ namespace MdbStorageManagerWcfRestService
                 }
             }
 
-            return context.CreateJsonResponse<RESULTTYPE>(theThing, 
+            return context.CreateJsonResponse<RESULTTYPE>(result, 
                 new DataContractJsonSerializer(typeof(RESULTTYPE), 
                 new DataContractJsonSerializerSettings{
                     DateTimeFormat = new DateTimeFormat("yyyy-MM-ddTHH:mm:ss.fffffffZ") }));
@@ -119,7 +119,7 @@ namespace MdbStorageManagerWcfRestService
         /// Reads a request body as T. The Content-Type decides first; if it names neither XML nor
         /// JSON, the Accept header decides; failing both, the body is read as XML.
         /// </summary>
-        public static T CreateClassFromMessage<T>(Message theThing)
+        public static T CreateClassFromMessage<T>(Message message)
         {
             var log = LogManager.GetLogger("PortalMdbStorageManagerLog");
             var context = WebOperationContext.Current;
@@ -130,12 +130,12 @@ namespace MdbStorageManagerWcfRestService
             // "application/json; charset=utf-8".
             if (!string.IsNullOrEmpty(contentType) && contentType.ToUpperInvariant().Contains("APPLICATION/XML"))
             {
-                return (T)new XmlSerializer(typeof(T)).Deserialize(theThing.GetReaderAtBodyContents());
+                return (T)new XmlSerializer(typeof(T)).Deserialize(message.GetReaderAtBodyContents());
 
             }
             if (!string.IsNullOrEmpty(contentType) && contentType.ToUpperInvariant().Contains("APPLICATION/JSON"))
             {
-                return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(theThing.GetReaderAtBodyContents());
+                return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(message.GetReaderAtBodyContents());
             }
             // Evaluate the content types and return the appopriate switch.
             foreach (var acceptedMediaType in
@@ -146,13 +146,13 @@ namespace MdbStorageManagerWcfRestService
                     // If the content type is xml from either TEXT/XML or APPLICATION/XML then return XML.
                     case "APPLICATION/XML":
                     case "TEXT/XML":
-                        return (T)new XmlSerializer(typeof(T)).Deserialize(theThing.GetReaderAtBodyContents());
+                        return (T)new XmlSerializer(typeof(T)).Deserialize(message.GetReaderAtBodyContents());
                     // If the content is in JSON, then return JSON.
                     case "APPLICATION/JSON":
-                        return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(theThing.GetReaderAtBodyContents());
+                        return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(message.GetReaderAtBodyContents());
                 }
             }
-            return (T)new XmlSerializer(typeof(T)).Deserialize(theThing.GetReaderAtBodyContents());
+            return (T)new XmlSerializer(typeof(T)).Deserialize(message.GetReaderAtBodyContents());
         }
 
 
@@ -182,7 +182,7 @@ namespace MdbStorageManagerWcfRestService
                 var strBefore = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters["$before"];
                 var strTop = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters["$top"];
                 var strSkip = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters["$skip"];
-                var strOrderyBy = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters["$orderby"];
+                var strOrderBy = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters["$orderby"];
                 var top = 500;
                 // A failed TryParse still writes 0 into top, but Take is only set on success, so
                 // the 500 default stays.
@@ -209,14 +209,13 @@ namespace MdbStorageManagerWcfRestService
                     parameterObject.Before = before;
                 }
 
-                if (!string.IsNullOrEmpty(strOrderyBy))
+                if (!string.IsNullOrEmpty(strOrderBy))
                 {
-                    var asc = true;
                     // Any value containing "asc" counts as ascending. "ascending" contains "asc",
                     // so the second test adds nothing, and any other value means descending.
-                    if (strOrderyBy.ToLower().Contains("asc") || strOrderyBy.ToLower().Contains("ascending"))
+                    if (strOrderBy.ToLower().Contains("asc") || strOrderBy.ToLower().Contains("ascending"))
                     {
-                        parameterObject.OrderByAscending = asc;
+                        parameterObject.OrderByAscending = true;
                     }
                     else
                     {
@@ -267,10 +266,10 @@ namespace MdbStorageManagerWcfRestService
             }
             else
             {
-                var parameterList = new IoT.IoTStateObservationsQuery();
-                parameterList.Take = top;
-                parameterList.Skip = skip;
-                returnList.Add(parameterList);
+                var openQuery = new IoT.IoTStateObservationsQuery();
+                openQuery.Take = top;
+                openQuery.Skip = skip;
+                returnList.Add(openQuery);
             }
 
 

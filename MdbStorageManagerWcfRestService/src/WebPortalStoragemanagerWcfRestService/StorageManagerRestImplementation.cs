@@ -25,13 +25,7 @@ namespace WebPortalStoragemanagerWcfRestService
 
         private IRemoteStorageManager GetMongoDbStorageManager()
         {
-            var storageManager =
-                MdbStorageManagerWcfRestService.StorageManageImplementationSelector.GetStorageManager(
-                    MdbStorageManagerWcfRestService
-                        .StorageManageImplementationSelector
-                        .MongoDb);
-
-            return storageManager;
+            return StorageManagerImplementationSelector.GetStorageManager(StorageManagerImplementationSelector.MongoDb);
         }
 
         /// <summary>
@@ -54,7 +48,7 @@ namespace WebPortalStoragemanagerWcfRestService
                 // the path's data stream.
                 param.PropertyId = dataStreamId;
 
-                var tmp = mdbStorage.QueryObservations(new ObservationsQuery()
+                var found = mdbStorage.QueryObservations(new ObservationsQuery()
                 {
                     QueryLatestOnly = false,
                     PropertyId = param.PropertyId,
@@ -67,9 +61,9 @@ namespace WebPortalStoragemanagerWcfRestService
 
                 });
 
-                if (tmp != null && tmp.Count > 0)
+                if (found != null && found.Count > 0)
                 {
-                    outList.AddRange(tmp);
+                    outList.AddRange(found);
                 }
             }
 
@@ -98,7 +92,7 @@ namespace WebPortalStoragemanagerWcfRestService
             };
 
             var mdbStorage = new StorageManagerMongoDb.StorageManagerMongoDbImplementation2();
-            var tmp = mdbStorage.QueryObservations(new ObservationsQuery()
+            var latest = mdbStorage.QueryObservations(new ObservationsQuery()
             {
                 QueryLatestOnly = true,
                 PropertyId = dataStreamId,
@@ -111,7 +105,7 @@ namespace WebPortalStoragemanagerWcfRestService
             });
             return
                 MdbStorageManagerWcfRestService.WcfHelper.CreateAppropriateResponse(
-                    tmp.Select(o => SensorThingConverter.ToOgcObservation(o)).FirstOrDefault());
+                    latest.Select(o => SensorThingConverter.ToOgcObservation(o)).FirstOrDefault());
         }
 
         /// <summary>
@@ -147,7 +141,7 @@ namespace WebPortalStoragemanagerWcfRestService
             var mdbStorage = new StorageManagerMongoDb.StorageManagerMongoDbImplementation2();
             foreach (var param in odataParams)
             {
-                var tmp = mdbStorage.QueryObservations(new ObservationsQuery()
+                var found = mdbStorage.QueryObservations(new ObservationsQuery()
                 {
                     QueryLatestOnly = param.UseLatestResultTime,
                     PropertyId = param.PropertyId,
@@ -160,9 +154,9 @@ namespace WebPortalStoragemanagerWcfRestService
                 }
                     );
 
-                if (tmp != null && tmp.Count > 0)
+                if (found != null && found.Count > 0)
                 {
-                    outList.AddRange(tmp);
+                    outList.AddRange(found);
                 }
             }
 

@@ -5,7 +5,7 @@ using System;
 
 namespace MdbStorageManagerWcfRestService
 {
-    public class StorageManageImplementationSelector
+    public class StorageManagerImplementationSelector
     {
         /// <summary>
         /// These are public static fields, not constants, so other code can reassign them and
