@@ -222,19 +222,19 @@ namespace StorageManagerAzureTableStore
             var aggregatesTable = GetWideObservationTable();
 
             // Calculate aggregation - min, max, sum is stored for each row
-            var allOTicks = latestWideTableRow.Properties.Where(p => p.Key.StartsWith("O"));
-            double doubleOValue = 0;
-            if (allOTicks.Count() > 0)
+            var observationColumns = latestWideTableRow.Properties.Where(p => p.Key.StartsWith("O"));
+            double firstValue = 0;
+            if (observationColumns.Count() > 0)
             {
                 // Aggregates are computed only if the first "O" value parses as a double. The rest
                 // are then parsed with double.Parse, which throws on a non-numeric value. For the
                 // values 2, 5 and 3, the result is "max:5;min:2;sum:10".
-                if (double.TryParse(allOTicks.FirstOrDefault().Value.StringValue, out doubleOValue))
+                if (double.TryParse(observationColumns.FirstOrDefault().Value.StringValue, out firstValue))
                 {
                     latestWideTableRow["Aggregates"] = new EntityProperty(
-                        "max:" + allOTicks.Max(o => double.Parse(o.Value.StringValue)) +
-                       ";min:" + allOTicks.Min(o => double.Parse(o.Value.StringValue)) +
-                       ";sum:" + allOTicks.Sum(o => double.Parse(o.Value.StringValue)));
+                        "max:" + observationColumns.Max(o => double.Parse(o.Value.StringValue)) +
+                       ";min:" + observationColumns.Min(o => double.Parse(o.Value.StringValue)) +
+                       ";sum:" + observationColumns.Sum(o => double.Parse(o.Value.StringValue)));
                 }
             }
             aggregatesTable.Execute(TableOperation.InsertOrReplace(latestWideTableRow));

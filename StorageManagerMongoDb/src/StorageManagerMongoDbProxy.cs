@@ -636,7 +636,7 @@ namespace StorageManagerMongoDb
             var propertycol = database.GetCollection<IotPropertyMongoDbContainer>("iotproperties");
             // Readings are cleared before saving, so property documents never hold history.
             p.Observations = new List<IotStateObservation>();
-            var iotpropCont = new IotPropertyMongoDbContainer(entityPid, p.Id, p);
+            var propertyContainer = new IotPropertyMongoDbContainer(entityPid, p.Id, p);
             var mongoExistingPropertyToUpdate = propertycol.FindOne(Query.And(Query<IotPropertyMongoDbContainer>.EQ(x => x.EntityPid, entityPid), Query<IotPropertyMongoDbContainer>.EQ(x => x.PropertyPid, p.Id)));
             if (mongoExistingPropertyToUpdate != null)
             {
@@ -644,16 +644,16 @@ namespace StorageManagerMongoDb
                 // Reusing the stored id keeps the document identity across the replace. Merge with
                 // overwrite lets the new fields win and keeps fields that exist only in the stored
                 // document.
-                iotpropCont.Id = mongoExistingPropertyToUpdate.Id;
+                propertyContainer.Id = mongoExistingPropertyToUpdate.Id;
                 var existingdoc = mongoExistingPropertyToUpdate.ToBsonDocument();
-                var newdoc = iotpropCont.ToBsonDocument();
+                var newdoc = propertyContainer.ToBsonDocument();
                 var doc = existingdoc.Merge(newdoc,true);
                 var id =propertycol.Update(Query.And(Query<IotPropertyMongoDbContainer>.EQ(x => x.EntityPid, entityPid), Query<IotPropertyMongoDbContainer>.EQ(x => x.PropertyPid, p.Id)),Update.Replace(doc));
 
             }
             else
             {
-                propertycol.Save(iotpropCont);
+                propertycol.Save(propertyContainer);
             }
         }
 
@@ -676,8 +676,8 @@ namespace StorageManagerMongoDb
                         queryList.Add(Query<IotObservationMongoDbContainer>.EQ(x => x.PropertyPid, container.PropertyPid));
                         queryList.Add(Query<IotObservationMongoDbContainer>.EQ(x => x.PhenomenonTime, container.PhenomenonTime));
                         queryList.Add(Query<IotObservationMongoDbContainer>.EQ(x => x.ResultTime, container.ResultTime));
-                        var u = Update<IotObservationMongoDbContainer>.Set(e => e.EntityPid, container.EntityPid).Set(e => e.PropertyPid, container.PropertyPid).Set(e => e.Value, container.Value).Set(e => e.PhenomenonTime, container.PhenomenonTime).Set(e => e.ResultTime, container.ResultTime);
-                        bulk.Find(new QueryBuilder<IotObservationMongoDbContainer>().And(queryList)).Upsert().UpdateOne(u);
+                        var update = Update<IotObservationMongoDbContainer>.Set(e => e.EntityPid, container.EntityPid).Set(e => e.PropertyPid, container.PropertyPid).Set(e => e.Value, container.Value).Set(e => e.PhenomenonTime, container.PhenomenonTime).Set(e => e.ResultTime, container.ResultTime);
+                        bulk.Find(new QueryBuilder<IotObservationMongoDbContainer>().And(queryList)).Upsert().UpdateOne(update);
                     }
 
                     bulk.Execute();
@@ -815,18 +815,18 @@ namespace StorageManagerMongoDb
             // IotPropertyId, keeping their input order, before they are stored.
             foreach (IotStateObservation state in states)
             {
-                IotEntity icont = containers.Where(x => x.Pid.Equals(state.IotEntityId)).FirstOrDefault();
-                if (icont == null)
+                IotEntity container = containers.Where(x => x.Pid.Equals(state.IotEntityId)).FirstOrDefault();
+                if (container == null)
                 {
-                    icont = new IotEntity()
+                    container = new IotEntity()
                             {
                                 Pid = state.IotEntityId,
                                 Properties = new List<IotProperty>()
                             };
-                    containers.Add(icont);
+                    containers.Add(container);
                 }
 
-                IotProperty p = icont.Properties.Where(x => x.Id.Equals(state.IotPropertyId)).FirstOrDefault();
+                IotProperty p = container.Properties.Where(x => x.Id.Equals(state.IotPropertyId)).FirstOrDefault();
                 if (p == null)
                 {
                     p = new IotProperty()
@@ -834,7 +834,7 @@ namespace StorageManagerMongoDb
                             Id = state.IotPropertyId,
                             Observations = new List<IotStateObservation>()
                         };
-                    icont.Properties.Add(p);
+                    container.Properties.Add(p);
                 }
                 p.Observations.Add(state);
             }
@@ -885,20 +885,20 @@ namespace StorageManagerMongoDb
                         }
                         else
                         {
-                            var newlyestObservation = existingProperty.IotProperty.Observations.FirstOrDefault();
+                            var storedObservation = existingProperty.IotProperty.Observations.FirstOrDefault();
                             // Readings with a phenomenon time in the future are ignored. The
                             // stored reading is replaced only when the newest remaining reading is
                             // later than the one already stored, and only if a reading is already
                             // stored.
-                            var lastestObservation =
+                            var latestObservation =
                                 p.Observations.Where(o1 => o1.PhenomenonTime.ToLsTime() < DateTime.UtcNow).
                                     OrderByDescending(o1 => o1.PhenomenonTime).FirstOrDefault();
-                            if (lastestObservation != null && newlyestObservation!=null && lastestObservation.PhenomenonTime.ToLsTime() > newlyestObservation.PhenomenonTime.ToLsTime())
+                            if (latestObservation != null && storedObservation!=null && latestObservation.PhenomenonTime.ToLsTime() > storedObservation.PhenomenonTime.ToLsTime())
                             {
-                                existingProperty.IotProperty.Observations = new List<IotStateObservation>() { lastestObservation };
+                                existingProperty.IotProperty.Observations = new List<IotStateObservation>() { latestObservation };
                                 iotproperties.Save(existingProperty);
-                                var pro = existingEntity.Properties.Where(px => px.Id.Equals(p.Id)).FirstOrDefault();
-                                pro.Observations = new List<IotStateObservation>() { lastestObservation };
+                                var entityProperty = existingEntity.Properties.Where(px => px.Id.Equals(p.Id)).FirstOrDefault();
+                                entityProperty.Observations = new List<IotStateObservation>() { latestObservation };
                             }
                         }
                     }

@@ -142,11 +142,11 @@ namespace StorageManagerMongoDb
                 {
                     if (iotProperty.Observations != null)
                     {
-                        foreach (var so in iotProperty.Observations)
+                        foreach (var observation in iotProperty.Observations)
                         {
                             // Both times are parsed and re-formatted into the Ls string form.
-                            so.PhenomenonTime = so.PhenomenonTime.ToLsTime().ToLsString();
-                            so.ResultTime = so.ResultTime.ToLsTime().ToLsString();
+                            observation.PhenomenonTime = observation.PhenomenonTime.ToLsTime().ToLsString();
+                            observation.ResultTime = observation.ResultTime.ToLsTime().ToLsString();
                         }
                     }
                 }
@@ -185,17 +185,17 @@ namespace StorageManagerMongoDb
                     var localLat = latNoZero.Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator)
                         .Replace(",", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                     var latNoComma = localLat.TrimEnd(new char[] { '.' });
-                    var lat_ = latNoComma.TrimEnd(new char[] { ',' });
+                    var latitudeText = latNoComma.TrimEnd(new char[] { ',' });
 
                     var lon = gpsPos.Split(' ')[1];
                     var lonNoZero = lon.IndexOfAny(new[] { '.', ',' }) < 0 ? lon : lon.TrimEnd(new char[] { '0' });
                     var localLon = lonNoZero.Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator)
                                 .Replace(",", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                     var lonNoComma = localLon.TrimEnd(new char[] { '.' });
-                    var lon_ = lonNoComma.TrimEnd(new char[] { ',' });
+                    var longitudeText = lonNoComma.TrimEnd(new char[] { ',' });
 
-                    double longitude = double.Parse(lon_);
-                    double latitude = double.Parse(lat_);
+                    double longitude = double.Parse(longitudeText);
+                    double latitude = double.Parse(latitudeText);
 
                     iotentities.Update(Query<IotEntity>.EQ(x => x.Pid, state.Pid), Update.Set(
                         "iotEntityPosition", new GeoJsonPoint<GeoJson2DGeographicCoordinates>(new GeoJson2DGeographicCoordinates(longitude, latitude)).ToBsonDocument()));
@@ -209,13 +209,13 @@ namespace StorageManagerMongoDb
 
         public IotStateObservation GetLastObservation(string datastreamId)
         {
-            IotStateObservation so = null;
+            IotStateObservation lastObservation = null;
             MongoDbDatastream d = GetDatastream(datastreamId);
 
             // Null is returned when the data stream is unknown or has no stored observation.
             if (d != null && d.LastObservation != null)
             {
-                so = new IotStateObservation()
+                lastObservation = new IotStateObservation()
                 {
                     IotPropertyId = datastreamId,
                     Value = d.LastObservation.ResultValue,
@@ -224,7 +224,7 @@ namespace StorageManagerMongoDb
                 };
             }
 
-            return so;
+            return lastObservation;
         }
 
         public void StoreObservations(List<IotStateObservation> list)
@@ -254,8 +254,8 @@ namespace StorageManagerMongoDb
 
         private void StoreObservationsForDatastream(MongoCollection<MongoDbWideTableRow> wideTableCollection, List<IotStateObservation> list)
         {
-            var firstO = list.FirstOrDefault();
-            MongoDbDatastream datastream = GetDatastream(firstO.IotPropertyId);
+            var firstObservation = list.FirstOrDefault();
+            MongoDbDatastream datastream = GetDatastream(firstObservation.IotPropertyId);
 
             // A data stream that has never been stored has no last observation, so every incoming
             // observation counts as newer.
@@ -565,7 +565,7 @@ namespace StorageManagerMongoDb
             
             var wideTableCursor = wideTableCollection.Find(new QueryBuilder<MongoDbWideTableRow>().And(queries));
 
-            var obsrevs = wideTableCursor
+            var observations = wideTableCursor
                     .SelectMany(o => o.Observations
                         .Where(x => x.Time >= query.After.ToUniversalTime() && x.Time < query.Before.ToUniversalTime())
                         .Select(i => new IotStateObservation
@@ -577,7 +577,7 @@ namespace StorageManagerMongoDb
                             Id = i.Id,
                             SensorId = i.SensorId
                         }));
-            return obsrevs;
+            return observations;
         }
 
         public List<IotProperty> QueryProperties(DeviceQuery query)
