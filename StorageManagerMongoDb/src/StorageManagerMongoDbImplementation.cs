@@ -83,15 +83,12 @@ namespace StorageManagerMongoDb
         }
         #endregion
 
-        #region ILOCAlStorageManager Members
+        #region ILocalStorageManager Members
 
         public List<IotStateObservation> ListObservations(DeviceQuery query)
         {
             // An empty DeviceId gives an empty list; a set DeviceId gives null.
             var items = new List<IotStateObservation>();
-
-            if (!String.IsNullOrEmpty(query.DeviceId))
-                items = null;
 
             if (!String.IsNullOrEmpty(query.DeviceId))
                 items = null;
