@@ -920,7 +920,7 @@ namespace StorageManagerMongoDb
             }
         }
 
-        private IotStateObservation GetLastObservationXx(string pid, string id)
+        private IotStateObservation GetLastHistoricalObservation(string pid, string id)
         {
             MongoCollection<IotObservationMongoDbContainer> col = database.GetCollection<IotObservationMongoDbContainer>("observations");
             var queryList = new List<IMongoQuery>();
