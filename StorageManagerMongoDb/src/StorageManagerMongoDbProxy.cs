@@ -38,7 +38,7 @@ namespace StorageManagerMongoDb
             database = server.GetDatabase(Properties.Settings.Default.DatabaseName);
             // Class maps are process-wide, so instances made at once register them one at a time.
             lock (typeof(StorageManagerMongoDbProxy)) RegisterClassMaps();
-            bool exists = server.DatabaseExists(Properties.Settings.Default.DatabaseName);
+            server.DatabaseExists(Properties.Settings.Default.DatabaseName);
         }
 
         public void DropDatabase()
@@ -249,11 +249,11 @@ namespace StorageManagerMongoDb
 
             // With UseLatestResultTime set, only observations from the newest result time are
             // returned.
-            if (resultTime.HasValue && resultTime.HasValue)
+            if (resultTime.HasValue)
             {
                 queryList.Add(Query<IotObservationMongoDbContainer>.EQ(x => x.ResultTime, resultTime));
             }
-            if (query.PhenomenonTime.HasValue && query.PhenomenonTime.HasValue)
+            if (query.PhenomenonTime.HasValue)
             {
                 queryList.Add(Query<IotObservationMongoDbContainer>.EQ(x => x.PhenomenonTime, query.PhenomenonTime.Value));
             }
@@ -354,8 +354,6 @@ namespace StorageManagerMongoDb
         /// </returns>
         internal List<IotEntity> ListIotEntity(DeviceQuery query)
         {
-            List<IotEntity> result = new List<IotEntity>();
-
 
             MongoCollection<IotEntity> iotentities = database.GetCollection<IotEntity>("iotentities");
 
@@ -369,9 +367,9 @@ namespace StorageManagerMongoDb
                     // e.g. "temp" matches the ids or names "Temp1" and "roomTEMP". A hit on either
                     // Pid or Name is enough.
                     string deviceIdPattern = Regex.Escape(query.DeviceIdLike);
-                    IMongoQuery q1 = (Query<IotEntity>.Matches(x => x.Pid, new BsonRegularExpression(deviceIdPattern, "i")));
-                    IMongoQuery q2 = (Query<IotEntity>.Matches(x => x.Name, new BsonRegularExpression(deviceIdPattern, "i")));
-                    queryList.Add(Query.Or(q1, q2));
+                    IMongoQuery pidQuery = Query<IotEntity>.Matches(x => x.Pid, new BsonRegularExpression(deviceIdPattern, "i"));
+                    IMongoQuery nameQuery = Query<IotEntity>.Matches(x => x.Name, new BsonRegularExpression(deviceIdPattern, "i"));
+                    queryList.Add(Query.Or(pidQuery, nameQuery));
                 }
             }
             if (query.TypeOf != null)
@@ -434,12 +432,11 @@ namespace StorageManagerMongoDb
             }
             // Results are ordered by Pid so that Skip and Take page through a stable order. A Take
             // of 0 means the default page size of 500.
-            result =
+            return
                 iotentities.Find(new QueryBuilder<IotEntity>().And(queryList))
                     .OrderBy(x=> x.Pid)
                     .Skip(query.Skip).Take(query.Take==0 ? 500 : query.Take)
                     .ToList();
-            return result;
         }
 
         /// <summary>
@@ -474,46 +471,46 @@ namespace StorageManagerMongoDb
                     var mergeproperties = existingEntity.Properties.Where(p => state.Properties.Select(x => x.Id).Contains(p.Id)).ToList();
                     if (mergeproperties != null)
                     {
-                        foreach (var mergeP in mergeproperties)
+                        foreach (var storedProperty in mergeproperties)
                         {
                             // Observations are saved in a separate collection.
-                            mergeP.Observations = new List<IotStateObservation>();
-                            var newPropertyinstate =
-                                state.Properties.Where(x => x.Id != null && x.Id.Equals(mergeP.Id))
+                            storedProperty.Observations = new List<IotStateObservation>();
+                            var newPropertyInState =
+                                state.Properties.Where(x => x.Id != null && x.Id.Equals(storedProperty.Id))
                                     .FirstOrDefault();
-                            if (newPropertyinstate != null)
+                            if (newPropertyInState != null)
                             {
                                 // The same property is present in the new state, lets merge..
-                                newPropertyinstate.Observations = new List<IotStateObservation>();// Clear observations since we have saved them in a separate one..
+                                newPropertyInState.Observations = new List<IotStateObservation>();// Clear observations since we have saved them in a separate one..
                                 // Merge rules: an empty string or a null unit or meta in the
                                 // update keeps the stored value, and TypeOf becomes the union of
                                 // old and new types without duplicates. Example: stored types [a,
                                 // b] merged with new types [b, c] give [b, c, a].
-                                newPropertyinstate.DataType = string.IsNullOrEmpty(newPropertyinstate.DataType)
-                                    ? mergeP.DataType
-                                    : newPropertyinstate.DataType;
-                                newPropertyinstate.Description = string.IsNullOrEmpty(newPropertyinstate.Description)
-                                    ? mergeP.Description
-                                    : newPropertyinstate.Description;
-                                newPropertyinstate.Name = string.IsNullOrEmpty(newPropertyinstate.Name)
-                                    ? mergeP.Name
-                                    : newPropertyinstate.Name;
-                                newPropertyinstate.UnitOfMeasure = newPropertyinstate.UnitOfMeasure == null
-                                    ? mergeP.UnitOfMeasure
-                                    : newPropertyinstate.UnitOfMeasure;
-                                newPropertyinstate.Meta = newPropertyinstate.Meta == null
-                                    ? mergeP.Meta
-                                    : newPropertyinstate.Meta;
+                                newPropertyInState.DataType = string.IsNullOrEmpty(newPropertyInState.DataType)
+                                    ? storedProperty.DataType
+                                    : newPropertyInState.DataType;
+                                newPropertyInState.Description = string.IsNullOrEmpty(newPropertyInState.Description)
+                                    ? storedProperty.Description
+                                    : newPropertyInState.Description;
+                                newPropertyInState.Name = string.IsNullOrEmpty(newPropertyInState.Name)
+                                    ? storedProperty.Name
+                                    : newPropertyInState.Name;
+                                newPropertyInState.UnitOfMeasure = newPropertyInState.UnitOfMeasure == null
+                                    ? storedProperty.UnitOfMeasure
+                                    : newPropertyInState.UnitOfMeasure;
+                                newPropertyInState.Meta = newPropertyInState.Meta == null
+                                    ? storedProperty.Meta
+                                    : newPropertyInState.Meta;
 
-                                if (newPropertyinstate.TypeOf == null)
+                                if (newPropertyInState.TypeOf == null)
                                 {
-                                    newPropertyinstate.TypeOf = mergeP.TypeOf ?? new List<string>();
+                                    newPropertyInState.TypeOf = storedProperty.TypeOf ?? new List<string>();
                                 }
                                 else
                                 {
-                                    newPropertyinstate.TypeOf.AddRange(mergeP.TypeOf ?? new List<string>());
+                                    newPropertyInState.TypeOf.AddRange(storedProperty.TypeOf ?? new List<string>());
                                 }
-                                newPropertyinstate.TypeOf = newPropertyinstate.TypeOf.Distinct().ToList();
+                                newPropertyInState.TypeOf = newPropertyInState.TypeOf.Distinct().ToList();
                             }
                         }
                     }                        
@@ -648,7 +645,7 @@ namespace StorageManagerMongoDb
                 var existingdoc = mongoExistingPropertyToUpdate.ToBsonDocument();
                 var newdoc = propertyContainer.ToBsonDocument();
                 var doc = existingdoc.Merge(newdoc,true);
-                var id =propertycol.Update(Query.And(Query<IotPropertyMongoDbContainer>.EQ(x => x.EntityPid, entityPid), Query<IotPropertyMongoDbContainer>.EQ(x => x.PropertyPid, p.Id)),Update.Replace(doc));
+                propertycol.Update(Query.And(Query<IotPropertyMongoDbContainer>.EQ(x => x.EntityPid, entityPid), Query<IotPropertyMongoDbContainer>.EQ(x => x.PropertyPid, p.Id)),Update.Replace(doc));
 
             }
             else
@@ -685,9 +682,9 @@ namespace StorageManagerMongoDb
                     // Keep the latest observation per entity and property
                     List<IotObservationMongoDbContainer> latestContainers = observationContainers.GroupBy(x=> new {x.EntityPid,x.PropertyPid}, (k,g) => {
                         return g.OrderByDescending(e=> e.ResultTime).First(); }).ToList();
-                    foreach (var reslatestcontainer in latestContainers)
+                    foreach (var latestContainer in latestContainers)
                     {
-                        latestObservations.Save(reslatestcontainer);
+                        latestObservations.Save(latestContainer);
                     }
                 }
                 catch (WriteConcernException e)
