@@ -231,7 +231,7 @@ namespace StorageManagerMongoDb
         {
             // Observations are split by the year and day of their phenomenon time, because each
             // day has its own wide table collection.
-            var dayGroups = list.GroupBy(o => { DateTime pt = o.PhenomenonTime.ToLsTime(); return new { Year = pt.Year, Day = o.PhenomenonTime.ToLsTime().DayOfYear }; });
+            var dayGroups = list.GroupBy(o => { DateTime time = o.PhenomenonTime.ToLsTime(); return new { Year = time.Year, Day = time.DayOfYear }; });
 
             // Days are written one after the other, oldest first, since each day updates the same
             // data stream documents; different data streams of a day are written in parallel.
@@ -384,8 +384,7 @@ namespace StorageManagerMongoDb
         {
             // Collection names have the form widetable_{year}_{dayOfYear}. GetCollectionsToArchive
             // parses this form back.
-            var collectionName = string.Format("widetable_{0}_{1}", year, dayOfYear);
-            return collectionName;
+            return string.Format("widetable_{0}_{1}", year, dayOfYear);
         }
 
         private MongoCollection<MongoDbWideTableRow> GetWideTableCollectionForQuery(int year, int dayOfYear)
@@ -525,11 +524,11 @@ namespace StorageManagerMongoDb
 
             // Every day from the day of After to the day of Before has its collection searched.
             // For example, After on the 1st at 23:00 and Before on the 2nd at 01:00 check both days.
-            var result = (query.Before.Date - query.After.Date).Days + 1;
-            Parallel.For(0, result, d =>
+            var dayCount = (query.Before.Date - query.After.Date).Days + 1;
+            Parallel.For(0, dayCount, d =>
             {
-                var qTime = query.After.AddDays(d);
-                var wideTableCollection = GetWideTableCollectionForQuery(qTime.Year, qTime.DayOfYear);
+                var queryDay = query.After.AddDays(d);
+                var wideTableCollection = GetWideTableCollectionForQuery(queryDay.Year, queryDay.DayOfYear);
                 if (wideTableCollection != null)
                 {
                     // Each day collection is queried on its own thread, and the partial lists are
@@ -612,8 +611,7 @@ namespace StorageManagerMongoDb
 
         internal void DropCollection(string collectionName)
         {
-            var thing = database.GetCollection(collectionName);
-            thing.Drop();
+            database.GetCollection(collectionName).Drop();
         }
 
         internal List<string> GetCollectionsToArchive(DateTime archiveBefore)
