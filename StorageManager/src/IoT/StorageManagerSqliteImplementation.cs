@@ -19,7 +19,6 @@ namespace IoT
 	{
         string path;
         string deviceId;
-        private string databaseFolder;
         string m_storageid="";
 
         internal StorageManagerSqliteImplementation()
